@@ -4,7 +4,6 @@ using System.Drawing;
 using System.IO.Ports;
 using System.Windows.Forms;
 using C1.C1Excel;
-using PRIDALIN.TD.Types;
 
 namespace PRIDALIN.JalviRel
 {

@@ -10,7 +10,6 @@ using C1.C1Excel;
 using System.Threading;
 using System.Runtime.Remoting;
 using System.Reflection;
-using GlobalTools;
 
 namespace PRIDALIN.JalviRel
 {

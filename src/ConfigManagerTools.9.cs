@@ -2,7 +2,6 @@ using System;
 using System.Xml.Serialization;
 using System.Collections;
 using System.Text;
-using Log;
 using System.Runtime;
 using System.Reflection;
 using System.Security.Cryptography;
@@ -735,7 +734,7 @@ namespace PRIDALIN.JalviRel {
 					myXMLsettings.DevicesCommands = collated_commands;
 					#endregion
 				}
-				catch (Exception ex) { log.Write(MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, eCategory.Exception); }
+				catch (Exception ex) { log.Write(MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Exception); }
 			}
 		}
 		#endregion

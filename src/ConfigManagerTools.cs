@@ -16,7 +16,6 @@ using System.Security.Cryptography.X509Certificates;
 using System.Xml.Schema;
 using zlib;
 
-using GlobalTools;
 
 namespace PRIDALIN.JalviRel
   {

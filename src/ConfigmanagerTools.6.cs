@@ -6,14 +6,11 @@ using System.Reflection;
 using System.Text;
 using C1.C1Excel;
 using PRIDALIN.JalviRel;
-using PRIDALIN.Utility;
-using ProgressBar = PRIDALIN.JalviRel.ProgressBar;
 
 namespace PRIDALIN.JalviRel
 {
 	using Convert = System.Convert;
     using System.Globalization;
-    using PRIDALIN.JalviRel.GlobalTools.Crc;
     using System.IO.Compression;
 
     /// <summary>

@@ -1,0 +1,10 @@
+namespace PRIDALIN.JalviRel
+{
+    public enum e_comm_lines
+    {
+        ethernet,
+        serial,
+        Ethernet = ethernet,
+        Serial = serial
+    }
+}

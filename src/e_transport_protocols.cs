@@ -1,0 +1,7 @@
+namespace PRIDALIN.JalviRel
+{
+    public enum e_transport_protocols
+    {
+        notcommited
+    }
+}
