@@ -2516,23 +2516,23 @@ namespace PRIDALIN.JalviRel
         #endregion
         #region Constructors
         /// <summary>
-        /// Loads path and fills every table from it. An empty path returns at once with no tables,
-        /// texts or log set. A path that is not empty but missing throws with Texts[102]. Every
+        /// Loads path and fills every table from it. An empty path returns at once with no tables
+        /// set. A path that is not empty but missing throws with Texts[102]. Every
         /// other failure is logged and rethrown with Texts[103].
         /// </summary>
         public XMLsettings(string path, LangItems texts, bool read_disabled_rows, Log _log)
         {
             try
             {
+                Texts = texts;
+                log = _log;
+
                 if (path == "")
                 {
                     return;
                 }
 
                 ReadDisabledRows = read_disabled_rows;
-
-                Texts = texts;
-                log = _log;
 
                 if (!File.Exists(path))
                     throw new ArgumentException(Texts[102].Value, path);
