@@ -134,16 +134,16 @@ namespace PRIDALIN.JalviRel
         };
         #endregion
         #region Constants
-        private const string IDENT_STR_DNP = "REG-P DNP-REGsys(Fendevex) SW1.1";
+        private const string IDENT_STR_DNP = "REG-P DNP-REGsys(Fendevex) 1.1";
         private const string IDENT_STR_DNP_TK8xx = "DNPxREGSys@REG-PE";
 
-        private const string IDENT_STR_101 = "REG-P IEC101-REG(Fendevex) SW1.0";
-        private const string IDENT_STR_103 = "REG-P IEC103-REG(Fendevex) SW1.0";
+        private const string IDENT_STR_101 = "REG-P IEC101-REG(Fendevex) 1.0";
+        private const string IDENT_STR_103 = "REG-P IEC103-REG(Fendevex) 1.0";
         /// <summary>
         /// IEC102 reuses the IEC101 ident, and the TK5xx/TK400 converter writes IDENT_STR_101 for
         /// both versions.
         /// </summary>
-        private const string IDENT_STR_102 = "REG-P IEC101-REG(Fendevex) SW1.0";
+        private const string IDENT_STR_102 = "REG-P IEC101-REG(Fendevex) 1.0";
         private const string IDENT_STR_104 = "REG-PE IEC104-REG(Fendevex)SW1.0";
 
         private const string IDENT_STR_PQIDA = "PQI-DA COM SERVER ONLY SW1.0  ";
