@@ -3135,9 +3135,13 @@ namespace PRIDALIN.JalviRel
                     ((string)myBoard["type"]) == "TK885-1" ||
                     ((string)myBoard["type"]) == "TK8xx")
                 {
-                    // TK400, PQI-DA and TK8xx get an empty time_sync params table. The others
-                    // leave it null, and CreateXML still writes an empty params element for it.
+                    // TK8xx get an empty time_sync params table; TK400 and PQI-DA, whose download
+                    // reads it, get time sync off. The others leave it null, and CreateXML still
+                    // writes an empty params element for it.
                     myTimesyncParams = new Hashtable();
+                    if (card == e_cards.TK400 || card == e_cards.PQIDA)
+                        foreach (string key in new string[] { "synchronize", "sync_all_devices", "do_requests", "request_period" })
+                            myTimesyncParams.Add(key, "0");
                 }
 
                 //!PROTOCOL(DNP)
@@ -4293,7 +4297,7 @@ namespace PRIDALIN.JalviRel
                 if (myBoard["type"] == "TK400" || myBoard["type"] == "PQI-DA") 
                 {
                     //!time sync
-                    myTimesyncParams = new Hashtable();
+                    myTimesyncParams = new Hashtable { { "synchronize", "0" }, { "sync_all_devices", "0" } };
                     //!time sync
                 }
 
