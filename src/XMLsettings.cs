@@ -4564,9 +4564,7 @@ namespace PRIDALIN.JalviRel
                                     temp_str = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
                                     res2.Add("ioa", temp_str);
 
-                                    // This compares against "TK48", where the IEC104 converter
-                                    // compares against "48".
-                                    if ((string)res2["control_code"] == "TK48")
+                                    if ((string)res2["control_code"] == "48")
                                     {
                                         tmp_str = "0";
 
@@ -4710,7 +4708,7 @@ namespace PRIDALIN.JalviRel
                             temp_str = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
                             res2.Add("ioa", temp_str);
 
-                            if ((string)res2["control_code"] == "TK48")
+                            if ((string)res2["control_code"] == "48")
                             {
                                 tmp_str = "0";
 
