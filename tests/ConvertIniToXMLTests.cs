@@ -1,0 +1,64 @@
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using PRIDALIN.JalviRel;
+using Xunit;
+
+namespace PRIDALIN.JalviRel.Tests
+{
+    public class ConvertIniToXMLTests
+    {
+        static TaskStatusEventArgs LastStatusOfConversion(string ini, e_cards card, string xml)
+        {
+            List<TaskStatusEventArgs> events = new List<TaskStatusEventArgs>();
+            ConfigManagerTools tools = new ConfigManagerTools(Helpers.Texts, Helpers.Log);
+            tools.StatusChanged += (sender, e) => events.Add(e);
+
+            tools.ConvertIniToXML(null, new CommParameters(card, e_protocols.none, ini, xml), "board.ini");
+
+            return events.Last();
+        }
+
+        [Theory]
+        [InlineData("dnp3.ini", e_cards.TK400, "DNP3", "TK400", "REG-P DNP-REGsys(Fendevex) 1.1", 4)]
+        [InlineData("iec101.ini", e_cards.TK517, "IEC101", "TK517", "REG-P IEC101-REG(Fendevex) 1.0", 0)]
+        [InlineData("iec104.ini", e_cards.TK885, "IEC104", "TK885", "REG-PE IEC104-REG(Fendevex)SW1.0", 0)]
+        public void IniConvertsToSettingsOfItsDetectedProtocol(string ini, e_cards card, string application, string board, string ident, int time_sync_params)
+        {
+            string xml = Helpers.TempFile(".xml");
+
+            TaskStatusEventArgs last = LastStatusOfConversion(Helpers.Input(ini), card, xml);
+
+            Assert.Equal(e_process_status.completed, last.Status);
+            XMLsettings settings = new XMLsettings(xml, Helpers.Texts, Helpers.Log);
+            Assert.Equal(application, settings.Software["application"]);
+            Assert.Equal(board, settings.Board["type"]);
+            Assert.Equal("board.ini", settings.Info["descr"]);
+            Assert.Equal(new[] { "REG1" }, settings.Devices);
+            // The settings image holds a 30-byte ident, and a TK400 download reads time_sync.
+            Assert.Equal(ident, settings.Software["ident"]);
+            Assert.Equal(time_sync_params, settings.TimesyncParams == null ? 0 : settings.TimesyncParams.Count);
+        }
+
+        [Fact]
+        public void ConversionFailsWithTheTextOfItsCause()
+        {
+            string undetectable = Helpers.TempFile(".ini");
+            File.WriteAllText(undetectable, "[General]\r\nwEventQueueSize=256\r\n");
+            string xml = Helpers.TempFile(".xml");
+
+            TaskStatusEventArgs no_protocol = LastStatusOfConversion(undetectable, e_cards.TK517, xml);
+            TaskStatusEventArgs no_ini = LastStatusOfConversion(Helpers.TempFile(".ini"), e_cards.TK517, xml);
+            // TK887 passes the IEC 104 card check, but the converter knows no such board.
+            TaskStatusEventArgs other_board = LastStatusOfConversion(Helpers.Input("iec104.ini"), e_cards.tk887, xml);
+
+            Assert.Equal(e_process_status.error, no_protocol.Status);
+            Assert.Equal(Helpers.Texts[333].Value, no_protocol.Description);
+            Assert.Equal(e_process_status.error, no_ini.Status);
+            Assert.Equal(Helpers.Texts[302].Value, no_ini.Description);
+            Assert.Equal(e_process_status.error, other_board.Status);
+            Assert.Equal(Helpers.Texts[106].Value, other_board.Description);
+            Assert.False(File.Exists(xml));
+        }
+    }
+}
