@@ -21,6 +21,7 @@ namespace PRIDALIN.JalviRel.Tests
 
         [Theory]
         [InlineData("dnp3.ini", e_cards.TK400, "DNP3", "TK400", "REG-P DNP-REGsys(Fendevex) 1.1", 4)]
+        [InlineData("dnp3.ini", e_cards.TK517, "DNP3", "TK517", "REG-P DNP-REGsys(Fendevex) 1.1", 0)]
         [InlineData("iec101.ini", e_cards.TK517, "IEC101", "TK517", "REG-P IEC101-REG(Fendevex) 1.0", 0)]
         [InlineData("iec104.ini", e_cards.TK885, "IEC104", "TK885", "REG-PE IEC104-REG(Fendevex)SW1.0", 0)]
         public void IniConvertsToSettingsOfItsDetectedProtocol(string ini, e_cards card, string application, string board, string ident, int time_sync_params)
