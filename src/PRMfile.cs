@@ -217,8 +217,10 @@ namespace PRIDALIN.JalviRel
                 // blocking the save.
                 string file_name = XMLsettings.GetUniqueFilename(Path.GetTempPath() + "winconfig_prm_export.xls");
                 xlsBook.Save(file_name);
-                // Opens the saved file with the program the system links to .xls files.
-                System.Diagnostics.Process.Start(file_name);
+                // Opens the saved file with the program the system links to .xls files; a failed
+                // open is only logged.
+                try { System.Diagnostics.Process.Start(file_name); }
+                catch (Exception ex) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error); }
                 return true;
             }
             catch (Exception ex)

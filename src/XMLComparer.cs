@@ -436,9 +436,10 @@ namespace PRIDALIN.JalviRel
                 
                 xlsBook.Save(tempfilename);
 
-                // If no program is registered for .xls, this throws and the run ends in the catch
-                // with an error status, after the file has already been saved.
-                System.Diagnostics.Process.Start(tempfilename);
+                // If no program is registered for .xls, the open fails; that is only logged and
+                // the saved comparison stands.
+                try { System.Diagnostics.Process.Start(tempfilename); }
+                catch (Exception e) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + e.Message, Log.eCategory.error); }
 
                 status.Status = e_process_status.completed;
                 return true;

@@ -398,8 +398,10 @@ namespace PRIDALIN.JalviRel
                 string output_path = XMLsettings.GetUniqueFilename(Path.GetTempPath() + "winconfig_export.xls");
                 xlsBook.Save(output_path);
 
-                // The saved file is opened with the shell's default handler for .xls files.
-                System.Diagnostics.Process.Start(output_path);
+                // The saved file is opened with the shell's default handler for .xls files; a
+                // failed open is only logged, the export stands.
+                try { System.Diagnostics.Process.Start(output_path); }
+                catch (Exception ex) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error); }
 
                 status.Status = e_process_status.completed;
                 
@@ -702,7 +704,8 @@ namespace PRIDALIN.JalviRel
 
                 xlsBook.Save(full_path);
 
-                System.Diagnostics.Process.Start(full_path);
+                try { System.Diagnostics.Process.Start(full_path); }
+                catch (Exception ex) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error); }
 
                 status.Status = e_process_status.completed;
                 
