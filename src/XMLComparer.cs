@@ -187,7 +187,6 @@ namespace PRIDALIN.JalviRel
             catch (Exception e)
             {
                 //print an ERROR message!
-                status.Status = e_process_status.error;
                 // If the failure came before status existed, such as a bad index into Texts,
                 // status is still null here, and this handler itself throws out of the
                 // constructor.
@@ -249,26 +248,26 @@ namespace PRIDALIN.JalviRel
 
                 result = CompareArrays("Protocols", myXMLSource.Protocols, myXMLTarget.Protocols);
 
-                foreach (string prot in myXMLSource.Protocols)
+                foreach (string prot in myXMLSource.Protocols ?? new string[0])
                 {
                     // Protocol detail sheets are written only for protocols present on both sides.
                     if (Array.Exists(result, delegate(string s) { return s == prot; })) continue;
 
                     if (myXMLSource.ProtocolsParams != null || myXMLTarget.ProtocolsParams != null)
-                        if (myXMLSource.ProtocolsParams[prot] != null || myXMLTarget.ProtocolsParams[prot] != null)
-                            if (!CompareAttributes("Protocol " + prot + " params", (Hashtable)myXMLSource.ProtocolsParams[prot], (Hashtable)myXMLTarget.ProtocolsParams[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsParams[prot])) return false;
+                        if (myXMLSource.ProtocolsParams?[prot] != null || myXMLTarget.ProtocolsParams?[prot] != null)
+                            if (!CompareAttributes("Protocol " + prot + " params", (Hashtable)myXMLSource.ProtocolsParams?[prot], (Hashtable)myXMLTarget.ProtocolsParams?[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsParams[prot])) return false;
 
                     if (myXMLSource.ProtocolsKeepAlive != null || myXMLTarget.ProtocolsKeepAlive != null)
-                        if (myXMLSource.ProtocolsKeepAlive[prot] != null || myXMLTarget.ProtocolsKeepAlive[prot] != null)
-                            if (!CompareAttributes("Protocol " + prot + " keepalive", (Hashtable)myXMLSource.ProtocolsKeepAlive[prot], (Hashtable)myXMLTarget.ProtocolsKeepAlive[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsKeepAlive[prot])) return false;
+                        if (myXMLSource.ProtocolsKeepAlive?[prot] != null || myXMLTarget.ProtocolsKeepAlive?[prot] != null)
+                            if (!CompareAttributes("Protocol " + prot + " keepalive", (Hashtable)myXMLSource.ProtocolsKeepAlive?[prot], (Hashtable)myXMLTarget.ProtocolsKeepAlive?[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsKeepAlive[prot])) return false;
 
                     if (myXMLSource.ProtocolsTCPParams != null || myXMLTarget.ProtocolsTCPParams != null)
-                        if (myXMLSource.ProtocolsTCPParams[prot] != null || myXMLTarget.ProtocolsTCPParams[prot] != null)
-                            if (!CompareAttributes("Protocol " + prot + " tcp", (Hashtable)myXMLSource.ProtocolsTCPParams[prot], (Hashtable)myXMLTarget.ProtocolsTCPParams[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsTCPParams[prot])) return false;
+                        if (myXMLSource.ProtocolsTCPParams?[prot] != null || myXMLTarget.ProtocolsTCPParams?[prot] != null)
+                            if (!CompareAttributes("Protocol " + prot + " tcp", (Hashtable)myXMLSource.ProtocolsTCPParams?[prot], (Hashtable)myXMLTarget.ProtocolsTCPParams?[prot], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.ProtocolsTCPParams[prot])) return false;
 
                     if (myXMLSource.ProtocolsRemoteIPs != null || myXMLTarget.ProtocolsRemoteIPs != null)
-                        if ((string[])myXMLSource.ProtocolsRemoteIPs[prot] != null || (string[])myXMLTarget.ProtocolsRemoteIPs[prot] != null)
-                            CompareArrays("Protocol " + prot + " rem. IPs", (string[])myXMLSource.ProtocolsRemoteIPs[prot], (string[])myXMLTarget.ProtocolsRemoteIPs[prot]);
+                        if ((string[])myXMLSource.ProtocolsRemoteIPs?[prot] != null || (string[])myXMLTarget.ProtocolsRemoteIPs?[prot] != null)
+                            CompareArrays("Protocol " + prot + " rem. IPs", (string[])myXMLSource.ProtocolsRemoteIPs?[prot], (string[])myXMLTarget.ProtocolsRemoteIPs?[prot]);
                 }
 
                 if (myXMLSource.IEC104Channels != null || myXMLTarget.IEC104Channels != null)
@@ -352,7 +351,7 @@ namespace PRIDALIN.JalviRel
                 {
                     result = CompareArrays("PMUs", myXMLSource.PMUs, myXMLTarget.PMUs);
 
-                    foreach (string ids in myXMLSource.PMUs)
+                    foreach (string ids in myXMLSource.PMUs ?? new string[0])
                     {
                         if (Array.Exists(result, delegate(string s) { return s == ids; })) continue;
 
@@ -377,9 +376,8 @@ namespace PRIDALIN.JalviRel
 
                     foreach (string ids in myXMLSource.Devices)
                     {
-                        // The continue comes before key++, so a skipped device does not advance
-                        // key. Later devices are then looked up with a lower index.
-                        if (Array.Exists(result, delegate(string s) { return s == ids; })) continue;
+                        // A skipped device advances key too, so later devices keep their index.
+                        if (Array.Exists(result, delegate(string s) { return s == ids; })) { key++; continue; }
 
                         poll_type = -1;
 
@@ -447,7 +445,6 @@ namespace PRIDALIN.JalviRel
             catch (Exception e)
             {
                 //print an ERROR message!
-                status.Status = e_process_status.error;
                 status.SetErrorStatus(Texts[127].Value + e.Message);
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name +" >> " + e.Message, Log.eCategory.error);
                 return false;
@@ -471,6 +468,9 @@ namespace PRIDALIN.JalviRel
                 XLCell cell;
 
                 string[] result = new string[] { };
+                // A list that one file does not have is compared as an empty one.
+                if (source == null) source = new string[] { };
+                if (target == null) target = new string[] { };
 
                 int row = 0;
                 cell = sheet[row, 0];
