@@ -166,7 +166,6 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
                 {
                 // Any failure leaves the object half built. Later calls on it can hit null fields.
-                status.Status = e_process_status.error;
                 status.SetErrorStatus(Texts[111].Value + ex.Message);
 
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
@@ -872,9 +871,8 @@ namespace PRIDALIN.JalviRel
                     return true;
                     }
                 
-                // Column headers are taken from the first row's keys only. Later rows are written
-                // in their own key order, so every row has to have the same key set for the
-                // columns to line up.
+                // Column headers are taken from the first row's keys. Every value is written
+                // under the header of its key; a key the first row lacks gets a column of its own.
                 foreach (DictionaryEntry de in source[0])
                     { //headers
                     if (texts != null)
@@ -921,7 +919,10 @@ namespace PRIDALIN.JalviRel
                                 if (texts[0] != null)
                                     if (!texts[0].ContainsKey(de.Key)) continue;
 
-                        xlsCell = xlsSheet[row, col++];
+                        col = 0;
+                        while (col < xlsSheet.Columns.Count && Convert.ToString(xlsSheet[0, col].Value) != de.Key.ToString()) col++;
+                        if (col == xlsSheet.Columns.Count) { xlsSheet[0, col].Value = de.Key.ToString(); xlsSheet[0, col].Style = styleHead; }
+                        xlsCell = xlsSheet[row, col];
 
                         //fix for IEC103
                         if (application == "IEC103" && de.Key.ToString() == "ioa")
@@ -1181,19 +1182,17 @@ namespace PRIDALIN.JalviRel
                             return false;
                             }
                         devs = new int[2];
-                        // The device string is two "name:index" entries joined by '#'; the last
-                        // character is taken as the index and the last two characters (":" and the
-                        // digit) are cut off to give the name. Only a single-digit index survives
-                        // this, so index 12 would read as 2. The first entry's index is raised by
-                        // one here and lowered again when the key is built, so it ends up
-                        // unchanged.
-                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].Length - 1, 1)) + 1;
+                        // The device string is two "name:index" entries joined by '#'; the index
+                        // follows the last ":" and the name comes before it. The first entry's
+                        // index is raised by one here and lowered again when the key is built, so
+                        // it ends up unchanged.
+                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].LastIndexOf(':') + 1)) + 1;
                         // The second entry's index is used as is. It must equal the 1-based number
                         // at the start of the sheet name, e.g. "3. device X commands" for the
                         // third device.
-                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].Length - 1, 1));
-                        tmp[0] = tmp[0].Substring(0, tmp[0].Length - 2).Trim();
-                        tmp[1] = tmp[1].Substring(0, tmp[1].Length - 2).Trim();
+                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].LastIndexOf(':') + 1));
+                        tmp[0] = tmp[0].Substring(0, tmp[0].LastIndexOf(':')).Trim();
+                        tmp[1] = tmp[1].Substring(0, tmp[1].LastIndexOf(':')).Trim();
 
                         // The sheet name is rebuilt exactly as ExportTables named it: number, ".
                         // device ", the name without colons, then " commands".
@@ -1252,11 +1251,11 @@ namespace PRIDALIN.JalviRel
                             }
                         devs = new int[2];
                         // This parses the '#'-joined device pair the same way as the commands
-                        // branch, with the same single-digit index limit.
-                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].Length - 1, 1)) + 1;
-                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].Length - 1, 1));
-                        tmp[0] = tmp[0].Substring(0, tmp[0].Length - 2).Trim();
-                        tmp[1] = tmp[1].Substring(0, tmp[1].Length - 2).Trim();
+                        // branch.
+                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].LastIndexOf(':') + 1)) + 1;
+                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].LastIndexOf(':') + 1));
+                        tmp[0] = tmp[0].Substring(0, tmp[0].LastIndexOf(':')).Trim();
+                        tmp[1] = tmp[1].Substring(0, tmp[1].LastIndexOf(':')).Trim();
 
                         // The sheet name must match the one ExportTables wrote for indications,
                         // including the 1-based device number.
