@@ -31,6 +31,10 @@ namespace PRIDALIN.JalviRel
                     OnStatusChanged c_status2 = (OnStatusChanged)System.Delegate.Combine(cc_status, value);
                     c_status = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, c_status2, cc_status);
                     } while (c_status != cc_status);
+                // The constructor raises its status before any handler can be added: so that its
+                // error reaches the caller, a job in error hands it on to each handler added.
+                if (status != null && status.Status == e_process_status.error)
+                    value(source_task, new TaskStatusEventArgs(source_task, e_process_status.error, status.Description));
                 }
             remove
                 {
@@ -62,6 +66,7 @@ namespace PRIDALIN.JalviRel
         XmlNode xmlRoot = null;
 
         TaskStatus status;
+        object source_task;
 
         string card = "";
         string application = "";
@@ -75,6 +80,7 @@ namespace PRIDALIN.JalviRel
 
                 log = _log;
 
+                source_task = task;
                 status = new TaskStatus(task);
                 status.StatusChanged += new TaskStatus.OnStatusChanged(status_StatusChanged);
                 status.Status = e_process_status.initializing;
