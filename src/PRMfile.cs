@@ -199,9 +199,9 @@ namespace PRIDALIN.JalviRel
                             // The row index moves on only here, after the key cell, so key and
                             // value share one row.
                             XLCell cell_value = sheet[pos_row++, 1];
-                            // Only the value text is stored, so has_equal is lost: an empty value
-                            // comes back from import as a bare key.
-                            cell_value.Value = key_value.Value.value;
+                            // A bare key leaves the value cell blank, so "key=" (an empty text)
+                            // stays apart from it.
+                            cell_value.Value = key_value.Value.has_equal ? key_value.Value.value : null;
                             cell_value.Style = styleCell;
                         }
                         catch { };
@@ -254,9 +254,9 @@ namespace PRIDALIN.JalviRel
                     // is ignored.
                     while (sheet[pos_row, 0].Value != null && sheet[pos_row, 0].Value.ToString().Length > 0)
                     {
-                        // A non-empty value cell becomes "key=value"; an empty one becomes a bare
-                        // key line.
-                        if (sheet[pos_row, 1].Value != null && sheet[pos_row, 1].Value.ToString().Length > 0)
+                        // A value cell, empty text included, becomes "key=value"; a blank one
+                        // becomes a bare key line.
+                        if (sheet[pos_row, 1].Value != null)
                             table_values.Add(sheet[pos_row, 0].Value.ToString(), new PRM_RowValue(sheet[pos_row++, 1].Value.ToString(), true));
                         else
                             table_values.Add(sheet[pos_row++, 0].Value.ToString(), new PRM_RowValue("", false));
