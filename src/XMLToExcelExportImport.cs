@@ -31,6 +31,10 @@ namespace PRIDALIN.JalviRel
                     OnStatusChanged c_status2 = (OnStatusChanged)System.Delegate.Combine(cc_status, value);
                     c_status = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, c_status2, cc_status);
                     } while (c_status != cc_status);
+                // The constructor raises its status before any handler can be added: so that its
+                // error reaches the caller, a job in error hands it on to each handler added.
+                if (status != null && status.Status == e_process_status.error)
+                    value(source_task, new TaskStatusEventArgs(source_task, e_process_status.error, status.Description));
                 }
             remove
                 {
@@ -62,6 +66,7 @@ namespace PRIDALIN.JalviRel
         XmlNode xmlRoot = null;
 
         TaskStatus status;
+        object source_task;
 
         string card = "";
         string application = "";
@@ -75,6 +80,7 @@ namespace PRIDALIN.JalviRel
 
                 log = _log;
 
+                source_task = task;
                 status = new TaskStatus(task);
                 status.StatusChanged += new TaskStatus.OnStatusChanged(status_StatusChanged);
                 status.Status = e_process_status.initializing;
@@ -166,7 +172,6 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
                 {
                 // Any failure leaves the object half built. Later calls on it can hit null fields.
-                status.Status = e_process_status.error;
                 status.SetErrorStatus(Texts[111].Value + ex.Message);
 
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
@@ -398,8 +403,10 @@ namespace PRIDALIN.JalviRel
                 string output_path = XMLsettings.GetUniqueFilename(Path.GetTempPath() + "winconfig_export.xls");
                 xlsBook.Save(output_path);
 
-                // The saved file is opened with the shell's default handler for .xls files.
-                System.Diagnostics.Process.Start(output_path);
+                // The saved file is opened with the shell's default handler for .xls files; a
+                // failed open is only logged, the export stands.
+                try { System.Diagnostics.Process.Start(output_path); }
+                catch (Exception ex) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error); }
 
                 status.Status = e_process_status.completed;
                 
@@ -702,7 +709,8 @@ namespace PRIDALIN.JalviRel
 
                 xlsBook.Save(full_path);
 
-                System.Diagnostics.Process.Start(full_path);
+                try { System.Diagnostics.Process.Start(full_path); }
+                catch (Exception ex) { log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error); }
 
                 status.Status = e_process_status.completed;
                 
@@ -869,9 +877,8 @@ namespace PRIDALIN.JalviRel
                     return true;
                     }
                 
-                // Column headers are taken from the first row's keys only. Later rows are written
-                // in their own key order, so every row has to have the same key set for the
-                // columns to line up.
+                // Column headers are taken from the first row's keys. Every value is written
+                // under the header of its key; a key the first row lacks gets a column of its own.
                 foreach (DictionaryEntry de in source[0])
                     { //headers
                     if (texts != null)
@@ -918,7 +925,10 @@ namespace PRIDALIN.JalviRel
                                 if (texts[0] != null)
                                     if (!texts[0].ContainsKey(de.Key)) continue;
 
-                        xlsCell = xlsSheet[row, col++];
+                        col = 0;
+                        while (col < xlsSheet.Columns.Count && Convert.ToString(xlsSheet[0, col].Value) != de.Key.ToString()) col++;
+                        if (col == xlsSheet.Columns.Count) { xlsSheet[0, col].Value = de.Key.ToString(); xlsSheet[0, col].Style = styleHead; }
+                        xlsCell = xlsSheet[row, col];
 
                         //fix for IEC103
                         if (application == "IEC103" && de.Key.ToString() == "ioa")
@@ -1178,19 +1188,17 @@ namespace PRIDALIN.JalviRel
                             return false;
                             }
                         devs = new int[2];
-                        // The device string is two "name:index" entries joined by '#'; the last
-                        // character is taken as the index and the last two characters (":" and the
-                        // digit) are cut off to give the name. Only a single-digit index survives
-                        // this, so index 12 would read as 2. The first entry's index is raised by
-                        // one here and lowered again when the key is built, so it ends up
-                        // unchanged.
-                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].Length - 1, 1)) + 1;
+                        // The device string is two "name:index" entries joined by '#'; the index
+                        // follows the last ":" and the name comes before it. The first entry's
+                        // index is raised by one here and lowered again when the key is built, so
+                        // it ends up unchanged.
+                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].LastIndexOf(':') + 1)) + 1;
                         // The second entry's index is used as is. It must equal the 1-based number
                         // at the start of the sheet name, e.g. "3. device X commands" for the
                         // third device.
-                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].Length - 1, 1));
-                        tmp[0] = tmp[0].Substring(0, tmp[0].Length - 2).Trim();
-                        tmp[1] = tmp[1].Substring(0, tmp[1].Length - 2).Trim();
+                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].LastIndexOf(':') + 1));
+                        tmp[0] = tmp[0].Substring(0, tmp[0].LastIndexOf(':')).Trim();
+                        tmp[1] = tmp[1].Substring(0, tmp[1].LastIndexOf(':')).Trim();
 
                         // The sheet name is rebuilt exactly as ExportTables named it: number, ".
                         // device ", the name without colons, then " commands".
@@ -1249,11 +1257,11 @@ namespace PRIDALIN.JalviRel
                             }
                         devs = new int[2];
                         // This parses the '#'-joined device pair the same way as the commands
-                        // branch, with the same single-digit index limit.
-                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].Length - 1, 1)) + 1;
-                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].Length - 1, 1));
-                        tmp[0] = tmp[0].Substring(0, tmp[0].Length - 2).Trim();
-                        tmp[1] = tmp[1].Substring(0, tmp[1].Length - 2).Trim();
+                        // branch.
+                        devs[0] = Convert.ToInt16(tmp[0].Substring(tmp[0].LastIndexOf(':') + 1)) + 1;
+                        devs[1] = Convert.ToInt16(tmp[1].Substring(tmp[1].LastIndexOf(':') + 1));
+                        tmp[0] = tmp[0].Substring(0, tmp[0].LastIndexOf(':')).Trim();
+                        tmp[1] = tmp[1].Substring(0, tmp[1].LastIndexOf(':')).Trim();
 
                         // The sheet name must match the one ExportTables wrote for indications,
                         // including the 1-based device number.
