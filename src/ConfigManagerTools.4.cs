@@ -596,10 +596,11 @@ namespace PRIDALIN.JalviRel
 
                     switch (card_type)
                     {
+                        case e_cards.ADT9001:
                         case e_cards.ADT9005:
-                            // The ADT9005 expects 4-digit addresses, so they are zero-padded and
-                            // cut to the last four hex digits. ADT7441/ADT7533 take unpadded
-                            // addresses. For ADT9001 both strings stay empty.
+                            // The ADT9001/ADT9005 expect 4-digit addresses, so they are zero-padded
+                            // and cut to the last four hex digits. ADT7441/ADT7533 take unpadded
+                            // addresses.
                             StartAddressString = "000" + Convert.ToString(StartAddress + counter * MaxCounter, 16).ToUpper();
                             StartAddressString = StartAddressString.Substring(StartAddressString.Length - 4);
                             EndAddressString = "000" + Convert.ToString((StartAddress + iMaxSize) + counter * MaxCounter, 16).ToUpper();
@@ -609,8 +610,6 @@ namespace PRIDALIN.JalviRel
                         case e_cards.ADT7533:
                             StartAddressString = Convert.ToString(StartAddress + counter * MaxCounter, 16).ToUpper();
                             EndAddressString = Convert.ToString((StartAddress + iMaxSize) + counter * MaxCounter, 16).ToUpper();
-                            break;
-                        case e_cards.ADT9001:
                             break;
                     } //switch
 
@@ -711,7 +710,7 @@ namespace PRIDALIN.JalviRel
                     {
                         // Cuts the reply at the end of file record so that only data records are
                         // appended.
-                        ReceivedData = ReceivedData.Remove(ReceivedData.IndexOf(":00000001FF", ReceivedData.Length - (ReceivedData.IndexOf(":00000001FF"))));
+                        ReceivedData = ReceivedData.Remove(ReceivedData.IndexOf(":00000001FF"), ReceivedData.Length - (ReceivedData.IndexOf(":00000001FF")));
                     }
 
 
