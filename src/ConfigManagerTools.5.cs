@@ -173,7 +173,7 @@ namespace PRIDALIN.JalviRel
                                 index += 4;
                                 break;
                             case 0x81:
-                                aDataPoints[i].deviat = Convert.ToSingle(Convert.ToSByte((BinaryData[index])));
+                                aDataPoints[i].deviat = Convert.ToSingle((sbyte)BinaryData[index]);
                                 index += 4;
                                 break;
                             case 0x03:

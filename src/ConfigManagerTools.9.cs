@@ -654,10 +654,9 @@ namespace PRIDALIN.JalviRel {
 						// Collated_Command_Section(s)
 						collated_commands = new Hashtable[0];
 
-						// The command strings are zero-separated, and empty pieces are dropped.
-						// aRegCmds[k] is paired with the k-th non-empty string, so both must have
-						// the same order and count.
-						messageMemoryRegCmds = Encoding.ASCII.GetString(szRegCmdsStringBuffer).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries); // Big_message_memory
+						// The command strings are zero-separated, an empty command as an empty
+						// piece, so aRegCmds[k] is paired with the k-th string.
+						messageMemoryRegCmds = Encoding.ASCII.GetString(szRegCmdsStringBuffer).Split(new[] { '\0' }, StringSplitOptions.None); // Big_message_memory
 						for (int k=0; k < byNrOfRegCmds; k++)
 						{
 							// Commands are matched to a device by prefix on the trimmed device id.
@@ -691,7 +690,7 @@ namespace PRIDALIN.JalviRel {
 
 
 					// Regular_Device_Configuration_Commands_Section -> Common_Devices_Command_Section
-					messageMemoryRegCmds = Encoding.ASCII.GetString(szRegCmdsStringBuffer).Split(new[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+					messageMemoryRegCmds = Encoding.ASCII.GetString(szRegCmdsStringBuffer).Split(new[] { '\0' }, StringSplitOptions.None);
 					// The last device's array is set to length 0. The collated table keeps its own
 					// copy of that reference, so the per-device result is not affected.
 					Array.Resize(ref collated_commands, 0);

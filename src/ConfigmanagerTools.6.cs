@@ -310,11 +310,9 @@ namespace PRIDALIN.JalviRel
 
                         Nodes = new Hashtable[0];
                         append = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
-                        // The buffer holds zero-separated command strings, and empty entries are
-                        // dropped. String i is paired with aRegCmds[i], so the buffer must hold at
-                        // least byNrOfRegCmds non-empty strings. Otherwise indexing throws and the
-                        // catch below ends the conversion.
-                        string[] RegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                        // The buffer holds zero-separated command strings, an empty command as an
+                        // empty string, so string i is paired with aRegCmds[i].
+                        string[] RegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.None);
                         for (int i = 0; i < byNrOfRegCmds; i++)
                         {
                             // Spaces are trimmed from the device name before prefix matching, so a
@@ -344,7 +342,7 @@ namespace PRIDALIN.JalviRel
                     }
 
                     append = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
-                    string[] allRegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.RemoveEmptyEntries);
+                    string[] allRegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.None);
                     // The collection array is emptied before gathering the commands that belong to
                     // no device.
                     Array.Resize(ref Nodes, 0);
