@@ -560,10 +560,9 @@ namespace PRIDALIN.JalviRel
                                                 {
                                                     if (aRegPrgFields[field_index].byRegDataType == (byte)e_reg_p1_data_types.dt_bin32)
                                                     {
-                                                        // A bin32 field matches by its stored word index,
-                                                        // and the first match gives the point its p1_index.
-                                                        // The break ends only the field loop of that device.
-                                                        if (aRegPrgFields[field_index].prg_idx_bin_32 == ji)
+                                                        // A bin32 field of device ii matches by its stored word
+                                                        // index, and the first match gives the point its p1_index.
+                                                        if (ll == ii && aRegPrgFields[field_index].prg_idx_bin_32 == ji)
                                                         {
                                                             aDataPoints[aParBin32[ii, ji, jj]].p1_index = aRegPrgFields[field_index].p1_index;
                                                             break;

@@ -886,6 +886,7 @@ namespace PRIDALIN.JalviRel
                         byte max_no_prg_fields = 0;
                         for (int i = 0; i < myXMLsettings.Devices.Length; i++)
                         {
+                            max_no_prg_fields = 0;
                             // if non deactivated
                             if (myXMLsettings.DevicesDatapoints == null)
                                 continue;
@@ -981,7 +982,7 @@ namespace PRIDALIN.JalviRel
                                 aDataPoints[j].idx_bin_32 = Convert.ToByte(Convert.ToInt32(pp[k2]["idx_bin_32"]) % 10);
                                 aDataPoints[j].idx_bit = Convert.ToByte(pp[k2]["idx_bit"]);
                                 //
-                                if (aRegCfg[i].poll_type == (byte)POLL_TYPES.INT_POLL_STANDARD)
+                                if (aRegCfg[i].poll_type == (byte)POLL_TYPES.INT_POLL_STANDARD && Convert.ToByte(pp[k2]["p1_index"]) != 0)
                                 {
                                     //
                                     if (aDataPoints[j].p1_reg_data_type == (byte)REG_DATATYPES.REG_DATATYPE_BIT)
@@ -1025,7 +1026,7 @@ namespace PRIDALIN.JalviRel
                             //
                             no_datapoints_of_all_devices += (UInt16)pp.Length;
                             //
-                            aRegCfg[i].no_prg_fld = (byte)(max_no_prg_fields + 1);
+                            aRegCfg[i].no_prg_fld = (byte)(aRegCfg[i].poll_type == (byte)POLL_TYPES.INT_POLL_STANDARD ? max_no_prg_fields + 1 : 0);
                             prg_field_offset += aRegCfg[i].no_prg_fld;
 
                         }//for byNrOfRegDevices

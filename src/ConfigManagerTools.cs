@@ -588,9 +588,9 @@ namespace PRIDALIN.JalviRel
       {
       UInt16 TotalAddedDatapoints = 0;
 
-      // Entries 15..21 of conv_err are the district/group errors. An IOA of all three zero bytes
+      // Entries 15..22 of conv_err are the district/group errors. An IOA of all three zero bytes
       // means none is configured, so no point is added for it.
-      for (int i = 15; i < 22; i++)
+      for (int i = 15; i < 23; i++)
         {
         if (SettingsBlock.conv_err[i].errIECIA[0] != 0 || SettingsBlock.conv_err[i].errIECIA[1] != 0 || SettingsBlock.conv_err[i].errIECIA[2] != 0)
           // District/group error in logical device
@@ -696,7 +696,7 @@ namespace PRIDALIN.JalviRel
               }
             }
 
-          for (int j = 1; j < 10; j++)
+          for (int j = 0; j < 10; j++)
             {
             for (int k = 0; k < 32; k++)
               {
