@@ -20,11 +20,11 @@ namespace PRIDALIN.JalviRel.Tests
         }
 
         [Theory]
-        [InlineData("dnp3.ini", e_cards.TK400, "DNP3", "TK400", "REG-P DNP-REGsys(Fendevex) 1.1", 4)]
-        [InlineData("dnp3.ini", e_cards.TK517, "DNP3", "TK517", "REG-P DNP-REGsys(Fendevex) 1.1", 0)]
-        [InlineData("iec101.ini", e_cards.TK517, "IEC101", "TK517", "REG-P IEC101-REG(Fendevex) 1.0", 0)]
-        [InlineData("iec104.ini", e_cards.TK885, "IEC104", "TK885", "REG-PE IEC104-REG(Fendevex)SW1.0", 0)]
-        public void IniConvertsToSettingsOfItsDetectedProtocol(string ini, e_cards card, string application, string board, string ident, int time_sync_params)
+        [InlineData("dnp3.ini", e_cards.TK400, "RG1", "DNP3", "TK400", "REG-P DNP-REGsys(Fendevex) 1.1", 4)]
+        [InlineData("dnp3.ini", e_cards.TK517, "RG1", "DNP3", "TK517", "REG-P DNP-REGsys(Fendevex) 1.1", 0)]
+        [InlineData("iec101.ini", e_cards.TK517, "REG1", "IEC101", "TK517", "REG-P IEC101-REG(Fendevex) 1.0", 0)]
+        [InlineData("iec104.ini", e_cards.TK885, "REG1", "IEC104", "TK885", "REG-PE IEC104-REG(Fendevex)SW1.0", 0)]
+        public void IniConvertsToSettingsOfItsDetectedProtocol(string ini, e_cards card, string device, string application, string board, string ident, int time_sync_params)
         {
             string xml = Helpers.TempFile(".xml");
 
@@ -35,7 +35,7 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.Equal(application, settings.Software["application"]);
             Assert.Equal(board, settings.Board["type"]);
             Assert.Equal("board.ini", settings.Info["descr"]);
-            Assert.Equal(new[] { "REG1" }, settings.Devices);
+            Assert.Equal(new[] { device }, settings.Devices);
             // The settings image holds a 30-byte ident, and a TK400 download reads time_sync.
             Assert.Equal(ident, settings.Software["ident"]);
             Assert.Equal(time_sync_params, settings.TimesyncParams == null ? 0 : settings.TimesyncParams.Count);

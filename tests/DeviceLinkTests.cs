@@ -26,6 +26,15 @@ namespace PRIDALIN.JalviRel.Tests
                 Link.AssertRoundTrip(board, Helpers.Input(settings), Link.Ethernet(board), "code_tk400.hex");
         }
 
+        [Fact]
+        public void SettingsConvertedFromAnIniFileComeBackAsTheSameImage()
+        {
+            string xml = Helpers.TempFile(".xml");
+            Link.Run(tools => tools.ConvertIniToXML(null, new CommParameters(e_cards.TK400, e_protocols.none, Helpers.Input("dnp3.ini"), xml), "dnp3.ini"));
+            using (Board board = Board.Tcp())
+                Link.AssertRoundTrip(board, xml, Link.Ethernet(board), "code_tk400.hex");
+        }
+
         /// <summary>The code's own waits make each serial run take tens of seconds.</summary>
         [Theory]
         [InlineData("ADT7441", "tk400", "settings_dnp_tk400.xml", "code_tk400.hex")]
