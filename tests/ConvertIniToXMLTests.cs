@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using PRIDALIN.JalviRel;
@@ -10,13 +9,7 @@ namespace PRIDALIN.JalviRel.Tests
     {
         static TaskStatusEventArgs LastStatusOfConversion(string ini, e_cards card, string xml)
         {
-            List<TaskStatusEventArgs> events = new List<TaskStatusEventArgs>();
-            ConfigManagerTools tools = new ConfigManagerTools(Helpers.Texts, Helpers.Log);
-            tools.StatusChanged += (sender, e) => events.Add(e);
-
-            tools.ConvertIniToXML(null, new CommParameters(card, e_protocols.none, ini, xml), "board.ini");
-
-            return events.Last();
+            return Link.Run(tools => tools.ConvertIniToXML(null, new CommParameters(card, e_protocols.none, ini, xml), "board.ini")).Last();
         }
 
         [Theory]
