@@ -673,8 +673,8 @@ namespace PRIDALIN.JalviRel
         }
         /// <summary>
         /// Sends a request and requires the first read to contain the expected reply. It either
-        /// throws or returns true, so the bool result is always true. The timeout argument is not
-        /// applied to the stream.
+        /// throws or returns true, so the bool result is always true. The read waits at most the
+        /// timeout in milliseconds.
         /// </summary>
         private bool HandShakingStep(Stream stream, string request, string respose, uint timeout)
         {
@@ -703,9 +703,11 @@ namespace PRIDALIN.JalviRel
             // read response
             try
             {
+                stream.ReadTimeout = (int)timeout;
                 count = stream.Read(data_rcv, 0, data_rcv.Length);
             }
-            catch (TimeoutException ex_timeout)
+            // A network stream reports its read timeout as an IOException.
+            catch (Exception ex_timeout) when (ex_timeout is TimeoutException || ex_timeout is IOException)
             {
                 // retries is always 0, so a read timeout always throws.
                 if (retries == 0)

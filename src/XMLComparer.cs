@@ -38,6 +38,7 @@ namespace PRIDALIN.JalviRel
         private Hashtable keys_sendports = null;
         private Hashtable keys_faults = null;
         private TaskStatus status;
+        private object source_task;
         private Log log;
         private string head_left = "";
         private string head_right = "";
@@ -47,7 +48,19 @@ namespace PRIDALIN.JalviRel
         //----------------------------------
 
         //EVENTS---------------------------------------------------
-        public event OnStatusChanged StatusChanged;
+        private OnStatusChanged statusChangedHandlers;
+        public event OnStatusChanged StatusChanged
+        {
+            add
+            {
+                lock (lock_status_event) statusChangedHandlers += value;
+                // The constructor raises its status before any handler can be added: so that its
+                // error reaches the caller, a job in error hands it on to each handler added.
+                if (status != null && status.Status == e_process_status.error)
+                    value(source_task, new TaskStatusEventArgs(source_task, e_process_status.error, status.Description));
+            }
+            remove { lock (lock_status_event) statusChangedHandlers -= value; }
+        }
 
         public delegate void OnStatusChanged(object sender, TaskStatusEventArgs event_args);
         //---------------------------------------------------------
@@ -63,6 +76,7 @@ namespace PRIDALIN.JalviRel
                 head_left = Texts[124].Value;
                 head_right = Texts[125].Value;
 
+                source_task = task;
                 // The status handler is attached before the first Status assignment, so listeners
                 // also receive the initializing state.
                 status = new TaskStatus(task);
@@ -369,15 +383,16 @@ namespace PRIDALIN.JalviRel
                     result = CompareArrays("Devices", myXMLSource.Devices, myXMLTarget.Devices);
 
                     // key is the position of the device in the source device list. Each per-device
-                    // table is looked up as id + position, so the first device "A:" is found as
-                    // "A:0". It is incremented even for devices that are skipped, so a device that
-                    // exists only in the source still uses up its index.
+                    // table is looked up as id + position in its own file, so the first device "A:"
+                    // is found as "A:0". key is incremented even for devices that are skipped, so a
+                    // device that exists only in the source still uses up its index.
                     key = 0;
 
                     foreach (string ids in myXMLSource.Devices)
                     {
                         // A skipped device advances key too, so later devices keep their index.
                         if (Array.Exists(result, delegate(string s) { return s == ids; })) { key++; continue; }
+                        string target_key = ids + Array.IndexOf(myXMLTarget.Devices, ids).ToString();
 
                         poll_type = -1;
 
@@ -394,21 +409,21 @@ namespace PRIDALIN.JalviRel
                                 catch { }
                             }
 
-                            if (myXMLTarget.DevicesParams[ids + key.ToString()] != null)
-                                if (!CompareAttributes(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " params", (Hashtable)myXMLSource.DevicesParams[ids + key.ToString()], (Hashtable)myXMLTarget.DevicesParams[ids + key.ToString()], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.DevicesParams["A:0"])) return false;
+                            if (myXMLTarget.DevicesParams[target_key] != null)
+                                if (!CompareAttributes(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " params", (Hashtable)myXMLSource.DevicesParams[ids + key.ToString()], (Hashtable)myXMLTarget.DevicesParams[target_key], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.DevicesParams["A:0"])) return false;
                         }
 
-                        if (myXMLSource.DevicesDatapoints != null && myXMLTarget.DevicesDatapoints != null && myXMLSource.DevicesDatapoints[ids + key.ToString()] != null && myXMLTarget.DevicesDatapoints[ids + key.ToString()] != null)
-                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " indications", (Hashtable[])myXMLSource.DevicesDatapoints[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesDatapoints[ids + key.ToString()], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesDatapoints["A:0"], (keys_datapoints[software] != null ? keys_datapoints[software].ToString() : ""), poll_type)) return false;
+                        if (myXMLSource.DevicesDatapoints != null && myXMLTarget.DevicesDatapoints != null && myXMLSource.DevicesDatapoints[ids + key.ToString()] != null && myXMLTarget.DevicesDatapoints[target_key] != null)
+                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " indications", (Hashtable[])myXMLSource.DevicesDatapoints[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesDatapoints[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesDatapoints["A:0"], (keys_datapoints[software] != null ? keys_datapoints[software].ToString() : ""), poll_type)) return false;
 
-                        if (myXMLSource.DevicesCollatedCommands != null && myXMLTarget.DevicesCollatedCommands != null && myXMLSource.DevicesCollatedCommands[ids + key.ToString()] != null && myXMLTarget.DevicesCollatedCommands[ids + key.ToString()] != null)
-                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " commands", (Hashtable[])myXMLSource.DevicesCollatedCommands[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesCollatedCommands[ids + key.ToString()], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesCollatedCommands["A:0"], (keys_commands[software] != null ? keys_commands[software].ToString() : ""))) return false;
+                        if (myXMLSource.DevicesCollatedCommands != null && myXMLTarget.DevicesCollatedCommands != null && myXMLSource.DevicesCollatedCommands[ids + key.ToString()] != null && myXMLTarget.DevicesCollatedCommands[target_key] != null)
+                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " commands", (Hashtable[])myXMLSource.DevicesCollatedCommands[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesCollatedCommands[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesCollatedCommands["A:0"], (keys_commands[software] != null ? keys_commands[software].ToString() : ""))) return false;
 
-                        if (myXMLSource.DevicesErrors != null && myXMLTarget.DevicesErrors != null && myXMLSource.DevicesErrors[ids + key.ToString()] != null && myXMLTarget.DevicesErrors[ids + key.ToString()] != null)
+                        if (myXMLSource.DevicesErrors != null && myXMLTarget.DevicesErrors != null && myXMLSource.DevicesErrors[ids + key.ToString()] != null && myXMLTarget.DevicesErrors[target_key] != null)
 
                             if ((myXMLSource.Board["type"].ToString() == "TK860" || myXMLSource.Board["type"].ToString() == "TK885" || myXMLSource.Board["type"].ToString() == "TK885-1" || myXMLSource.Board["type"].ToString() == "TK8xx") && myXMLSource.Software["application"].ToString() == "IEC103")
                             {
-                                if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " faults", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[ids + key.ToString()], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_faults[software] != null ? keys_faults[software].ToString() : ""))) return false;
+                                if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " faults", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_faults[software] != null ? keys_faults[software].ToString() : ""))) return false;
                             }
                             else
                             {
@@ -416,7 +431,7 @@ namespace PRIDALIN.JalviRel
                                 // only when poll_type is 0 and the application is not DNP3.
                                 // Otherwise it is not compared at all.
                                 if ((myXMLSource.Board["type"].ToString() == "TK400" || myXMLSource.Board["type"].ToString() == "TK517" || myXMLSource.Board["type"].ToString() == "TK509") && myXMLSource.Software["application"].ToString() != "DNP3" && poll_type == 0)
-                                    if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " status", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[ids + key.ToString()], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_status[software] != null ? keys_status[software].ToString() : ""))) return false;
+                                    if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " status", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_status[software] != null ? keys_status[software].ToString() : ""))) return false;
                             }
 
                         key++;
@@ -1085,8 +1100,8 @@ namespace PRIDALIN.JalviRel
             // run subscribers at the same time.
             lock (lock_status_event)
             {
-                if (StatusChanged != null)
-                    StatusChanged(sender, event_args);
+                if (statusChangedHandlers != null)
+                    statusChangedHandlers(sender, event_args);
             }
         }
         //----------------------------------------------------------------------------------

@@ -1023,6 +1023,8 @@ namespace PRIDALIN.JalviRel
 
                     for (int j = 0; j < sheet.Columns.Count; j++)
                         {
+                        // A blank cell gives no attribute; a cell holding an empty text gives "".
+                        if (sheet[i, j].Value == null) continue;
                         // Row 0 holds the column keys. For IEC103 the "ioa" value is passed
                         // through SwapHiLo again, to undo the swap made on export.
                         if (application == "IEC103" && sheet[0, j].Value.ToString().Trim() == "ioa")
@@ -1339,6 +1341,8 @@ namespace PRIDALIN.JalviRel
                 Hashtable ht2 = new Hashtable();
                 for (int j = 0; j < xlsBook.Sheets[sheetname].Columns.Count; j++)
                     {                        
+                    // A blank cell gives no attribute, as in ImportCommands.
+                    if (xlsBook.Sheets[sheetname][i, j].Value == null) continue;
                     // This reads the instance field application, which ImportAll fills from the
                     // Software sheet when the caller passed "".
                     if (application == "IEC103" && xlsBook.Sheets[sheetname][0, j].Value.ToString() == "ioa")
@@ -1576,6 +1580,8 @@ namespace PRIDALIN.JalviRel
 
                     for (int j = 0; j < sheet.Columns.Count; j++)
                         {
+                        // A blank cell gives no attribute, as in ImportCommands.
+                        if (sheet[i, j].Value == null) continue;
                         // For IEC103 the "ioa" column is swapped back, matching the swap done in
                         // ExportTables.
                         if (application == "IEC103" && sheet[0, j].Value.ToString().Trim() == "ioa")

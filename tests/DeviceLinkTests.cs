@@ -95,6 +95,24 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.Equal(e_process_status.error, last.Status);
             Assert.Equal(Helpers.Texts[310].Value, last.Description);
         }
+
+        [Fact]
+        public void DownloadToABoardThatNeverAnswersEndsInAnError()
+        {
+            // A board that takes the connection and the request and stays silent.
+            TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            Task<TcpClient> silent = listener.AcceptTcpClientAsync();
+            Task<List<TaskStatusEventArgs>> job = Task.Run(() => Link.Run(tools => tools.DownloadData(null, new CommParametersEthernet(e_cards.TK400,
+                Helpers.Input("code_tk400.hex"), "", IPAddress.Loopback, IPAddress.Loopback, (ushort)((IPEndPoint)listener.LocalEndpoint).Port), e_data_type.code)));
+
+            bool ended = job.Wait(30000);
+            silent.Result.Close();
+            listener.Stop();
+            Assert.True(ended, "The download still waits for an answer.");
+            Assert.Equal(e_process_status.error, job.Result.Last().Status);
+            Assert.StartsWith(Helpers.Texts[322].Value, job.Result.Last().Description);
+        }
     }
 
     /// <summary>A test that needs a network namespace of its own; skipped, saying so, where none can be made.</summary>

@@ -148,6 +148,26 @@ namespace PRIDALIN.JalviRel.Tests
         }
 
         [Fact]
+        public void ADnp3FileImportedFromItsWorkbookDownloadsAsTheConvertedOne()
+        {
+            // The analog point of dnp3.ini has no bit: its cell stays blank in the workbook.
+            string converted = Helpers.TempFile(".xml"), imported = Helpers.TempFile(".xml");
+            Link.Run(tools => tools.ConvertIniToXML(null, new CommParameters(e_cards.TK400, e_protocols.none, Helpers.Input("dnp3.ini"), converted), "dnp3.ini"));
+            string xls = Exported(converted, e_export_modes.export_all, "-1");
+            Assert.True(Job(e_xml_to_excel_modes.import, xls).ImportFromExcel(e_export_modes.export_all, imported, null, null, null, ""));
+
+            Helpers.AssertSameSettings(Settings(converted), Settings(imported));
+            using (Board board = Board.Tcp())
+            {
+                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(converted, ""), e_data_type.settings_no_code)));
+                string image = board.Settings;
+                File.Delete(Path.Combine(board.Folder, "settings.hex"));
+                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(imported, ""), e_data_type.settings_no_code)));
+                Assert.Equal(image, board.Settings);
+            }
+        }
+
+        [Fact]
         public void ParameterFileWrittenBackFromItsWorkbookEqualsTheInput()
         {
             string prm = Helpers.TempFile(".prm"), written = Helpers.TempFile(".prm");
@@ -217,6 +237,34 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.True(Job(e_xml_to_excel_modes.import, xls).ImportFromExcel(e_export_modes.export_datapoints, xml, null, DatapointHeaders, "K:10#K:11", "IEC101"));
             partial.Load(xml);
             AssertSameRows((Hashtable[])source.DevicesDatapoints["K:10"], partial.SelectNodes("/winconfig/datapoints/dp"));
+        }
+
+        [Fact]
+        public void CompareFindsTheTablesOfADeviceAfterARemovedOne()
+        {
+            string text = File.ReadAllText(TwoDevices);
+            string target = TempCopy(Regex.Replace(text, "<device dev_id=\"A:\">.*?</device>", "", RegexOptions.Singleline)
+                .Replace("descr=\"Isolator\"", "descr=\"Earthing\""));
+            XMLComparer comparer = new XMLComparer(TwoDevices, target, this, Helpers.Texts, Helpers.Log);
+
+            C1XLBook book = Book(Saved("winconfig_compare*.xls", () => comparer.Compare("")));
+
+            Assert.Equal(new[] {
+                "Devices: A: | ",
+                "2. device B indications: 0/3/1-descr=Isolator | 0/3/1-descr=Earthing" }, Differences(book));
+            Assert.True(book.Sheets.Contains("2. device B commands"));
+        }
+
+        [Fact]
+        public void CompareWithAMissingFileGivesItsCallerTheError()
+        {
+            XMLComparer comparer = new XMLComparer(TwoDevices, Helpers.TempFile(".xml"), this, Helpers.Texts, Helpers.Log);
+            comparer.StatusChanged += (sender, e) => events.Add(e);
+
+            Assert.False(comparer.Compare(""));
+
+            Assert.Equal(e_process_status.error, events.Single().Status);
+            Assert.StartsWith(Helpers.Texts[126].Value, events.Single().Description);
         }
 
         [Fact]
