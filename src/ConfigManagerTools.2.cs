@@ -13,8 +13,7 @@ namespace PRIDALIN.JalviRel
         /// <summary>
         /// Writes the IEC image into bDataArray field by field; the order and width of every
         /// SaveParameter call is the device layout, so moving, adding or retyping one shifts every
-        /// later field. The method returns bDataArray even after an exception, so a caller can get
-        /// a partly written image; the error only goes to the log.
+        /// later field. After an exception the error goes to the log and the method returns null.
         /// </summary>
         private byte[] IECCreateBinaryData(IECSettingsBlock SettingsBlock, e_cards Card)
         {
@@ -214,8 +213,8 @@ namespace PRIDALIN.JalviRel
                 for (int i = 0; i < 8; i++)
                 {
                     strHelp = Encoding.ASCII.GetString(SettingsBlock.aRegCfg[i].dev_id);
-                    // Left-pads a shorter id with spaces to 3 characters. An id longer than 3 is
-                    // kept as it is, which makes the record longer.
+                    // Left-pads a shorter id with spaces to 3 characters. An id longer than 3 does
+                    // not fit its field: the negative count throws, and no image is built.
                     if (strHelp.Length != 3)
                     {
                         strHelp = (new string(' ',3-strHelp.Length)) + strHelp;
@@ -415,6 +414,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception e)
             {
                 log.Write(MethodBase.GetCurrentMethod().Name + " >> " + e.Message, Log.eCategory.Error);
+                return null;
             }
 
             return bDataArray;
@@ -472,7 +472,7 @@ namespace PRIDALIN.JalviRel
 
         /// <summary>
         /// DNP3 image: same idea as the IEC one, but a different field order and no compressed
-        /// description block. The partial image is also returned after an exception.
+        /// description block. After an exception it returns null as well.
         /// </summary>
         private byte[] DNPCreateBinaryData(DNPSettingsBlock SettingsBlock, e_cards Card)
         {
@@ -538,8 +538,10 @@ namespace PRIDALIN.JalviRel
                 string strHelp = "";
                 for (int i = 0; i < 8; i++)
                 {
-                    // Unlike the IEC path, dev_id is written unpadded, so its length sets the
-                    // record width.
+                    // dev_id comes padded to 3 characters; a longer id does not fit its field, so
+                    // no image is built.
+                    if (SettingsBlock.aRegCfg[i].dev_id.Length > 3)
+                        throw new ArgumentOutOfRangeException("dev_id");
                     SaveParameter(Encoding.ASCII.GetString(SettingsBlock.aRegCfg[i].dev_id));
                     SaveParameter(SettingsBlock.aRegCfg[i].poll_type);
                     SaveParameter(SettingsBlock.aRegCfg[i].no_prg_fld);
@@ -651,6 +653,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception e)
             {
                 log.Write(MethodBase.GetCurrentMethod().Name + " >> " + e.Message, Log.eCategory.Error);
+                return null;
             }
 
             return bDataArray;

@@ -87,6 +87,11 @@ namespace PRIDALIN.JalviRel
                     }
 
                     byte[] Bdnp = DNPCreateBinaryData(DNPSettings, comm_parameters.CardType);
+                    if (Bdnp == null)
+                    {
+                        status.SetErrorStatus(Texts[329].Value);
+                        return;
+                    }
                     switch (comm_parameters.CardType)
                     {
                         case e_cards.TK501:
@@ -148,6 +153,11 @@ namespace PRIDALIN.JalviRel
                     }
 
                     byte[] Biec = IECCreateBinaryData(IECSettings, comm_parameters.CardType);
+                    if (Biec == null)
+                    {
+                        status.SetErrorStatus(Texts[329].Value);
+                        return;
+                    }
                     switch (comm_parameters.CardType)
                     {
                         case e_cards.TK501:
@@ -862,6 +872,18 @@ namespace PRIDALIN.JalviRel
                 }
                 catch (TimeoutException ex_timeout)
                 {
+                    // The last try without an answer means the unit is not in its loader.
+                    if (i == retries)
+                    {
+                        if (serialPort != null)
+                        {
+                            serialPort.Close();
+                            serialPort.Dispose();
+                            serialPort = null;
+                        }
+                        log.Write(MethodBase.GetCurrentMethod().Name + " >> " + ex_timeout.Message, Log.eCategory.Error);
+                        throw new ApplicationException(Texts[322].Value + ex_timeout.Message);
+                    }
                 }
 
                 if (bytes > 0)

@@ -922,6 +922,8 @@ namespace PRIDALIN.JalviRel
             p = Process.Start(psi);
 
             StreamReader myStreamReader = p.StandardOutput;
+            // The output is read while the child runs, so a full pipe never holds it up.
+            System.Threading.Tasks.Task<string> output = myStreamReader.ReadToEndAsync();
             if (Timeout == 0)
                 p.WaitForExit();
             else
@@ -930,8 +932,7 @@ namespace PRIDALIN.JalviRel
             // LEN AK SKONCIL - po timeoute to nemusi byt aktualne
             if (p.HasExited)
             {
-                // Read the output stream first and then wait.
-                string myString = myStreamReader.ReadToEnd();
+                string myString = output.Result;
                 arpS = myString;
             }
             else

@@ -146,8 +146,8 @@ namespace PRIDALIN.JalviRel
                         aDataPoints[i].ev_class = BinaryData[index++];
 
                         // Each deviation takes a 4-byte slot, and how it is read depends on the
-                        // point type. Type 0x03 and unknown types do not advance the index, so
-                        // every later field of the block is then read from a shifted position.
+                        // point type. Type 0x03 and unknown types have no slot, as
+                        // DNPCreateBinaryData writes none for them.
                         switch (aDataPoints[i].type)
                         {
                             case 0:
@@ -538,7 +538,7 @@ namespace PRIDALIN.JalviRel
                         aRegCmds[szCommandIndex].scale = Convert.ToSByte(cmds["scale"]);
 
                         // get a byte-array and copy this to a global byte-array
-                        byte[] szCmdsBytePath1 = Encoding.ASCII.GetBytes(cmds["command"].ToString());
+                        byte[] szCmdsBytePath1 = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
                         Array.Copy(szCmdsBytePath1, 0, szRegCmdsStringBuffer, szCmdArrayBufferIndex, szCmdsBytePath1.GetLength(0));
                         szCmdArrayBufferIndex += szCmdsBytePath1.GetLength(0);
 
@@ -581,7 +581,7 @@ namespace PRIDALIN.JalviRel
                             byte[] cmdBytePath = null;
 
                             // get a byte-array and copy this to a global byte-array
-                            cmdBytePath = Encoding.ASCII.GetBytes(cmds["command"].ToString());
+                            cmdBytePath = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
 
                             // begin: adding the device_id
                             byte[] devIdByte = null;

@@ -663,7 +663,9 @@ namespace PRIDALIN.JalviRel
                             // Per-device tables are keyed by name plus index, for example "AB" at
                             // index 0 uses "AB0", so one name can appear twice. dev_id is
                             // left-padded to 3 characters.
-                            aRegCfg[i].byNrOfDataPoints = Convert.ToByte(((Hashtable[])myXMLsettings.DevicesDatapoints[myXMLsettings.Devices[i] + i.ToString()]).Length);
+                            // A device without a datapoint table has no points; the datapoint loop
+                            // below skips it.
+                            aRegCfg[i].byNrOfDataPoints = Convert.ToByte(((Hashtable[])myXMLsettings.DevicesDatapoints?[myXMLsettings.Devices[i] + i.ToString()])?.Length ?? 0);
                             //
                             aRegCfg[i].no_prg_fld = 0;
                             string tmp;
@@ -790,7 +792,8 @@ namespace PRIDALIN.JalviRel
                             else
                                 aRegCmds[j1].descr = "";
                             //
-                            byte[] tmp = null;
+                            // A command without text is stored as an empty string.
+                            byte[] tmp = new byte[0];
                             if (cmd["command_str"] != null)
                                 tmp = System.Text.Encoding.ASCII.GetBytes(cmd["command_str"].ToString());
                             System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, k1, tmp.GetLength(0));
@@ -865,6 +868,12 @@ namespace PRIDALIN.JalviRel
                                     Array.Resize(ref tmp, devstr.Length + cmdstr.Length);
                                     Array.Copy(devstr, tmp, devstr.Length);
                                     Array.Copy(cmdstr, 0, tmp, devstr.Length, cmdstr.Length);
+                                }
+                                else
+                                {
+                                    // Without text, the device name alone keeps the command with
+                                    // its device.
+                                    tmp = System.Text.Encoding.ASCII.GetBytes(myXMLsettings.Devices[j]);
                                 }
                                 System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, k1, tmp.GetLength(0));
                                 k1 += (UInt16)tmp.GetLength(0);

@@ -321,11 +321,11 @@ namespace PRIDALIN.JalviRel {
 					int devindex = 0;
 					if (card_type == e_cards.TK400 || card_type == e_cards.PQI_DA)
 					{	// no COMM0 but modbus master on COM0
-						if (protocol_app == "IEC101" || protocol_app == "IEC103")
+						if ((protocol_app == "IEC101" || protocol_app == "IEC103") && converter_type == 0x03)
 						{	// only for IEC the second has been added above
 							devindex = 1;
-							// Indexing entry 1 requires Protocols to hold two entries. Only the
-							// converter_type 0x03 non-CSO branch above creates two.
+							// Protocols holds two entries only from the converter_type 0x03
+							// non-CSO branch above, hence the converter type in the condition.
 							protocols.Add(strProtocolsTypes[devindex], new Hashtable());
 						}
 					}

@@ -156,9 +156,9 @@ namespace PRIDALIN.JalviRel
     #region Public interface
     public void ConvertIniToXML(object task, CommParameters comm_parameters,string OriginalFileName)
       {
+      TaskStatus current_task = new TaskStatus(task);
       try
         {
-        TaskStatus current_task = new TaskStatus(task);
         current_task.StatusChanged += new TaskStatus.OnStatusChanged(status_StatusChanged);
         current_task.Status = e_process_status.initializing;
 
@@ -267,6 +267,7 @@ namespace PRIDALIN.JalviRel
       catch (Exception ex)
         {
         this.log.Write(MethodBase.GetCurrentMethod().Name + " >> " + ex.Message,Log.eCategory.LogErrors);
+        current_task.SetErrorStatus(ex.Message);
         }
       }
 
@@ -719,11 +720,27 @@ namespace PRIDALIN.JalviRel
 
     /// <summary>
     /// Reverses Pre_CreateBinary. It drops the last TotalAddedDatapoints entries of the device-0
-    /// section and closes the gap by moving the later devices back down. The byte cast on the
-    /// device-0 count assumes fewer than 256 points were added.
+    /// section and closes the gap by moving the later devices, and their links, back down. The
+    /// byte cast on the device-0 count assumes fewer than 256 points were added.
     /// </summary>
     private void Post_CreateBinary(UInt16 TotalAddedDatapoints, ref IECSettingsBlock SettingsBlock)
       {
+      // The links that Pre_CreateBinary shifted up: nonzero program-field links of devices 1..7,
+      // and their bin32 entries at or past the device-0 count that still holds the added points.
+      for (int i = 1; i < 8; i++)
+        {
+        if (SettingsBlock.aRegCfg[i].poll_type == 0)
+          {
+          for (int j = 0; j < SettingsBlock.aRegCfg[i].no_prg_fld; j++)
+            if (SettingsBlock.aRegPrgFields[j + SettingsBlock.aRegCfg[i].pPrgFields].pDataPoint != 0)
+              SettingsBlock.aRegPrgFields[j + SettingsBlock.aRegCfg[i].pPrgFields].pDataPoint -= TotalAddedDatapoints;
+          for (int j = 0; j < 10; j++)
+            for (int k = 0; k < 32; k++)
+              if (SettingsBlock.aParBin32[i, j, k] != 0xffff && SettingsBlock.aParBin32[i, j, k] >= SettingsBlock.aRegCfg[0].byNrOfDataPoints)
+                SettingsBlock.aParBin32[i, j, k] -= TotalAddedDatapoints;
+          }
+        }
+
       // Rekonstrukci zseln tabulky datovch bod...
       IECSettingsBlock.TDataPoint[] tmp1 = new IECSettingsBlock.TDataPoint[SettingsBlock.aRegCfg[0].byNrOfDataPoints - TotalAddedDatapoints];
       IECSettingsBlock.TDataPoint[] tmp2 = new IECSettingsBlock.TDataPoint[SettingsBlock.wTotalNrOfDataPoints - SettingsBlock.aRegCfg[0].byNrOfDataPoints];

@@ -4,8 +4,10 @@ written from the library's side of the link only.
 
   board.py tcp PORT DIR [MAC]    TCP on 127.0.0.1:PORT; with MAC also the UDP reset and IP parameters
                                  exchange on port 12000 (run it only inside its own network namespace)
-  board.py serial PATH DIR CARD  the serial loader on a pty whose other end is linked at PATH;
-                                 CARD is tk400 or tk5xx (its memory map)
+  board.py serial PATH DIR CARD [mute]
+                                 the serial loader on a pty whose other end is linked at PATH;
+                                 CARD is tk400 or tk5xx (its memory map); a mute loader echoes
+                                 "break" but never answers "ver"
 
 It keeps the Intel HEX text it receives, settings and code apart, in DIR/settings.hex and DIR/code.hex,
 and serves it back on upload. It prints "ready" once it listens.
@@ -109,7 +111,7 @@ def serve_udp(listen, mac):
 
 # ----- serial loader -----
 
-def serve_serial(path, folder, card):
+def serve_serial(path, folder, card, mute):
     master, slave = os.openpty()
     tty.setraw(slave)
     if os.path.lexists(path):
@@ -125,7 +127,7 @@ def serve_serial(path, folder, card):
             reply = ''
             if text == 'break':
                 reply = 'break\r\n'
-            elif text == 'ver':
+            elif text == 'ver' and not mute:
                 reply = 'Loader 1.0\r\n'
             elif text == 'OPENCOM2':
                 frame = []
@@ -153,7 +155,7 @@ def serve_serial(path, folder, card):
 def main():
     mode, where, folder = sys.argv[1:4]
     if mode == 'serial':
-        serve_serial(where, folder, sys.argv[4])
+        serve_serial(where, folder, sys.argv[4], sys.argv[5:] == ['mute'])
         return
     server = socket.socket()
     server.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1)

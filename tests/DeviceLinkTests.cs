@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using PRIDALIN.JalviRel;
 using Xunit;
@@ -20,6 +21,9 @@ namespace PRIDALIN.JalviRel.Tests
         [Theory]
         [InlineData("settings_dnp_tk400.xml")]
         [InlineData("settings_iec101_tk400.xml")]
+        // Commands without text, and an IEC device without data points.
+        [InlineData("settings_dnp_sparse.xml")]
+        [InlineData("settings_iec101_sparse.xml")]
         public void SettingsOverEthernetComeBackAsTheSameImage(string settings)
         {
             using (Board board = Board.Tcp())
@@ -33,6 +37,26 @@ namespace PRIDALIN.JalviRel.Tests
             Link.Run(tools => tools.ConvertIniToXML(null, new CommParameters(e_cards.TK400, e_protocols.none, Helpers.Input("dnp3.ini"), xml), "dnp3.ini"));
             using (Board board = Board.Tcp())
                 Link.AssertRoundTrip(board, xml, Link.Ethernet(board), "code_tk400.hex");
+        }
+
+        [Fact]
+        public void SettingsOfTK5xxLayoutOnATK400GiveEachDeviceItsFieldsAndUploadWhole()
+        {
+            // The TK517 file makes an image of converter type 0, not the TK400's type 3.
+            string uploaded = Helpers.TempFile(".xml");
+            byte[] image;
+            using (Board board = Board.Tcp())
+            {
+                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(Helpers.Input("settings_iec101_tk517.xml"), ""), e_data_type.settings_no_code)));
+                Link.AssertCompleted(Link.Run(tools => tools.UploadData(null, Link.Ethernet(board)(uploaded, ""), e_data_type.settings)));
+                image = board.Settings.Split('\n').Where(line => line.StartsWith(":") && line.Substring(7, 2) == "00")
+                    .SelectMany(line => Enumerable.Range(0, Convert.ToInt32(line.Substring(1, 2), 16)).Select(i => Convert.ToByte(line.Substring(9 + 2 * i, 2), 16))).ToArray();
+            }
+            // D3's record: id, poll type 0, 24 bytes of poll string, then its count of program
+            // fields, p1_index 4 and the two first fields: 4, whatever D2 before it has.
+            int d3 = Encoding.ASCII.GetString(image).IndexOf(" D3\0");
+            Assert.Equal(4, image[d3 + 28]);
+            Assert.Equal(new[] { "D1", "D2", "D3" }, new XMLsettings(uploaded, Helpers.Texts, Helpers.Log).Devices);
         }
 
         /// <summary>The code's own waits make each serial run take tens of seconds.</summary>
@@ -94,6 +118,20 @@ namespace PRIDALIN.JalviRel.Tests
             listener.Stop();
             Assert.Equal(e_process_status.error, last.Status);
             Assert.Equal(Helpers.Texts[310].Value, last.Description);
+
+            // Device ids longer than their 3-byte field, and a deviation out of its point's range.
+            foreach (string[] change in new[] {
+                new[] { "settings_iec101_tk400.xml", "dev_id=\"D1\"", "dev_id=\"DEV1\"" },
+                new[] { "settings_dnp_tk400.xml", "dev_id=\"A1\"", "dev_id=\"AB12\"" },
+                new[] { "settings_dnp_tk400.xml", "deviat=\"-2\"", "deviat=\"-200\"" } })
+            {
+                string settings = Helpers.TempFile(".xml");
+                File.WriteAllText(settings, File.ReadAllText(Helpers.Input(change[0])).Replace(change[1], change[2]));
+                last = Link.Run(tools => tools.DownloadData(null, new CommParametersEthernet(e_cards.TK400, settings, "",
+                    IPAddress.Loopback, IPAddress.Loopback, 1), e_data_type.settings_no_code)).Last();
+                Assert.Equal(e_process_status.error, last.Status);
+                Assert.Equal(Helpers.Texts[329].Value, last.Description);
+            }
         }
 
         [Fact]
@@ -112,6 +150,16 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.True(ended, "The download still waits for an answer.");
             Assert.Equal(e_process_status.error, job.Result.Last().Status);
             Assert.StartsWith(Helpers.Texts[322].Value, job.Result.Last().Description);
+
+            // A serial board that answers "break" but whose loader never answers "ver".
+            using (Board board = Board.Serial("tk400 mute"))
+            {
+                TaskStatusEventArgs last = Link.Run(tools => tools.DownloadData(null, new CommParametersSerial(e_cards.ADT7441,
+                    Helpers.Input("code_tk400.hex"), "", board.Tty), e_data_type.code)).Last();
+                Assert.Equal(e_process_status.error, last.Status);
+                Assert.StartsWith(Helpers.Texts[322].Value, last.Description);
+                Assert.False(File.Exists(Path.Combine(board.Folder, "code.hex")));
+            }
         }
     }
 
