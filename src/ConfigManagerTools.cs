@@ -395,6 +395,9 @@ namespace PRIDALIN.JalviRel
             {
             myXMLsettings = new XMLsettings("",Texts,log);
             DNPSettingsBlock SettingsBlock = new DNPSettingsBlock(current_task, data_array, comm_parameters.CardType, Texts, log);
+            // As for IEC below, a decode error is reported through the task status.
+            if (current_task.Status == e_process_status.error)
+              return;
             SettingsBlock.CreateXMLFromInternal(comm_parameters.CardType, myXMLsettings);
             myXMLsettings.CreateXML(comm_parameters.SourceFileName);
             }

@@ -59,6 +59,20 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.Equal(new[] { "D1", "D2", "D3" }, new XMLsettings(uploaded, Helpers.Texts, Helpers.Log).Devices);
         }
 
+        [Fact]
+        public void UploadOfACutSettingsImageEndsInAnError()
+        {
+            using (Board board = Board.Tcp())
+            {
+                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(Helpers.Input("settings_dnp_tk400.xml"), ""), e_data_type.settings_no_code)));
+                string hex = Path.Combine(board.Folder, "settings.hex");
+                File.WriteAllText(hex, string.Join("\r\n", File.ReadAllLines(hex).Take(5)) + "\r\n:00000001FF\r\n");
+                TaskStatusEventArgs last = Link.Run(tools => tools.UploadData(null, Link.Ethernet(board)(Helpers.TempFile(".xml"), ""), e_data_type.settings)).Last();
+                Assert.Equal(e_process_status.error, last.Status);
+                Assert.Equal(Helpers.Texts[330].Value, last.Description);
+            }
+        }
+
         /// <summary>The code's own waits make each serial run take tens of seconds.</summary>
         [Theory]
         [InlineData("ADT7441", "tk400", "settings_dnp_tk400.xml", "code_tk400.hex")]
