@@ -51,13 +51,15 @@ namespace PRIDALIN.JalviRel
                         // A line without "=" is kept as a key with an empty value and has_equal
                         // false, so it is written back without "=".
                         prm_val = new PRM_RowValue("", false);
-                        // Dictionary.Add throws on a repeated key; the catch then drops the whole
-                        // section by returning null.
-                        dic_res.Add(res_lines[i], prm_val);
+                        // A repeated key keeps its first line, the one an INI reader takes, and
+                        // the section stays.
+                        if (!dic_res.ContainsKey(res_lines[i]))
+                            dic_res.Add(res_lines[i], prm_val);
                     } else
                     {
                         prm_val = new PRM_RowValue(res_lines[i].Substring(pos_separator + 1, res_lines[i].Length - pos_separator - 1), true);
-                        dic_res.Add(res_lines[i].Substring(0, pos_separator), prm_val);
+                        if (!dic_res.ContainsKey(res_lines[i].Substring(0, pos_separator)))
+                            dic_res.Add(res_lines[i].Substring(0, pos_separator), prm_val);
                     }
                 }
                 return dic_res;
@@ -130,14 +132,14 @@ namespace PRIDALIN.JalviRel
             //CONSTRUCTOR PARA LEER UN FICHERO EXISTENTE
             try
             {
-                // An empty path returns early with Texts and log still null and FullFile null, so
-                // later export and write calls return false.
+                Texts = texts;
+                log = _log;
+                // An empty path returns early with FullFile null, so later export and write calls
+                // return false.
                 if (path == "")
                 {
                     return;
                 }
-                Texts = texts;
-                log = _log;
 
                 if (!File.Exists(path))
                     throw new ArgumentException(((Dictionary<uint, LangItem>)Texts)[102].Value, path);

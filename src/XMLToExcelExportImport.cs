@@ -465,7 +465,7 @@ namespace PRIDALIN.JalviRel
                     if (!ExportArrays("Protocols", myXMLSource.Protocols)) return false;
 
                 //protocols params
-                foreach (string app in myXMLSource.Protocols)
+                foreach (string app in myXMLSource.Protocols ?? new string[0])
                     {
                     if (myXMLSource.ProtocolsParams != null)
                         if (myXMLSource.ProtocolsParams[app] != null)

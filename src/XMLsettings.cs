@@ -109,7 +109,7 @@ namespace PRIDALIN.JalviRel
             ,tk5xx_18mhz_serial1_38400 = 0x3F1
             ,tk5xx_18mhz_serial1_57600 = 0x3F6
 
-            ,tk5xx_11mhz_serial1_1200 = 0x3E0
+            ,tk5xx_11mhz_serial1_1200 = 0x2E0
             ,tk5xx_11mhz_serial1_2400 = 0x370
             ,tk5xx_11mhz_serial1_4800 = 0x3B8
             ,tk5xx_11mhz_serial1_9600 = 0x3DC
@@ -3795,7 +3795,7 @@ namespace PRIDALIN.JalviRel
                                 // "-1" and "200" becomes "-56". An empty value throws.
                                 res2.Add("scale_exp", Convert.ToString((sbyte)Convert.ToByte(GetIniFileString(INIfileName, "REG Commands", "cScale" + a.ToString(), ""))));
 
-                                tmp_str = tmp_str.Substring(myDevices[i].Length, tmp_str.Length - myDevices[i].Length);
+                                tmp_str = tmp_str.Substring(devices_test2[i].Length, tmp_str.Length - devices_test2[i].Length);
                                 res2.Add("command_str", tmp_str);
 
                                 tmp_str_spl = GetIniFileString(INIfileName, "REG Commands", "IEC101IA" + a.ToString(), "");
@@ -3952,8 +3952,9 @@ namespace PRIDALIN.JalviRel
                     myBoardParams["jumperless"] = "0";
 
                 // Both flag bytes are parsed as decimal here, where the DNP converter reads them
-                // as hex. The bits are mapped the same way as in the DNP path.
-                byte jmpls_flags_p6 = Convert.ToByte(GetIniFileString(INIfileName, "REG parameters", "byJumerlessP6Flags", "0x68"));
+                // as hex (its default 0x68 is 104 here). The bits are mapped the same way as in
+                // the DNP path.
+                byte jmpls_flags_p6 = Convert.ToByte(GetIniFileString(INIfileName, "REG parameters", "byJumerlessP6Flags", "104"));
                 byte jmpls_flags_p6_part;
 
                 jmpls_flags_p6_part = (byte)((byte)(jmpls_flags_p6 & (byte)0x1));

@@ -1,3 +1,4 @@
+using System.Collections;
 using System.IO;
 using System.Linq;
 using PRIDALIN.JalviRel;
@@ -53,6 +54,34 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.Equal(e_process_status.error, other_board.Status);
             Assert.Equal(Helpers.Texts[106].Value, other_board.Description);
             Assert.False(File.Exists(xml));
+        }
+
+        /// <summary>The settings that a copy of a test INI file, with one text replaced, converts to.</summary>
+        static XMLsettings ConvertedWith(string ini, string text, string by, e_cards card)
+        {
+            string edited = Helpers.TempFile(".ini"), xml = Helpers.TempFile(".xml");
+            File.WriteAllText(edited, File.ReadAllText(Helpers.Input(ini)).Replace(text, by));
+            if (card == e_cards.TK509) // the 11.0592 MHz board, which ConvertIniToXML does not offer
+                new XMLsettings("", Helpers.Texts, Helpers.Log).CreateXMLFromINI_IECTK5xxTK400(card, edited, xml, "board.ini");
+            else
+                Assert.Equal(e_process_status.completed, LastStatusOfConversion(edited, card, xml).Status);
+            return new XMLsettings(xml, Helpers.Texts, Helpers.Log);
+        }
+
+        [Fact]
+        public void IecIniConvertsEachKeyAsWritten()
+        {
+            // An 11.0592 MHz board with serial 1 at 1200 baud.
+            XMLsettings serial1_1200 = ConvertedWith("iec101.ini", "wBaudrateSerial1Reg=3F1", "wBaudrateSerial1Reg=2E0", e_cards.TK509);
+            Assert.Equal("1200", serial1_1200.CommonDevicesParams["baud"]);
+            Assert.Equal("5", serial1_1200.CommonDevicesParams["interchar"]);
+
+            // A file without the P6 jumperless flags holds their default, 104.
+            Helpers.AssertSameSettings(ConvertedWith("iec101.ini", "byJumerlessP6Flags=104", "byJumerlessP6Flags=104", e_cards.TK517), ConvertedWith("iec101.ini", "byJumerlessP6Flags=104", "", e_cards.TK517));
+
+            // Spaces around a device id inside its markers: a command loses only the id.
+            XMLsettings spaced_id = ConvertedWith("iec104.ini", ">REG1<", "> REG1 <", e_cards.TK885);
+            Assert.Equal(" SET K1", ((Hashtable[])spaced_id.DevicesCollatedCommands["REG10"])[0]["command_str"]);
         }
     }
 }

@@ -215,6 +215,28 @@ namespace PRIDALIN.JalviRel.Tests
         }
 
         [Fact]
+        public void FullExportOfSettingsWithoutProtocolsHoldsTheRest()
+        {
+            string settings = TempCopy(Regex.Replace(File.ReadAllText(TwoDevices), "<protocol .*?</protocol>", "", RegexOptions.Singleline));
+
+            C1XLBook book = Book(Exported(settings, e_export_modes.export_all, "-1"));
+
+            Assert.False(book.Sheets.Contains("Protocols"));
+            Assert.True(book.Sheets.Contains("2. device B commands"));
+        }
+
+        [Fact]
+        public void ParameterFileKeepsASectionWithARepeatedKey()
+        {
+            string prm = Helpers.TempFile(".prm"), written = Helpers.TempFile(".prm");
+            File.WriteAllLines(prm, new[] { "[GENERAL]", "name=station 1", "name=station 2", "", "[SERIAL]", "baud=9600", "" });
+
+            Assert.True(new PRMfile(prm, Helpers.Texts, Helpers.Log).WriteToFile(written));
+
+            Assert.Equal(new[] { "[GENERAL]", "name=station 1", "", "[SERIAL]", "baud=9600", "" }, File.ReadAllLines(written));
+        }
+
+        [Fact]
         public void PartialImportFindsADeviceWithATwoDigitIndex()
         {
             string devices = string.Concat("CDEFGHIJK".Select(d => "<device dev_id=\"" + d + ":\"><params poll_type=\"1\"/><datapoints>"
@@ -271,10 +293,10 @@ namespace PRIDALIN.JalviRel.Tests
         public void CompareHandlesWhatOnlyOneFileHasAndReportsItsFailure()
         {
             // The source alone has device A, a keepalive and a remote IP list; the target alone
-            // has device C, in A's place, so that B is the second device of both.
+            // has device C, in A's place, so that B is the second device of both, and a PMU list.
             string text = File.ReadAllText(TwoDevices);
             string source = TempCopy(text.Replace("tcp_led_time=\"5\"/>", "tcp_led_time=\"5\"/><keepalive period=\"30\"/><remote_ip>10.0.0.7</remote_ip>"));
-            string target = TempCopy(text.Replace("dev_id=\"A:\"", "dev_id=\"C:\""));
+            string target = TempCopy(text.Replace("dev_id=\"A:\"", "dev_id=\"C:\"").Replace("reject_unknown_addr=\"1\"/>", "reject_unknown_addr=\"1\"/><pmus><pmu stat_idx=\"1\"/></pmus>"));
             XMLComparer comparer = new XMLComparer(source, target, this, Helpers.Texts, Helpers.Log);
             comparer.StatusChanged += (sender, e) => events.Add(e);
 
@@ -284,6 +306,7 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.Equal(new[] {
                 "Protocol comserver keepalive: period=30 | ",
                 "Protocol comserver rem. IPs: 10.0.0.7 | ",
+                "PMUs:  | 1",
                 "Devices: A: | ",
                 "Devices:  | C:" }, Differences(book));
             Assert.True(book.Sheets.Contains("2. device B commands"));
