@@ -54,13 +54,9 @@ namespace PRIDALIN.JalviRel
             _57600  = 1021,
         }
 
-        /// <summary>
-        /// The _1200 value is larger than the _2400 value here, unlike every other table, so order
-        /// within this table cannot be used to infer the rate.
-        /// </summary>
         private enum e_serial1_baud_iec_tk5xx_11mhz
         {
-            _1200   = 992,  /* TMR register value */
+            _1200   = 736,  /* TMR register value */
             _2400   = 880,
             _4800   = 952,
             _9600   = 988,

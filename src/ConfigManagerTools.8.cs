@@ -244,7 +244,7 @@ namespace PRIDALIN.JalviRel
                                         }
                                         switch (dev1_baud)
                                         {
-                                            case "1200": baud_dev1 = 992; break;
+                                            case "1200": baud_dev1 = 736; break;
                                             case "2400": baud_dev1 = 880; break;
                                             case "4800": baud_dev1 = 952; break;
                                             case "9600": baud_dev1 = 988; break;

@@ -40,23 +40,29 @@ namespace PRIDALIN.JalviRel.Tests
         }
 
         [Fact]
-        public void SettingsOfTK5xxLayoutOnATK400GiveEachDeviceItsFieldsAndUploadWhole()
+        public void SettingsOfATK509OnATK400LinkComeBackWhole()
         {
-            // The TK517 file makes an image of converter type 0, not the TK400's type 3.
-            string uploaded = Helpers.TempFile(".xml");
-            byte[] image;
+            // A TK509 at 11.0592 MHz with its devices at 1200 baud: its image holds converter type
+            // 0, not the TK400's 3.
+            string settings = Helpers.TempFile(".xml"), as_tk400 = Helpers.TempFile(".xml"), as_tk509 = Helpers.TempFile(".xml"), image;
+            File.WriteAllText(settings, File.ReadAllText(Helpers.Input("settings_iec101_tk517.xml"))
+                .Replace("type=\"TK517\"><params frequency=\"18.432\"", "type=\"TK509\"><params frequency=\"11.0592\"").Replace("baud=\"38400\"", "baud=\"1200\""));
             using (Board board = Board.Tcp())
             {
-                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(Helpers.Input("settings_iec101_tk517.xml"), ""), e_data_type.settings_no_code)));
-                Link.AssertCompleted(Link.Run(tools => tools.UploadData(null, Link.Ethernet(board)(uploaded, ""), e_data_type.settings)));
-                image = board.Settings.Split('\n').Where(line => line.StartsWith(":") && line.Substring(7, 2) == "00")
-                    .SelectMany(line => Enumerable.Range(0, Convert.ToInt32(line.Substring(1, 2), 16)).Select(i => Convert.ToByte(line.Substring(9 + 2 * i, 2), 16))).ToArray();
+                Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(settings, ""), e_data_type.settings_no_code)));
+                Link.AssertCompleted(Link.Run(tools => tools.UploadData(null, Link.Ethernet(board)(as_tk400, ""), e_data_type.settings)));
+                Link.AssertCompleted(Link.Run(tools => tools.UploadData(null, new CommParametersEthernet(e_cards.TK509, as_tk509, "",
+                    IPAddress.Loopback, IPAddress.Loopback, (ushort)board.Port), e_data_type.settings)));
+                image = Encoding.GetEncoding(28591).GetString(board.Settings.Split('\n').Where(line => line.StartsWith(":") && line.Substring(7, 2) == "00")
+                    .SelectMany(line => Enumerable.Range(0, Convert.ToInt32(line.Substring(1, 2), 16)).Select(i => Convert.ToByte(line.Substring(9 + 2 * i, 2), 16))).ToArray());
             }
             // D3's record: id, poll type 0, 24 bytes of poll string, then its count of program
             // fields, p1_index 4 and the two first fields: 4, whatever D2 before it has.
-            int d3 = Encoding.ASCII.GetString(image).IndexOf(" D3\0");
-            Assert.Equal(4, image[d3 + 28]);
-            Assert.Equal(new[] { "D1", "D2", "D3" }, new XMLsettings(uploaded, Helpers.Texts, Helpers.Log).Devices);
+            Assert.Equal(4, image[image.IndexOf(" D3\0") + 28]);
+            // The protocol at 9600 and the devices at 1200 baud: the 11.0592 MHz words 0x3EE, 0x2E0.
+            Assert.Contains("\u0003\u00EE\u0002\u00E0", image);
+            Assert.Equal(new[] { "D1", "D2", "D3" }, new XMLsettings(as_tk400, Helpers.Texts, Helpers.Log).Devices);
+            Assert.Equal("1200", new XMLsettings(as_tk509, Helpers.Texts, Helpers.Log).CommonDevicesParams["baud"]);
         }
 
         [Fact]
