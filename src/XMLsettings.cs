@@ -860,8 +860,8 @@ namespace PRIDALIN.JalviRel
         }
 
         /// <summary>
-        /// Keys each enabled device's dp rows by dev_id plus a running index, in the same scheme as
-        /// GetDevicesParams. Here the index counts only devices that have a datapoints child.
+        /// Keys each enabled device's dp rows by dev_id plus its position among the enabled
+        /// devices, as in Devices. A device without a datapoints child has no entry.
         /// </summary>
         private Hashtable GetDevicesDatapoints()
         {
@@ -919,10 +919,10 @@ namespace PRIDALIN.JalviRel
                                     datapoints_devices = new Hashtable();
 
                                 datapoints_devices.Add(node.ChildNodes[i].Attributes["dev_id"].Value.Trim() + j.ToString(), datapoints);
-                                j++;
                                 break;
                             }
                         }
+                        j++;
                     }
                 }
                 return datapoints_devices;
@@ -988,10 +988,10 @@ namespace PRIDALIN.JalviRel
                                     collated_commands_devices = new Hashtable();
 
                                 collated_commands_devices.Add(node.ChildNodes[i].Attributes["dev_id"].Value.Trim() + j.ToString(), collated_commands);
-                                j++;
                                 break;
                             }
                         }
+                        j++;
                     }
                 }
                 return collated_commands_devices;

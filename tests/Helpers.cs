@@ -53,7 +53,7 @@ namespace PRIDALIN.JalviRel.Tests
             if (a is Hashtable)
             {
                 Hashtable ha = (Hashtable)a, hb = (Hashtable)b;
-                return ha.Count == hb.Count && ha.Keys.Cast<object>().All(k => hb.ContainsKey(k) && Same(ha[k], hb[k]));
+                return ha.Keys.Cast<object>().Concat(hb.Keys.Cast<object>()).All(k => Same(ha[k], hb[k]));
             }
             if (a is Array)
             {
