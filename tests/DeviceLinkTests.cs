@@ -57,7 +57,7 @@ namespace PRIDALIN.JalviRel.Tests
                     .SelectMany(line => Enumerable.Range(0, Convert.ToInt32(line.Substring(1, 2), 16)).Select(i => Convert.ToByte(line.Substring(9 + 2 * i, 2), 16))).ToArray());
             }
             // D3's record: id, poll type 0, 24 bytes of poll string, then its count of program
-            // fields, p1_index 4 and the two first fields: 4, whatever D2 before it has.
+            // fields: 4 for its p1_index 4, whatever D2 before it has.
             Assert.Equal(4, image[image.IndexOf(" D3\0") + 28]);
             // The protocol at 9600 and the devices at 1200 baud: the 11.0592 MHz words 0x3EE, 0x2E0.
             Assert.Contains("\u0003\u00EE\u0002\u00E0", image);
@@ -71,6 +71,7 @@ namespace PRIDALIN.JalviRel.Tests
             using (Board board = Board.Tcp())
             {
                 Link.AssertCompleted(Link.Run(tools => tools.DownloadData(null, Link.Ethernet(board)(Helpers.Input("settings_dnp_tk400.xml"), ""), e_data_type.settings_no_code)));
+                // The board keeps only the first 64 bytes of a DNP3 image.
                 string hex = Path.Combine(board.Folder, "settings.hex");
                 File.WriteAllText(hex, string.Join("\r\n", File.ReadAllLines(hex).Take(5)) + "\r\n:00000001FF\r\n");
                 TaskStatusEventArgs last = Link.Run(tools => tools.UploadData(null, Link.Ethernet(board)(Helpers.TempFile(".xml"), ""), e_data_type.settings)).Last();
