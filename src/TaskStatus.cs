@@ -138,8 +138,10 @@ namespace PRIDALIN.JalviRel
             {
                 this.progress_actual = value;
                 // Percentage of progress_max with the fraction cut off, e.g. 37 of 150 gives 24.
-                // Only a change of the whole percent raises an event.
-                this.progress = (byte)((this.progress_actual * 100f) / (float)progress_max);
+                // Only a change of the whole percent raises an event; without a maximum there
+                // is no percentage, and the progress stays as it is.
+                if (this.ProgressUsed)
+                    this.progress = (byte)((this.progress_actual * 100f) / (float)progress_max);
             }
         }
 

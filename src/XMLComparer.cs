@@ -73,8 +73,6 @@ namespace PRIDALIN.JalviRel
             {
                 Texts = texts;
                 log = _log;  
-                head_left = Texts[124].Value;
-                head_right = Texts[125].Value;
 
                 source_task = task;
                 // The status handler is attached before the first Status assignment, so listeners
@@ -82,6 +80,9 @@ namespace PRIDALIN.JalviRel
                 status = new TaskStatus(task);
                 status.StatusChanged += new TaskStatus.OnStatusChanged(status_StatusChanged);
                 status.Status = e_process_status.initializing;
+
+                head_left = Texts[124].Value;
+                head_right = Texts[125].Value;
 
                 myXMLSource = new XMLsettings(source_path, Texts, log);
                 myXMLTarget = new XMLsettings(target_path, Texts, log);
@@ -133,10 +134,12 @@ namespace PRIDALIN.JalviRel
 
                 XmlDocument doc = new XmlDocument();
                 string fname = "../data/lang/lang_" + Texts.langid + ".xml";
-                XmlTextReader r = new XmlTextReader(fname);
-                // With no XmlResolver, the language file does not fetch external DTDs or entities.
-                r.XmlResolver = null;
-                doc.Load(r);
+                using (XmlTextReader r = new XmlTextReader(fname))
+                {
+                    // With no XmlResolver, the language file does not fetch external DTDs or entities.
+                    r.XmlResolver = null;
+                    doc.Load(r);
+                }
 
                 xmlRoot = doc.DocumentElement;
 
@@ -201,9 +204,6 @@ namespace PRIDALIN.JalviRel
             catch (Exception e)
             {
                 //print an ERROR message!
-                // If the failure came before status existed, such as a bad index into Texts,
-                // status is still null here, and this handler itself throws out of the
-                // constructor.
                 status.SetErrorStatus(Texts[126].Value + e.Message);
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + e.Message, Log.eCategory.error);
             }
@@ -212,7 +212,7 @@ namespace PRIDALIN.JalviRel
         /// <summary>
         /// Builds the whole comparison workbook, one sheet per section, then saves it to a temp
         /// file and opens it. It returns false on the first failed section or on any exception, and
-        /// in those cases the status is set to error only by the outer catch.
+        /// in those cases the failed section or the outer catch sets the error status.
         /// </summary>
         public bool Compare(string headers)
         {
@@ -281,7 +281,7 @@ namespace PRIDALIN.JalviRel
 
                     if (myXMLSource.ProtocolsRemoteIPs != null || myXMLTarget.ProtocolsRemoteIPs != null)
                         if ((string[])myXMLSource.ProtocolsRemoteIPs?[prot] != null || (string[])myXMLTarget.ProtocolsRemoteIPs?[prot] != null)
-                            CompareArrays("Protocol " + prot + " rem. IPs", (string[])myXMLSource.ProtocolsRemoteIPs?[prot], (string[])myXMLTarget.ProtocolsRemoteIPs?[prot]);
+                            if (CompareArrays("Protocol " + prot + " rem. IPs", (string[])myXMLSource.ProtocolsRemoteIPs?[prot], (string[])myXMLTarget.ProtocolsRemoteIPs?[prot]) == null) return false;
                 }
 
                 if (myXMLSource.IEC104Channels != null || myXMLTarget.IEC104Channels != null)
@@ -470,8 +470,8 @@ namespace PRIDALIN.JalviRel
         /// Lists source entries next to target entries. Matches are paired on one row, and entries
         /// found on one side only go in red with the other cell blank. It returns the source
         /// entries missing from the target, which callers use to skip them. On an exception it
-        /// returns null, and Array.Exists(null, ...) in the caller then throws into Compare's
-        /// catch.
+        /// returns null: Compare then returns false for the remote IPs, and elsewhere
+        /// Array.Exists(null, ...) throws into Compare's catch.
         /// </summary>
         private string[] CompareArrays(string sheet_name, string[] source, string[] target)
         {

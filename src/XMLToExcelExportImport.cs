@@ -138,7 +138,8 @@ namespace PRIDALIN.JalviRel
                     // Description ids in the texts file are looked up by "@id" in this language
                     // file through xmlRoot.
                     string xml_path = "../data/lang/lang_" + Texts.langid + ".xml";
-                    xmlLang.Load(new XmlTextReader(xml_path));
+                    using (XmlTextReader reader = new XmlTextReader(xml_path))
+                        xmlLang.Load(reader);
                     xmlRoot = xmlLang.DocumentElement;
                     }
                 else
