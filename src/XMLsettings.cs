@@ -419,8 +419,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable par_tmp = ReadAttributesFromNode("converter_errors.params");
-                return par_tmp;
+                return ReadAttributesFromNode("converter_errors.params");
             }
             catch
             {
@@ -706,9 +705,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable param_devices = ReadAttributesFromNode("devices.params");
-
-                return param_devices;
+                return ReadAttributesFromNode("devices.params");
             }
             catch
             {
@@ -720,9 +717,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable software_debug = ReadAttributesFromNode("software.debug");
-
-                return software_debug;
+                return ReadAttributesFromNode("software.debug");
             }
             catch
             {
@@ -734,9 +729,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable board_params = ReadAttributesFromNode("board.params");
-
-                return board_params;
+                return ReadAttributesFromNode("board.params");
             }
             catch
             {
@@ -748,9 +741,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable timesync_tr = ReadAttributesFromNode("time_sync.params");
-
-                return timesync_tr;
+                return ReadAttributesFromNode("time_sync.params");
             }
             catch
             {
@@ -762,9 +753,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable param_devices = ReadAttributesFromNode("devices");
-
-                return param_devices;
+                return ReadAttributesFromNode("devices");
             }
             catch
             {
@@ -1012,7 +1001,7 @@ namespace PRIDALIN.JalviRel
             try
             {
                 Hashtable errors_devices = null;
-                Hashtable[] value_test = null;
+                Hashtable[] error_rows = null;
 
                 XmlNode node = this.FindNode("devices");
 
@@ -1032,7 +1021,7 @@ namespace PRIDALIN.JalviRel
                             if (node.ChildNodes[i].ChildNodes[k].Name == section_name)
                             {
                                 int error_count = 0;
-                                value_test = new Hashtable[node.ChildNodes[i].ChildNodes[k].ChildNodes.Count];
+                                error_rows = new Hashtable[node.ChildNodes[i].ChildNodes[k].ChildNodes.Count];
 
                                 for (int m = 0; m < node.ChildNodes[i].ChildNodes[k].ChildNodes.Count; m++)
                                 {
@@ -1041,23 +1030,23 @@ namespace PRIDALIN.JalviRel
                                         if (node.ChildNodes[i].ChildNodes[k].ChildNodes[m].Name == row_name &&
                                             (node.ChildNodes[i].ChildNodes[k].ChildNodes[m].Attributes["disabled"] == null || node.ChildNodes[i].ChildNodes[k].ChildNodes[m].Attributes["disabled"].Value != "1"))
                                         {
-                                            value_test[error_count++] = ReadAttributesFromNode(node.ChildNodes[i].ChildNodes[k].ChildNodes[m]);
+                                            error_rows[error_count++] = ReadAttributesFromNode(node.ChildNodes[i].ChildNodes[k].ChildNodes[m]);
                                         }
                                     }
                                     else
                                     {
                                         if (node.ChildNodes[i].ChildNodes[k].ChildNodes[m].Name == row_name)
                                         {
-                                            value_test[error_count++] = ReadAttributesFromNode(node.ChildNodes[i].ChildNodes[k].ChildNodes[m]);
+                                            error_rows[error_count++] = ReadAttributesFromNode(node.ChildNodes[i].ChildNodes[k].ChildNodes[m]);
                                         }
                                     }
                                 }
 
-                                Array.Resize(ref value_test, error_count);
+                                Array.Resize(ref error_rows, error_count);
                                 if (errors_devices == null)
                                     errors_devices = new Hashtable();
 
-                                errors_devices.Add(node.ChildNodes[i].Attributes["dev_id"].Value.Trim() + j.ToString(), value_test);
+                                errors_devices.Add(node.ChildNodes[i].Attributes["dev_id"].Value.Trim() + j.ToString(), error_rows);
                                 j++;
                                 break;
                             }
@@ -1165,9 +1154,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable board = ReadAttributesFromNode("board");
-
-                return board;
+                return ReadAttributesFromNode("board");
             }
             catch
             {
@@ -1179,9 +1166,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable software = ReadAttributesFromNode("software");
-
-                return software;
+                return ReadAttributesFromNode("software");
             }
             catch
             {
@@ -1193,9 +1178,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable info = ReadAttributesFromNode("info");
-
-                return info;
+                return ReadAttributesFromNode("info");
             }
             catch
             {
@@ -1207,9 +1190,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable dcf77 = ReadAttributesFromNode("dcf77");
-
-                return dcf77;
+                return ReadAttributesFromNode("dcf77");
             }
             catch
             {
@@ -1221,9 +1202,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable dcf77logging = ReadAttributesFromNode("dcf77.logging");
-
-                return dcf77logging;
+                return ReadAttributesFromNode("dcf77.logging");
             }
             catch
             {
@@ -1235,9 +1214,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable dcf77device = ReadAttributesFromNode("dcf77.device");
-
-                return dcf77device;
+                return ReadAttributesFromNode("dcf77.device");
             }
             catch
             {
@@ -1249,9 +1226,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable cse = ReadAttributesFromNode("cse");
-
-                return cse;
+                return ReadAttributesFromNode("cse");
             }
             catch
             {
@@ -1263,9 +1238,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable cse = ReadAttributesFromNode("cse.logging");
-
-                return cse;
+                return ReadAttributesFromNode("cse.logging");
             }
             catch
             {
@@ -1334,9 +1307,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable cse_device = ReadAttributesFromNode("cse.device");
-
-                return cse_device;
+                return ReadAttributesFromNode("cse.device");
             }
             catch
             {
@@ -1348,9 +1319,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable cse_listen = ReadAttributesFromNode("cse.listenport");
-
-                return cse_listen;
+                return ReadAttributesFromNode("cse.listenport");
             }
             catch
             {
@@ -1366,28 +1335,28 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                XmlNode come_sections = this.xmlRoot;
-                for (int i = 0; i < come_sections.ChildNodes.Count; i++)
+                XmlNode root = this.xmlRoot;
+                for (int i = 0; i < root.ChildNodes.Count; i++)
                 {
-                    if (come_sections.ChildNodes[i].Name == "cse")
+                    if (root.ChildNodes[i].Name == "cse")
                     {
-                        XmlNode node_cse = come_sections.ChildNodes[i];
+                        XmlNode node_cse = root.ChildNodes[i];
                         for (int j = 0; j < node_cse.ChildNodes.Count; j++)
                         {
                             if (node_cse.ChildNodes[j].Name == "sendports")
                             {
-                                Hashtable[] send_port_test = null;
+                                Hashtable[] send_ports = null;
                                 int count = 0;
                                 for (int k = 0; k < node_cse.ChildNodes[j].ChildNodes.Count; k++)
                                 {
                                     if (node_cse.ChildNodes[j].ChildNodes[k].Name == "server")
                                     {
-                                        if (send_port_test == null) send_port_test = new Hashtable[node_cse.ChildNodes[j].ChildNodes.Count];
-                                        send_port_test[count++] = ReadAttributesFromNode(node_cse.ChildNodes[j].ChildNodes[k]);
+                                        if (send_ports == null) send_ports = new Hashtable[node_cse.ChildNodes[j].ChildNodes.Count];
+                                        send_ports[count++] = ReadAttributesFromNode(node_cse.ChildNodes[j].ChildNodes[k]);
                                     }
                                 }
-                                Array.Resize<Hashtable>(ref send_port_test, count);
-                                return send_port_test;
+                                Array.Resize<Hashtable>(ref send_ports, count);
+                                return send_ports;
                             }
                         }
                     }
@@ -1404,9 +1373,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable trg = ReadAttributesFromNode("trigger");
-
-                return trg;
+                return ReadAttributesFromNode("trigger");
             }
             catch
             {
@@ -1418,9 +1385,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable trg = ReadAttributesFromNode("trigger.logging");
-
-                return trg;
+                return ReadAttributesFromNode("trigger.logging");
             }
             catch
             {
@@ -1432,9 +1397,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable trg = ReadAttributesFromNode("trigger.device");
-
-                return trg;
+                return ReadAttributesFromNode("trigger.device");
             }
             catch
             {
@@ -1446,9 +1409,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable trg = ReadAttributesFromNode("trigger.goose");
-
-                return trg;
+                return ReadAttributesFromNode("trigger.goose");
             }
             catch
             {
@@ -1460,9 +1421,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                Hashtable trg = ReadAttributesFromNode("trigger.timing");
-
-                return trg;
+                return ReadAttributesFromNode("trigger.timing");
             }
             catch
             {
@@ -2714,9 +2673,9 @@ namespace PRIDALIN.JalviRel
             try
             {
                 XmlNode target = strat_node;
-                string[] attribs = node.Split('.');
+                string[] segments = node.Split('.');
 
-                foreach (string str in attribs)
+                foreach (string str in segments)
                 {
                     success = false;
                     foreach (XmlNode sub_node in target.ChildNodes)
@@ -2750,14 +2709,14 @@ namespace PRIDALIN.JalviRel
             try
             {
                 XmlNode target = xmlRoot;
-                string[] attribs = node.Split('.');
+                string[] segments = node.Split('.');
 
-                for (int i = 0; i < attribs.Length - 1; i++)
+                for (int i = 0; i < segments.Length - 1; i++)
                 {
                     success = false;
                     foreach (XmlNode sub_node in target.ChildNodes)
                     {
-                        if (sub_node.Name.ToUpper() == attribs[i].ToUpper())
+                        if (sub_node.Name.ToUpper() == segments[i].ToUpper())
                         {
                             target = sub_node;
                             success = true;
@@ -2768,7 +2727,7 @@ namespace PRIDALIN.JalviRel
 
                 foreach (XmlNode sub_node in target.ChildNodes)
                 {
-                    if (sub_node.Name == attribs[attribs.Length - 1])
+                    if (sub_node.Name == segments[segments.Length - 1])
                     {
                         foreach (XmlAttribute attr in sub_node.Attributes)
                         {
@@ -2866,9 +2825,8 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                int lastslashindex = ioa.IndexOf("/");
-                string inv = ioa.Substring(lastslashindex + 1, ioa.Length - 1 - lastslashindex) + "/" + ioa.Substring(0, lastslashindex);
-                return inv;
+                int slashindex = ioa.IndexOf("/");
+                return ioa.Substring(slashindex + 1, ioa.Length - 1 - slashindex) + "/" + ioa.Substring(0, slashindex);
             }
             catch (Exception)
             {
@@ -2938,7 +2896,7 @@ namespace PRIDALIN.JalviRel
             try
             {
                 string returnString = new string(' ', 256);
-                int i = GetPrivateProfileString(section, key, defaultValue, returnString, 256, iniFile);
+                GetPrivateProfileString(section, key, defaultValue, returnString, 256, iniFile);
 
                 return returnString.Split('\0')[0];
             }
@@ -3068,7 +3026,7 @@ namespace PRIDALIN.JalviRel
                     byte jmpls_flags_p6 = Convert.ToByte(GetIniFileString(INIfileName, "Serial", "byJumperlessFlags6", "0x68"), 16);
                     byte jmpls_flags_p6_part;
 
-                    jmpls_flags_p6_part = (byte)((byte)(jmpls_flags_p6 & (byte)0x1));
+                    jmpls_flags_p6_part = (byte)(jmpls_flags_p6 & (byte)0x1);
                     myBoardParams.Add("com1__cts_inverted", jmpls_flags_p6_part.ToString());
 
                     jmpls_flags_p6_part = (byte)(((byte)(jmpls_flags_p6 & (byte)(0x1 << 3))) >> 3);
@@ -3286,22 +3244,22 @@ namespace PRIDALIN.JalviRel
                 myDevicesDatapoints = new Hashtable();
                 myDevicesCollatedCommands = new Hashtable();
 
-                string[] devices_test = new string[nr_of_devices];
-                string[] devices_test2 = new string[nr_of_devices];
+                string[] device_ids = new string[nr_of_devices];
+                string[] device_prefixes = new string[nr_of_devices];
 
                 int global_index = 0;
                 for (int i = 0; i < nr_of_devices; i++)
                 {
                     myDevices[i] = GetIniFileString(INIfileName, "REG Devices", "acDeviceId" + i.ToString(), "");
                     // Ids are stored without the surrounding '>' and '<'. Inner spaces are kept in
-                    // myDevices, while the *_test copies are also space-trimmed for prefix
+                    // myDevices, while device_ids and device_prefixes are also space-trimmed for prefix
                     // matching.
                     myDevices[i] = myDevices[i].TrimStart('>');
                     myDevices[i] = myDevices[i].TrimEnd('<');
-                    devices_test[i] = myDevices[i];
-                    devices_test[i] = devices_test[i].TrimStart(' ');
-                    devices_test[i] = devices_test[i].TrimEnd(' ');
-                    devices_test2[i] = devices_test[i];
+                    device_ids[i] = myDevices[i];
+                    device_ids[i] = device_ids[i].TrimStart(' ');
+                    device_ids[i] = device_ids[i].TrimEnd(' ');
+                    device_prefixes[i] = device_ids[i];
 
                     res2 = new Hashtable();
                     // Poll type "0" is rejected with Texts[105], which stops the whole conversion.
@@ -3372,15 +3330,15 @@ namespace PRIDALIN.JalviRel
                     myDevicesDatapoints[myDevices[i] + i.ToString()] = res1;
 
                     res1 = new Hashtable[0];
-                    int res1_1 = 0;
+                    int device_cmd_count = 0;
 
                     for (int a = 0; a < nr_of_cmds; a++)
                     {
-                        string tmp_test = GetIniFileString(INIfileName, "REG Cmds", "pszRegCmd" + a.ToString(), "");
+                        string cmd_text = GetIniFileString(INIfileName, "REG Cmds", "pszRegCmd" + a.ToString(), "");
                         bool cmd_break = false;
                         // A command belongs to a device when its text starts with the trimmed id.
                         // An empty id matches every command.
-                        if (tmp_test.StartsWith(devices_test2[i]))
+                        if (cmd_text.StartsWith(device_prefixes[i]))
                         {
                             if (i != 0)
                             {
@@ -3388,7 +3346,7 @@ namespace PRIDALIN.JalviRel
                                 // commands. Later devices with the same id get an empty list.
                                 for (int ii = 0; ii < i; ii++)
                                 {
-                                    if (devices_test[ii] == devices_test[i])
+                                    if (device_ids[ii] == device_ids[i])
                                     {
                                         cmd_break = true;
                                         break;
@@ -3400,13 +3358,13 @@ namespace PRIDALIN.JalviRel
                             {
                                 res2 = new Hashtable();
 
-                                res1_1++;
-                                Array.Resize<Hashtable>(ref res1, res1_1);
+                                device_cmd_count++;
+                                Array.Resize<Hashtable>(ref res1, device_cmd_count);
 
                                 // The id is stripped from the front, so the stored command is the
                                 // text after the device id.
-                                tmp_test = tmp_test.Substring(myDevices[i].Trim().Length, tmp_test.Length - myDevices[i].Trim().Length);
-                                res2.Add("command", tmp_test);
+                                cmd_text = cmd_text.Substring(myDevices[i].Trim().Length, cmd_text.Length - myDevices[i].Trim().Length);
+                                res2.Add("command", cmd_text);
 
                                 res2.Add("descr", "");
 
@@ -3421,7 +3379,7 @@ namespace PRIDALIN.JalviRel
                                     res2.Add("disabled", "0");
                                 }
 
-                                res1[res1_1 - 1] = res2;
+                                res1[device_cmd_count - 1] = res2;
                             }
                         }
                     }
@@ -3430,7 +3388,7 @@ namespace PRIDALIN.JalviRel
                 // devices globals
                 res1 = new Hashtable[0];
 
-                int res2_1 = 0;
+                int global_cmd_count = 0;
 
                 // Global commands are the ones whose text starts with no device id. They are
                 // stored unchanged, with the full text.
@@ -3438,10 +3396,10 @@ namespace PRIDALIN.JalviRel
                 {
                     bool include_cmd = false;
 
-                    for (int ii = 0; ii < devices_test.Length; ii++)
+                    for (int ii = 0; ii < device_ids.Length; ii++)
                     {
-                        string tmp_test = GetIniFileString(INIfileName, "REG Cmds", "pszRegCmd" + i.ToString(), "");
-                        if (tmp_test.StartsWith(devices_test[ii]))
+                        string cmd_text = GetIniFileString(INIfileName, "REG Cmds", "pszRegCmd" + i.ToString(), "");
+                        if (cmd_text.StartsWith(device_ids[ii]))
                         {
                             include_cmd = true;
                             break;
@@ -3450,8 +3408,8 @@ namespace PRIDALIN.JalviRel
 
                     if (!include_cmd)
                     {
-                        res2_1++;
-                        Array.Resize<Hashtable>(ref res1, res2_1);
+                        global_cmd_count++;
+                        Array.Resize<Hashtable>(ref res1, global_cmd_count);
 
                         res2 = new Hashtable();
 
@@ -3469,7 +3427,7 @@ namespace PRIDALIN.JalviRel
                             res2.Add("disabled", "0");
                         }
 
-                        res1[res2_1 - 1] = res2;
+                        res1[global_cmd_count - 1] = res2;
                     }
                 }
                 myDevicesCommands = res1;
@@ -3489,7 +3447,7 @@ namespace PRIDALIN.JalviRel
         /// </summary>
         public e_protocols DetectINIFileProtocol(string INIfileName)
         {
-            e_protocols _protocl = e_protocols.none;
+            e_protocols protocol = e_protocols.none;
 
             string buf;
             
@@ -3499,23 +3457,23 @@ namespace PRIDALIN.JalviRel
             {
                 case "101":
                 case "102":
-                    _protocl = e_protocols.IEC101_102;
+                    protocol = e_protocols.IEC101_102;
                     break;
                 case "103":
-                    _protocl = e_protocols.IEC103;
+                    protocol = e_protocols.IEC103;
                     break;
                 case "104":
-                    _protocl = e_protocols.IEC104;
+                    protocol = e_protocols.IEC104;
                     break;
                 default:
                     buf = GetIniFileString(INIfileName, "DNP", "wLinkAddress", "");
 
                     if (buf != "")
-                        _protocl = e_protocols.DNP3;
+                        protocol = e_protocols.DNP3;
                     break;
             }
 
-            return _protocl;
+            return protocol;
         }
 
         /// <summary>
@@ -3642,9 +3600,7 @@ namespace PRIDALIN.JalviRel
                     serial1_baudrate_tmp = 115200;
                 }
 
-                string baudrate1_str = serial1_baudrate_tmp.ToString();
-
-                myCommonDevicesParams.Add("baud", baudrate1_str);
+                myCommonDevicesParams.Add("baud", serial1_baudrate_tmp.ToString());
                 myCommonDevicesParams.Add("led_time", GetIniFileString(INIfileName, "Serial interfaces", "bySerial1LedTime", "2"));
                 myCommonDevicesParams.Add("first_char", GetIniFileString(INIfileName, "REG parameters", "byRegRxTimeoutIn10Ms", "20"));
                 myCommonDevicesParams.Add("interchar", GetIniFileString(INIfileName, "REG parameters", "byRegInterCharTimeoutIn10Ms", "12"));
@@ -3671,8 +3627,8 @@ namespace PRIDALIN.JalviRel
                 myDevicesDatapoints = new Hashtable();
                 myDevicesCollatedCommands = new Hashtable();
 
-                string[] devices_test = new string[nr_of_devices];
-                string[] devices_test2 = new string[nr_of_devices];
+                string[] device_ids = new string[nr_of_devices];
+                string[] device_prefixes = new string[nr_of_devices];
 
                 int global_index = 0;
                 for (int i = 0; i < nr_of_devices; i++)
@@ -3680,10 +3636,10 @@ namespace PRIDALIN.JalviRel
                     myDevices[i] = GetIniFileString(INIfileName, "REG Devices", "acDeviceId" + i.ToString(), "");
                     myDevices[i] = myDevices[i].TrimStart('>');
                     myDevices[i] = myDevices[i].TrimEnd('<');
-                    devices_test[i] = myDevices[i];
-                    devices_test[i] = devices_test[i].TrimStart(' ');
-                    devices_test[i] = devices_test[i].TrimEnd(' ');
-                    devices_test2[i] = devices_test[i];
+                    device_ids[i] = myDevices[i];
+                    device_ids[i] = device_ids[i].TrimStart(' ');
+                    device_ids[i] = device_ids[i].TrimEnd(' ');
+                    device_prefixes[i] = device_ids[i];
 
                     res2 = new Hashtable();
                     res2.Add("poll_type", GetIniFileString(INIfileName, "REG Devices", "ePollType" + i.ToString(), "1"));
@@ -3761,19 +3717,19 @@ namespace PRIDALIN.JalviRel
                     myDevicesDatapoints[myDevices[i] + i.ToString()] = res1;
 
                     res1 = new Hashtable[0];
-                    int res1_1 = 0;
+                    int device_cmd_count = 0;
 
                     for (int a = 0; a < nr_of_cmds; a++)
                     {
                         tmp_str = GetIniFileString(INIfileName, "REG Commands", "pszRegCmd" + a.ToString(), "");
                         bool cmd_break = false;
-                        if (tmp_str.StartsWith(devices_test2[i]))
+                        if (tmp_str.StartsWith(device_prefixes[i]))
                         {
                             if (i != 0)
                             {
                                 for (int ii = 0; ii < i; ii++)
                                 {
-                                    if (devices_test[ii] == devices_test[i])
+                                    if (device_ids[ii] == device_ids[i])
                                     {
                                         cmd_break = true;
                                         break;
@@ -3785,8 +3741,8 @@ namespace PRIDALIN.JalviRel
                             {
                                 res2 = new Hashtable();
 
-                                res1_1++;
-                                Array.Resize<Hashtable>(ref res1, res1_1);
+                                device_cmd_count++;
+                                Array.Resize<Hashtable>(ref res1, device_cmd_count);
 
                                 res2.Add("descr", GetIniFileString(INIfileName, "REG Commands", "Description" + a.ToString(), ""));
 
@@ -3795,7 +3751,7 @@ namespace PRIDALIN.JalviRel
                                 // "-1" and "200" becomes "-56". An empty value throws.
                                 res2.Add("scale_exp", Convert.ToString((sbyte)Convert.ToByte(GetIniFileString(INIfileName, "REG Commands", "cScale" + a.ToString(), ""))));
 
-                                tmp_str = tmp_str.Substring(devices_test2[i].Length, tmp_str.Length - devices_test2[i].Length);
+                                tmp_str = tmp_str.Substring(device_prefixes[i].Length, tmp_str.Length - device_prefixes[i].Length);
                                 res2.Add("command_str", tmp_str);
 
                                 tmp_str_spl = GetIniFileString(INIfileName, "REG Commands", "IEC101IA" + a.ToString(), "");
@@ -3817,7 +3773,7 @@ namespace PRIDALIN.JalviRel
                                 else
                                     res2.Add("value100", "0");
 
-                                res1[res1_1 - 1] = res2;
+                                res1[device_cmd_count - 1] = res2;
                             }
                         }
                     }
@@ -3826,16 +3782,16 @@ namespace PRIDALIN.JalviRel
                 // devices globals
                 res1 = new Hashtable[0];
 
-                int res2_1 = 0;
+                int global_cmd_count = 0;
 
                 for (int i = 0; i < nr_of_cmds; i++)
                 {
                     bool include_cmd = false;
 
-                    for (int ii = 0; ii < devices_test.Length; ii++)
+                    for (int ii = 0; ii < device_ids.Length; ii++)
                     {
                         tmp_str = GetIniFileString(INIfileName, "REG Commands", "pszRegCmd" + i.ToString(), "");
-                        if (tmp_str.StartsWith(devices_test[ii]))
+                        if (tmp_str.StartsWith(device_ids[ii]))
                         {
                             include_cmd = true;
                             break;
@@ -3844,8 +3800,8 @@ namespace PRIDALIN.JalviRel
 
                     if (!include_cmd)
                     {
-                        res2_1++;
-                        Array.Resize<Hashtable>(ref res1, res2_1);
+                        global_cmd_count++;
+                        Array.Resize<Hashtable>(ref res1, global_cmd_count);
 
                         res2 = new Hashtable();
 
@@ -3871,7 +3827,7 @@ namespace PRIDALIN.JalviRel
                         else
                             res2.Add("value100", "0");
 
-                        res1[res2_1 - 1] = res2;
+                        res1[global_cmd_count - 1] = res2;
                     }
                 }
                 myDevicesCommands = res1;
@@ -3957,7 +3913,7 @@ namespace PRIDALIN.JalviRel
                 byte jmpls_flags_p6 = Convert.ToByte(GetIniFileString(INIfileName, "REG parameters", "byJumerlessP6Flags", "104"));
                 byte jmpls_flags_p6_part;
 
-                jmpls_flags_p6_part = (byte)((byte)(jmpls_flags_p6 & (byte)0x1));
+                jmpls_flags_p6_part = (byte)(jmpls_flags_p6 & (byte)0x1);
                 myBoardParams.Add("com1__cts_inverted", jmpls_flags_p6_part.ToString());
 
                 jmpls_flags_p6_part = (byte)(((byte)(jmpls_flags_p6 & (byte)(0x1 << 3))) >> 3);
@@ -4015,15 +3971,15 @@ namespace PRIDALIN.JalviRel
                         // For 103 the last part is dropped and the remaining two are swapped. For
                         // example, "1/2/3" becomes "2/1".
                         tmp_str = tmp_str.Substring(0, tmp_str.LastIndexOf("/"));
-                        string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        tmp_str = tmp_str1s[1] + "/" + tmp_str1s[0];
+                        string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        tmp_str = addr_parts[1] + "/" + addr_parts[0];
                         res2.Add("address", tmp_str);
                     }
                     else
                     {
                         tmp_str = GetIniFileString(INIfileName, "Converter errors", "IECIA" + Convert.ToString(15 + res1_counter), "");
-                        string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        tmp_str = tmp_str1s[2] + "/" + tmp_str1s[1] + "/" + tmp_str1s[0];
+                        string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        tmp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                         res2.Add("address", tmp_str);
                     }
 
@@ -4038,16 +3994,16 @@ namespace PRIDALIN.JalviRel
                 {
                     tmp_str = GetIniFileString(INIfileName, "Converter errors", "IECIA" + Convert.ToString(32), "");
                     tmp_str = tmp_str.Substring(0, tmp_str.LastIndexOf("/"));
-                    string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    tmp_str = tmp_str1s[1] + "/" + tmp_str1s[0];
+                    string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                    tmp_str = addr_parts[1] + "/" + addr_parts[0];
                     res2.Add("address", tmp_str);
                     res1[1] = res2;
                 }
                 else
                 {
                     tmp_str = GetIniFileString(INIfileName, "Converter errors", "IECIA" + Convert.ToString(32), "");
-                    string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    tmp_str = tmp_str1s[2] + "/" + tmp_str1s[1] + "/" + tmp_str1s[0];
+                    string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                    tmp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                     res2.Add("address", tmp_str);
                     res1[8] = res2;
                 }
@@ -4171,8 +4127,8 @@ namespace PRIDALIN.JalviRel
                     //! ioa multi
                     tmp_str = GetIniFileString(INIfileName, "IEC parameters", "abMulti", "");
                     tmp_str = tmp_str.Substring(0, tmp_str.LastIndexOf("/"));
-                    string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    tmp_str = tmp_str1s[1] + "/" + tmp_str1s[0];
+                    string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                    tmp_str = addr_parts[1] + "/" + addr_parts[0];
                     ((Hashtable)myProtocolsParams[myProtocols[0]]).Add("ioa_multi", tmp_str);
                 }
 
@@ -4211,8 +4167,8 @@ namespace PRIDALIN.JalviRel
                 if (iec_prot_ver == "101" || iec_prot_ver == "102")
                 {
                     tmp_str = GetIniFileString(INIfileName, "IEC parameters", "abMulti", "");
-                    string[] tmp_str1s = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                    tmp_str = tmp_str1s[2] + "/" + tmp_str1s[1] + "/" + tmp_str1s[0];
+                    string[] addr_parts = tmp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                    tmp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                     ((Hashtable)myProtocolsParams[myProtocols[0]]).Add("ioa_multi", tmp_str);
 
                     ((Hashtable)myProtocolsParams[myProtocols[0]]).Add("link_adr_size", GetIniFileString(INIfileName, "IEC parameters", "byLinkAddressSize", "2"));
@@ -4425,20 +4381,20 @@ namespace PRIDALIN.JalviRel
                 string all_content = File.ReadAllText(INIfileName);
                 all_content = all_content.Remove(0, all_content.IndexOf("[REG Devices]"));
 
-                string[] devices_test = new string[nr_of_devices];
-                string[] devices_test2 = new string[nr_of_devices];
-                string[] devices_test3 = new string[nr_of_devices];
+                string[] device_ids = new string[nr_of_devices];
+                string[] device_prefixes = new string[nr_of_devices];
+                string[] duplicate_ids = new string[nr_of_devices];
 
                 for (int i = 0; i < nr_of_devices; i++)
                 {
                     temp_str = GetIniFileString(INIfileName, "REG Devices", "acDeviceId" + i.ToString(), "");
                     temp_str = temp_str.TrimStart('>');
                     temp_str = temp_str.TrimEnd('<');
-                    devices_test[i] = temp_str;
-                    devices_test[i] = devices_test[i].TrimStart(' ');
-                    devices_test[i] = devices_test[i].TrimEnd(' ');
-                    devices_test2[i] = devices_test[i];
-                    devices_test3[i] = devices_test[i];
+                    device_ids[i] = temp_str;
+                    device_ids[i] = device_ids[i].TrimStart(' ');
+                    device_ids[i] = device_ids[i].TrimEnd(' ');
+                    device_prefixes[i] = device_ids[i];
+                    duplicate_ids[i] = device_ids[i];
 
                     myDevices[i] = temp_str;
 
@@ -4473,8 +4429,8 @@ namespace PRIDALIN.JalviRel
                             {
                                 temp_str = GetIniFileString(INIfileName, "DataPoints", "IEC101IA" + i.ToString() + dp_index.ToString(), "");
                                 temp_str = temp_str.Substring(0, temp_str.LastIndexOf("/"));
-                                string[] temp_str1s1 = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                                temp_str = temp_str1s1[1] + "/" + temp_str1s1[0];
+                                string[] addr_parts = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                                temp_str = addr_parts[1] + "/" + addr_parts[0];
                                 res2.Add("ioa", temp_str);
 
                                 // For 103 the default 40950000 gives 4095. For the others,
@@ -4484,8 +4440,8 @@ namespace PRIDALIN.JalviRel
                             else
                             {
                                 temp_str = GetIniFileString(INIfileName, "DataPoints", "IEC101IA" + i.ToString() + dp_index.ToString(), "");
-                                string[] temp_str1s1 = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                                temp_str = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
+                                string[] addr_parts = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                                temp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                                 res2.Add("ioa", temp_str);
 
                                 res2.Add("max", (Convert.ToInt32(GetIniFileString(INIfileName, "DataPoints", "maxValue" + i.ToString() + dp_index.ToString(), "327670000")) / 10000));
@@ -4520,7 +4476,7 @@ namespace PRIDALIN.JalviRel
                     myDevicesDatapoints[myDevices[i] + i.ToString()] = res1;
 
                     res1 = new Hashtable[0];
-                    int res1_1cmds = 0;
+                    int device_cmd_count = 0;
 
                     for (int a = 0; a < nr_of_cmds; a++)
                     {
@@ -4531,13 +4487,13 @@ namespace PRIDALIN.JalviRel
                         // DNP converter.
                         if (iec_prot_ver != "103")
                         {
-                            if (tmp_str.StartsWith(devices_test2[i]))
+                            if (tmp_str.StartsWith(device_prefixes[i]))
                             {
                                 if (i != 0)
                                 {
                                     for (int ii = 0; ii < i; ii++)
                                     {
-                                        if (devices_test3[ii] == devices_test3[i])
+                                        if (duplicate_ids[ii] == duplicate_ids[i])
                                         {
                                             cmd_break = true;
                                             break;
@@ -4549,20 +4505,20 @@ namespace PRIDALIN.JalviRel
                                 {
                                     res2 = new Hashtable();
 
-                                    res1_1cmds++;
-                                    Array.Resize<Hashtable>(ref res1, res1_1cmds);
+                                    device_cmd_count++;
+                                    Array.Resize<Hashtable>(ref res1, device_cmd_count);
 
                                     res2.Add("descr", GetIniFileString(INIfileName, "REG Commands", "Description" + a.ToString(), ""));
 
                                     res2.Add("control_code", GetIniFileString(INIfileName, "REG Commands", "eSelOpType" + a.ToString(), ""));// SetOpType
                                     res2.Add("scale_exp", Convert.ToString((sbyte)Convert.ToByte(GetIniFileString(INIfileName, "REG Commands", "cScale" + a.ToString(), "1"))));
 
-                                    tmp_str = tmp_str.Substring(devices_test2[i].Length, tmp_str.Length - devices_test2[i].Length);
+                                    tmp_str = tmp_str.Substring(device_prefixes[i].Length, tmp_str.Length - device_prefixes[i].Length);
                                     res2.Add("command_str", tmp_str);
 
                                     temp_str = GetIniFileString(INIfileName, "REG Commands", "IEC101IA" + a.ToString(), "");
-                                    string[] temp_str1s1 = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                                    temp_str = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
+                                    string[] addr_parts = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                                    temp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                                     res2.Add("ioa", temp_str);
 
                                     if ((string)res2["control_code"] == "48")
@@ -4576,7 +4532,7 @@ namespace PRIDALIN.JalviRel
                                     else
                                         res2.Add("value100", "0");
 
-                                    res1[res1_1cmds - 1] = res2;
+                                    res1[device_cmd_count - 1] = res2;
                                 }
                             }
                         }
@@ -4584,8 +4540,8 @@ namespace PRIDALIN.JalviRel
                         {
                             res2 = new Hashtable();
 
-                            res1_1cmds++;
-                            Array.Resize<Hashtable>(ref res1, res1_1cmds);
+                            device_cmd_count++;
+                            Array.Resize<Hashtable>(ref res1, device_cmd_count);
 
                             res2.Add("descr", GetIniFileString(INIfileName, "REG Commands", "Description" + a.ToString(), ""));
 
@@ -4595,11 +4551,11 @@ namespace PRIDALIN.JalviRel
 
                             temp_str = GetIniFileString(INIfileName, "REG Commands", "IEC101IA" + a.ToString(), "");
                             temp_str = temp_str.Substring(0, temp_str.LastIndexOf("/"));
-                            string[] temp_str1s1 = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                            temp_str = temp_str1s1[1] + "/" + temp_str1s1[0];
+                            string[] addr_parts = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                            temp_str = addr_parts[1] + "/" + addr_parts[0];
                             res2.Add("ioa", temp_str);
 
-                            res1[res1_1cmds - 1] = res2;
+                            res1[device_cmd_count - 1] = res2;
                         }
                     }
                     myDevicesCollatedCommands[myDevices[i] + i.ToString()] = res1;
@@ -4626,13 +4582,13 @@ namespace PRIDALIN.JalviRel
                         if (iec_prot_ver == "103")
                         {
                             ioa_from_reg = ioa_from_reg.Substring(0, ioa_from_reg.LastIndexOf("/"));
-                            string[] temp_str1s1 = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                            ioa_from_reg = temp_str1s1[1] + "/" + temp_str1s1[0];
+                            string[] addr_parts = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                            ioa_from_reg = addr_parts[1] + "/" + addr_parts[0];
                         }
                         else
                         {
-                            string[] temp_str1s1 = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                            ioa_from_reg = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
+                            string[] addr_parts = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                            ioa_from_reg = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                         }
 
                         res2.Add("address", ioa_from_reg);
@@ -4653,13 +4609,13 @@ namespace PRIDALIN.JalviRel
                     if (iec_prot_ver == "103")
                     {
                         ioa_from_reg = ioa_from_reg.Substring(0, ioa_from_reg.LastIndexOf("/"));
-                        string[] temp_str1s1 = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        ioa_from_reg = temp_str1s1[1] + "/" + temp_str1s1[0];
+                        string[] addr_parts = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        ioa_from_reg = addr_parts[1] + "/" + addr_parts[0];
                     }
                     else
                     {
-                        string[] temp_str1s1 = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        ioa_from_reg = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
+                        string[] addr_parts = ioa_from_reg.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        ioa_from_reg = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                     }
 
                     res2.Add("address", ioa_from_reg);
@@ -4671,16 +4627,16 @@ namespace PRIDALIN.JalviRel
                 // devices globals
                 res1 = new Hashtable[0];
 
-                int res2_1 = 0;
+                int global_cmd_count = 0;
 
                 for (int i = 0; i < nr_of_cmds; i++)
                 {
                     bool include_cmd = false;
 
-                    for (int ii = 0; ii < devices_test.Length; ii++)
+                    for (int ii = 0; ii < device_ids.Length; ii++)
                     {
                         tmp_str = GetIniFileString(INIfileName, "REG Commands", "pszRegCmd" + i.ToString(), "");
-                        if (tmp_str.StartsWith(devices_test[ii]))
+                        if (tmp_str.StartsWith(device_ids[ii]))
                         {
                             include_cmd = true;
                             break;
@@ -4693,8 +4649,8 @@ namespace PRIDALIN.JalviRel
                         // already given to each device.
                         if (iec_prot_ver != "103")
                         {
-                            res2_1++;
-                            Array.Resize<Hashtable>(ref res1, res2_1);
+                            global_cmd_count++;
+                            Array.Resize<Hashtable>(ref res1, global_cmd_count);
 
                             res2 = new Hashtable();
 
@@ -4705,8 +4661,8 @@ namespace PRIDALIN.JalviRel
                             res2.Add("command_str", GetIniFileString(INIfileName, "REG Commands", "pszRegCmd" + i.ToString(), ""));
 
                             temp_str = GetIniFileString(INIfileName, "REG Commands", "IEC101IA" + i.ToString(), "");
-                            string[] temp_str1s1 = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                            temp_str = temp_str1s1[2] + "/" + temp_str1s1[1] + "/" + temp_str1s1[0];
+                            string[] addr_parts = temp_str.Split(new char[1] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                            temp_str = addr_parts[2] + "/" + addr_parts[1] + "/" + addr_parts[0];
                             res2.Add("ioa", temp_str);
 
                             if ((string)res2["control_code"] == "48")
@@ -4720,7 +4676,7 @@ namespace PRIDALIN.JalviRel
                             else
                                 res2.Add("value100", "0");
                             
-                            res1[res2_1 - 1] = res2;
+                            res1[global_cmd_count - 1] = res2;
                         }
                     }
                 }
