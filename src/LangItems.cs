@@ -15,7 +15,7 @@ namespace PRIDALIN.JalviRel
 
     /// <summary>
     /// Texts of one language by id, read from ../data/lang/lang_&lt;langid&gt;.xml, the file in
-    /// which the workbook jobs look up their description ids too.
+    /// which the workbook export and compare look up their description ids too.
     /// </summary>
     public class LangItems : Dictionary<uint, LangItem>
     {

@@ -55,7 +55,7 @@ namespace PRIDALIN.JalviRel
             {
                 lock (lock_status_event) statusChangedHandlers += value;
                 // The constructor raises its status before any handler can be added: so that its
-                // error reaches the caller, a job in error hands it on to each handler added.
+                // error reaches the caller, a compare in error hands it on to each handler added.
                 if (status != null && status.Status == e_process_status.error)
                     value(source_task, new TaskStatusEventArgs(source_task, e_process_status.error, status.Description));
             }
@@ -133,8 +133,7 @@ namespace PRIDALIN.JalviRel
                     styleSubHead.BorderBottom = XLLineStyleEnum.Medium;
 
                 XmlDocument doc = new XmlDocument();
-                string fname = "../data/lang/lang_" + Texts.langid + ".xml";
-                using (XmlTextReader r = new XmlTextReader(fname))
+                                using (XmlTextReader r = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
                 {
                     // With no XmlResolver, the language file does not fetch external DTDs or entities.
                     r.XmlResolver = null;
@@ -217,7 +216,7 @@ namespace PRIDALIN.JalviRel
         public bool Compare(string headers)
         {
             string software;
-            int key, poll_type;
+            int i_dev, poll_type;
             string[] result;
 
             try
@@ -365,12 +364,12 @@ namespace PRIDALIN.JalviRel
                 {
                     result = CompareArrays("PMUs", myXMLSource.PMUs, myXMLTarget.PMUs);
 
-                    foreach (string ids in myXMLSource.PMUs ?? new string[0])
+                    foreach (string pmu in myXMLSource.PMUs ?? new string[0])
                     {
-                        if (Array.Exists(result, delegate(string s) { return s == ids; })) continue;
+                        if (Array.Exists(result, delegate(string s) { return s == pmu; })) continue;
 
-                        if (myXMLSource.PMUsParams != null && myXMLTarget.PMUsParams != null && myXMLSource.PMUsParams[ids] != null && myXMLTarget.PMUsParams[ids] != null)
-                            if (!CompareAttributes("PMU " + ids.Trim() + " params", (Hashtable)myXMLSource.PMUsParams[ids], (Hashtable)myXMLTarget.PMUsParams[ids], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.PMUsParams["101"]))
+                        if (myXMLSource.PMUsParams != null && myXMLTarget.PMUsParams != null && myXMLSource.PMUsParams[pmu] != null && myXMLTarget.PMUsParams[pmu] != null)
+                            if (!CompareAttributes("PMU " + pmu.Trim() + " params", (Hashtable)myXMLSource.PMUsParams[pmu], (Hashtable)myXMLTarget.PMUsParams[pmu], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.PMUsParams["101"]))
                                 return false;
                     }
                 }
@@ -382,21 +381,21 @@ namespace PRIDALIN.JalviRel
 
                     result = CompareArrays("Devices", myXMLSource.Devices, myXMLTarget.Devices);
 
-                    // key is the position of the device in the source device list. Each per-device
+                    // i_dev is the position of the device in the source device list. Each per-device
                     // table is looked up as id + position in its own file, so the first device "A:"
-                    // is found as "A:0". key is incremented even for devices that are skipped, so a
+                    // is found as "A:0". i_dev is incremented even for devices that are skipped, so a
                     // device that exists only in the source still uses up its index.
-                    key = 0;
+                    i_dev = 0;
 
-                    foreach (string ids in myXMLSource.Devices)
+                    foreach (string device in myXMLSource.Devices)
                     {
-                        // A skipped device advances key too, so later devices keep their index.
-                        if (Array.Exists(result, delegate(string s) { return s == ids; })) { key++; continue; }
-                        string target_key = ids + Array.IndexOf(myXMLTarget.Devices, ids).ToString();
+                        // A skipped device advances i_dev too, so later devices keep their index.
+                        if (Array.Exists(result, delegate(string s) { return s == device; })) { i_dev++; continue; }
+                        string target_key = device + Array.IndexOf(myXMLTarget.Devices, device).ToString();
 
                         poll_type = -1;
 
-                        if (myXMLSource.DevicesParams != null && myXMLTarget.DevicesParams != null && myXMLSource.DevicesParams[ids + key.ToString()] != null)
+                        if (myXMLSource.DevicesParams != null && myXMLTarget.DevicesParams != null && myXMLSource.DevicesParams[device + i_dev.ToString()] != null)
                         {
                             // poll_type is read only on TK400/TK517/TK509 boards. A missing or
                             // non-numeric value leaves it at -1.
@@ -404,26 +403,26 @@ namespace PRIDALIN.JalviRel
                             {
                                 try
                                 {
-                                    poll_type = Convert.ToInt32(((Hashtable)myXMLSource.DevicesParams[ids + key.ToString()])["poll_type"]);
+                                    poll_type = Convert.ToInt32(((Hashtable)myXMLSource.DevicesParams[device + i_dev.ToString()])["poll_type"]);
                                 }
                                 catch { }
                             }
 
                             if (myXMLTarget.DevicesParams[target_key] != null)
-                                if (!CompareAttributes(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " params", (Hashtable)myXMLSource.DevicesParams[ids + key.ToString()], (Hashtable)myXMLTarget.DevicesParams[target_key], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.DevicesParams["A:0"])) return false;
+                                if (!CompareAttributes(Convert.ToString(i_dev + 1) + ". device " + device.Replace(":", "").Trim() + " params", (Hashtable)myXMLSource.DevicesParams[device + i_dev.ToString()], (Hashtable)myXMLTarget.DevicesParams[target_key], (myXMLtexts == null) ? null : (Hashtable)myXMLtexts.DevicesParams["A:0"])) return false;
                         }
 
-                        if (myXMLSource.DevicesDatapoints != null && myXMLTarget.DevicesDatapoints != null && myXMLSource.DevicesDatapoints[ids + key.ToString()] != null && myXMLTarget.DevicesDatapoints[target_key] != null)
-                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " indications", (Hashtable[])myXMLSource.DevicesDatapoints[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesDatapoints[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesDatapoints["A:0"], (keys_datapoints[software] != null ? keys_datapoints[software].ToString() : ""), poll_type)) return false;
+                        if (myXMLSource.DevicesDatapoints != null && myXMLTarget.DevicesDatapoints != null && myXMLSource.DevicesDatapoints[device + i_dev.ToString()] != null && myXMLTarget.DevicesDatapoints[target_key] != null)
+                            if (!CompareTables(Convert.ToString(i_dev + 1) + ". device " + device.Replace(":", "").Trim() + " indications", (Hashtable[])myXMLSource.DevicesDatapoints[device + i_dev.ToString()], (Hashtable[])myXMLTarget.DevicesDatapoints[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesDatapoints["A:0"], (keys_datapoints[software] != null ? keys_datapoints[software].ToString() : ""), poll_type)) return false;
 
-                        if (myXMLSource.DevicesCollatedCommands != null && myXMLTarget.DevicesCollatedCommands != null && myXMLSource.DevicesCollatedCommands[ids + key.ToString()] != null && myXMLTarget.DevicesCollatedCommands[target_key] != null)
-                            if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " commands", (Hashtable[])myXMLSource.DevicesCollatedCommands[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesCollatedCommands[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesCollatedCommands["A:0"], (keys_commands[software] != null ? keys_commands[software].ToString() : ""))) return false;
+                        if (myXMLSource.DevicesCollatedCommands != null && myXMLTarget.DevicesCollatedCommands != null && myXMLSource.DevicesCollatedCommands[device + i_dev.ToString()] != null && myXMLTarget.DevicesCollatedCommands[target_key] != null)
+                            if (!CompareTables(Convert.ToString(i_dev + 1) + ". device " + device.Replace(":", "").Trim() + " commands", (Hashtable[])myXMLSource.DevicesCollatedCommands[device + i_dev.ToString()], (Hashtable[])myXMLTarget.DevicesCollatedCommands[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesCollatedCommands["A:0"], (keys_commands[software] != null ? keys_commands[software].ToString() : ""))) return false;
 
-                        if (myXMLSource.DevicesErrors != null && myXMLTarget.DevicesErrors != null && myXMLSource.DevicesErrors[ids + key.ToString()] != null && myXMLTarget.DevicesErrors[target_key] != null)
+                        if (myXMLSource.DevicesErrors != null && myXMLTarget.DevicesErrors != null && myXMLSource.DevicesErrors[device + i_dev.ToString()] != null && myXMLTarget.DevicesErrors[target_key] != null)
 
                             if ((myXMLSource.Board["type"].ToString() == "TK860" || myXMLSource.Board["type"].ToString() == "TK885" || myXMLSource.Board["type"].ToString() == "TK885-1" || myXMLSource.Board["type"].ToString() == "TK8xx") && myXMLSource.Software["application"].ToString() == "IEC103")
                             {
-                                if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " faults", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_faults[software] != null ? keys_faults[software].ToString() : ""))) return false;
+                                if (!CompareTables(Convert.ToString(i_dev + 1) + ". device " + device.Replace(":", "").Trim() + " faults", (Hashtable[])myXMLSource.DevicesErrors[device + i_dev.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_faults[software] != null ? keys_faults[software].ToString() : ""))) return false;
                             }
                             else
                             {
@@ -431,10 +430,10 @@ namespace PRIDALIN.JalviRel
                                 // only when poll_type is 0 and the application is not DNP3.
                                 // Otherwise it is not compared at all.
                                 if ((myXMLSource.Board["type"].ToString() == "TK400" || myXMLSource.Board["type"].ToString() == "TK517" || myXMLSource.Board["type"].ToString() == "TK509") && myXMLSource.Software["application"].ToString() != "DNP3" && poll_type == 0)
-                                    if (!CompareTables(Convert.ToString(key + 1) + ". device " + ids.Replace(":", "").Trim() + " status", (Hashtable[])myXMLSource.DevicesErrors[ids + key.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_status[software] != null ? keys_status[software].ToString() : ""))) return false;
+                                    if (!CompareTables(Convert.ToString(i_dev + 1) + ". device " + device.Replace(":", "").Trim() + " status", (Hashtable[])myXMLSource.DevicesErrors[device + i_dev.ToString()], (Hashtable[])myXMLTarget.DevicesErrors[target_key], (myXMLtexts == null) ? null : (Hashtable[])myXMLtexts.DevicesErrors["A:0"], (keys_status[software] != null ? keys_status[software].ToString() : ""))) return false;
                             }
 
-                        key++;
+                        i_dev++;
                     }
                 }
 

@@ -23,30 +23,30 @@ namespace PRIDALIN.JalviRel
                 // The handler is added with a compare-and-swap loop that retries until no other
                 // thread has changed the list in the meantime, so adding from several threads is
                 // atomic without a lock.
-                OnStatusChanged c_status = statusChangedHandlers;
-                OnStatusChanged cc_status;
+                OnStatusChanged current = statusChangedHandlers;
+                OnStatusChanged expected;
                 do
                     {
-                    cc_status = c_status;
-                    OnStatusChanged c_status2 = (OnStatusChanged)System.Delegate.Combine(cc_status, value);
-                    c_status = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, c_status2, cc_status);
-                    } while (c_status != cc_status);
+                    expected = current;
+                    OnStatusChanged updated = (OnStatusChanged)System.Delegate.Combine(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, updated, expected);
+                    } while (current != expected);
                 // The constructor raises its status before any handler can be added: so that its
-                // error reaches the caller, a job in error hands it on to each handler added.
+                // error reaches the caller, an export in error hands it on to each handler added.
                 if (status != null && status.Status == e_process_status.error)
                     value(source_task, new TaskStatusEventArgs(source_task, e_process_status.error, status.Description));
                 }
             remove
                 {
-                OnStatusChanged c_status = statusChangedHandlers;
-                OnStatusChanged cc_status;
+                OnStatusChanged current = statusChangedHandlers;
+                OnStatusChanged expected;
                 do
                     {
-                    cc_status = c_status;
+                    expected = current;
                     // Removal uses the same retry loop as add.
-                    OnStatusChanged c_status2 = (OnStatusChanged)System.Delegate.Remove(cc_status, value);
-                    c_status = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, c_status2, cc_status);
-                    } while (c_status != cc_status);
+                    OnStatusChanged updated = (OnStatusChanged)System.Delegate.Remove(expected, value);
+                    current = System.Threading.Interlocked.CompareExchange(ref statusChangedHandlers, updated, expected);
+                    } while (current != expected);
                 }
             }
         private object lock_status_event = new Object();
@@ -137,8 +137,7 @@ namespace PRIDALIN.JalviRel
                     XmlDocument xmlLang = new XmlDocument();
                     // Description ids in the texts file are looked up by "@id" in this language
                     // file through xmlRoot.
-                    string xml_path = "../data/lang/lang_" + Texts.langid + ".xml";
-                    using (XmlTextReader reader = new XmlTextReader(xml_path))
+                                        using (XmlTextReader reader = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
                         xmlLang.Load(reader);
                     xmlRoot = xmlLang.DocumentElement;
                     }
@@ -968,18 +967,18 @@ namespace PRIDALIN.JalviRel
                 XLCell xlsCell;
 
                 int row = 0;
-                foreach (string adapt in source)
+                foreach (string entry in source)
                     {
                     xlsCell = xlsSheet[row++, 0];
                     // The "Devices" sheet entries get a 1-based number prefix, e.g. "1. A:".
                     // ImportSheetAsStringArray strips it again.
                     if (sheet_name == "Devices")
                         {
-                        xlsCell.Value = Convert.ToString(row) + ". " + adapt;
+                        xlsCell.Value = Convert.ToString(row) + ". " + entry;
                         }
                     else
                         {
-                        xlsCell.Value = adapt;
+                        xlsCell.Value = entry;
                         }
                     xlsCell.Style = styleCell;
                     }

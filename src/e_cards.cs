@@ -1,8 +1,8 @@
 namespace PRIDALIN.JalviRel
 {
     /// <summary>
-    /// Board types. Each step of a job names a board in its own way; the names of one board share
-    /// one value, so one card value serves every step.
+    /// Board types. Each step of a conversion, transfer or export names a board in its own way;
+    /// the names of one board share one value, so one card value serves every step.
     /// </summary>
     public enum e_cards
     {

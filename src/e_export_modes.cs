@@ -2,7 +2,7 @@ namespace PRIDALIN.JalviRel
 {
     /// <summary>
     /// What a workbook export or a partial XML holds; the export_* names are those of the workbook
-    /// job.
+    /// export.
     /// </summary>
     public enum e_export_modes
     {
