@@ -19,8 +19,7 @@ namespace PRIDALIN.JalviRel
             string[] lines = System.IO.File.ReadAllLines(iniFile);
             // A section header is any whole line that starts with "[" and ends with "]"; a line
             // with leading spaces is not a header.
-            List<string> res_categories = new List<string>(lines).FindAll(x => x.StartsWith("[") && x.EndsWith("]"));
-            return res_categories;
+            return new List<string>(lines).FindAll(x => x.StartsWith("[") && x.EndsWith("]"));
         }
 
         private Dictionary<string, PRM_RowValue> GetKeysAndValues(string iniFile, string category)
@@ -120,7 +119,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
             {
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
-                throw new ApplicationException(((Dictionary<uint, LangItem>)Texts)[103].Value, ex);
+                throw new ApplicationException(Texts[103].Value, ex);
             }
         }
 
@@ -142,7 +141,7 @@ namespace PRIDALIN.JalviRel
                 }
 
                 if (!File.Exists(path))
-                    throw new ArgumentException(((Dictionary<uint, LangItem>)Texts)[102].Value, path);
+                    throw new ArgumentException(Texts[102].Value, path);
                 iniFile = path;
 
                 // The file is read once here and again for every section; the number of reads
@@ -163,7 +162,7 @@ namespace PRIDALIN.JalviRel
             catch (Exception ex)
             {
                 log.Write(System.Reflection.MethodBase.GetCurrentMethod().Name + " >> " + ex.Message, Log.eCategory.Error);
-                throw new ApplicationException(((Dictionary<uint, LangItem>)Texts)[103].Value, ex);
+                throw new ApplicationException(Texts[103].Value, ex);
             }
         }
 
@@ -240,7 +239,7 @@ namespace PRIDALIN.JalviRel
             try
             {
                 if (!File.Exists(path))
-                    throw new ArgumentException(((Dictionary<uint, LangItem>)Texts)[102].Value, path);
+                    throw new ArgumentException(Texts[102].Value, path);
                 iniFile = path;
                 FullFile = new Dictionary<string, Dictionary<string, PRM_RowValue>>();
 
@@ -289,8 +288,7 @@ namespace PRIDALIN.JalviRel
 
                 // UTF-8 without a byte order mark, so the first line starts directly with the
                 // header.
-                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding(false);
-                sw = new StreamWriter(path, false, encoding);
+                sw = new StreamWriter(path, false, new System.Text.UTF8Encoding(false));
                 foreach (KeyValuePair<string, Dictionary<string, PRM_RowValue>> category in FullFile)
                 {
                     sw.WriteLine(category.Key);

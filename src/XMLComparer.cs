@@ -133,7 +133,7 @@ namespace PRIDALIN.JalviRel
                     styleSubHead.BorderBottom = XLLineStyleEnum.Medium;
 
                 XmlDocument doc = new XmlDocument();
-                                using (XmlTextReader r = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
+                using (XmlTextReader r = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
                 {
                     // With no XmlResolver, the language file does not fetch external DTDs or entities.
                     r.XmlResolver = null;

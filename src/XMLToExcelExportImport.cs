@@ -137,7 +137,7 @@ namespace PRIDALIN.JalviRel
                     XmlDocument xmlLang = new XmlDocument();
                     // Description ids in the texts file are looked up by "@id" in this language
                     // file through xmlRoot.
-                                        using (XmlTextReader reader = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
+                    using (XmlTextReader reader = new XmlTextReader("../data/lang/lang_" + Texts.langid + ".xml"))
                         xmlLang.Load(reader);
                     xmlRoot = xmlLang.DocumentElement;
                     }

@@ -196,7 +196,7 @@ namespace PRIDALIN.JalviRel.Tests
             Assert.StartsWith(Helpers.Texts[111].Value, events[1].Description);
         }
 
-        // The slips of the jobs' rules and error paths follow.
+        // The rules and error paths that the jobs rest on follow.
 
         [Fact]
         public void ExportWritesEveryValueUnderTheHeaderOfItsKey()
