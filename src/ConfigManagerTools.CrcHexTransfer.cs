@@ -247,8 +247,6 @@ namespace PRIDALIN.JalviRel
                 UInt32 D;
                 string S;
                 byte[] b;
-                byte by;
-                char c;
                 byte[] by1;
 
                 switch (Convert.ToString(ParameterValue.GetType().Name))
@@ -263,18 +261,16 @@ namespace PRIDALIN.JalviRel
                         b = ((byte[])ParameterValue);
                         foreach (byte b1 in b)
                         {
-                            by = b1;
-                            this.bDataArray[this.wCRCIndex++] = by;
+                            this.bDataArray[this.wCRCIndex++] = b1;
                         }
                         break;
                     case "String":
                         S = Convert.ToString(ParameterValue);
                         foreach (char c1 in S)
                         {
-                            c = c1;
                             // Each char is truncated to its low byte, so only characters up to
                             // U+00FF survive unchanged.
-                            this.bDataArray[this.wCRCIndex++] = (byte)c;
+                            this.bDataArray[this.wCRCIndex++] = (byte)c1;
                         }
 
                         break;
@@ -314,7 +310,7 @@ namespace PRIDALIN.JalviRel
                         Array.Copy(by1, 0, this.bDataArray, this.wCRCIndex, 4);
                         // Single values advance the index by 4 bytes, in the order
                         // ConvertSingleToBytes returns them.
-                        this.wCRCIndex = (UInt16)(this.wCRCIndex + (UInt16)4);
+                        this.wCRCIndex = (UInt16)(this.wCRCIndex + 4);
                         break;
 
                 }
@@ -333,22 +329,22 @@ namespace PRIDALIN.JalviRel
         /// </summary>
         private ushort GetCRC()
         {
-            byte LSBsed;
-            ushort wCRCWord = 0;
+            byte LSBset;
+            ushort wByteIndex = 0;
 
             // prechad sa celym blokom od zaciatku
-            for (wCRCWord = 0; wCRCWord < this.wCRCIndex; wCRCWord++)
+            for (wByteIndex = 0; wByteIndex < this.wCRCIndex; wByteIndex++)
             {
                 // Reflected CRC-16 with polynomial 0xA001, shifting right and XOR-ing the
                 // polynomial when the bit shifted out is 1. The result depends on wCRC having been
                 // reset by InitCRC before this call, because wCRC is updated in place.
-                wCRC ^= bDataArray[wCRCWord];      //'vyxoruj so spodnym bitom
+                wCRC ^= bDataArray[wByteIndex];      //'vyxoruj so spodnym bitom
 
                 for (byte i = 1; i <= 8; i++)     //' prechadzaj po 8 bitoch
                 {
-                    LSBsed = Convert.ToByte(this.wCRC & 1);  // testuj spodny bit
+                    LSBset = Convert.ToByte(this.wCRC & 1);  // testuj spodny bit
                     this.wCRC = Convert.ToUInt16(this.wCRC >> 1);  //  posun o 1 bit vpravo
-                    if (LSBsed == 1)            // spodny bit mal jednotku
+                    if (LSBset == 1)            // spodny bit mal jednotku
                         this.wCRC = Convert.ToUInt16(this.wCRC ^ this.wPolynom);   //'vyxoruj CRC s polynomom
                 }
             }
@@ -407,7 +403,7 @@ namespace PRIDALIN.JalviRel
                 }
                 else
                 {
-                    RecordAddressBlockOffset = (uint)(16);
+                    RecordAddressBlockOffset = 16;
                     Record = ":10";
                     //doplnime do usekvenovaneho bloku FF  
                     ushort n = Convert.ToUInt16(ArrayLength - Index);
@@ -438,7 +434,7 @@ namespace PRIDALIN.JalviRel
                 // plus data; the record's bytes then add up to zero modulo 256. Example: sum 0x1F4
                 // gives low byte 0xF4, and 1 + ~0xF4 ends in 0x0C. Only the last two hex digits
                 // are kept.
-                DataSum = 1 + (uint)(~(DataSum & 0xFF));
+                DataSum = 1 + ~(DataSum & 0xFF);
                 HexDigit = "0" + Convert.ToString(DataSum, 16).ToUpper();
                 Record = Record + HexDigit.Substring(HexDigit.Length - 2, 2) + "\r\n";
 
@@ -485,7 +481,7 @@ namespace PRIDALIN.JalviRel
             string StartAddressString = "";
             string EndAddressString = "";
 
-            int MaxCounter = 512;
+            int ChunkSize = 512;
 
             //nastavenia citania podla zariadenia
 
@@ -543,8 +539,7 @@ namespace PRIDALIN.JalviRel
 
             // Opens the unit's command channel before any ":upload" is sent. On failure the port
             // is closed and disposed here, so callers must not reuse it.
-            string cmd1 = "OPENCOM2\r\n";
-            b = Encoding.ASCII.GetBytes(cmd1);
+            b = Encoding.ASCII.GetBytes("OPENCOM2\r\n");
             try
             {
                 stream.Write(b, 0, b.Length);
@@ -574,10 +569,10 @@ namespace PRIDALIN.JalviRel
             for (int code_idx = 1; code_idx <= codes; code_idx++)
             {
 
-                // Reads in chunks of MaxCounter bytes with one extra pass for the remainder.
+                // Reads in chunks of ChunkSize bytes with one extra pass for the remainder.
                 // Example: DataLength 1300 gives two 512-byte chunks and one of 276; 1024 gives
                 // two chunks, and the extra pass breaks immediately.
-                int BlockCount = Convert.ToInt32(DataLength / MaxCounter);
+                int BlockCount = Convert.ToInt32(DataLength / ChunkSize);
                 cFCB = "";
 
                 //posun kodu pre 2. block
@@ -586,12 +581,12 @@ namespace PRIDALIN.JalviRel
                 for (int counter = 0; counter <= BlockCount; counter++)
                 {
                     if (counter < BlockCount)
-                        iMaxSize = MaxCounter;
+                        iMaxSize = ChunkSize;
                     else
                     {
                         //nothing to read
-                        if (DataLength % MaxCounter == 0) break;
-                        iMaxSize = (int)(DataLength % MaxCounter);
+                        if (DataLength % ChunkSize == 0) break;
+                        iMaxSize = (int)(DataLength % ChunkSize);
                     }
 
                     switch (card_type)
@@ -601,15 +596,15 @@ namespace PRIDALIN.JalviRel
                             // The ADT9001/ADT9005 expect 4-digit addresses, so they are zero-padded
                             // and cut to the last four hex digits. ADT7441/ADT7533 take unpadded
                             // addresses.
-                            StartAddressString = "000" + Convert.ToString(StartAddress + counter * MaxCounter, 16).ToUpper();
+                            StartAddressString = "000" + Convert.ToString(StartAddress + counter * ChunkSize, 16).ToUpper();
                             StartAddressString = StartAddressString.Substring(StartAddressString.Length - 4);
-                            EndAddressString = "000" + Convert.ToString((StartAddress + iMaxSize) + counter * MaxCounter, 16).ToUpper();
+                            EndAddressString = "000" + Convert.ToString((StartAddress + iMaxSize) + counter * ChunkSize, 16).ToUpper();
                             EndAddressString = EndAddressString.Substring(EndAddressString.Length - 4);
                             break;
                         case e_cards.ADT7441:
                         case e_cards.ADT7533:
-                            StartAddressString = Convert.ToString(StartAddress + counter * MaxCounter, 16).ToUpper();
-                            EndAddressString = Convert.ToString((StartAddress + iMaxSize) + counter * MaxCounter, 16).ToUpper();
+                            StartAddressString = Convert.ToString(StartAddress + counter * ChunkSize, 16).ToUpper();
+                            EndAddressString = Convert.ToString((StartAddress + iMaxSize) + counter * ChunkSize, 16).ToUpper();
                             break;
                     } //switch
 
@@ -682,7 +677,7 @@ namespace PRIDALIN.JalviRel
                                     // extended address record including its CRLF, once per code
                                     // block at the front of the output, because each reply repeats
                                     // it.
-                                    cFCB = ReceivedData.Substring(0, 17);
+                                    cFCB = ReceivedData.Substring(0, block_line_length);
                                     //skopirovat na zaciatok strHexData
                                     strHexData = strHexData + cFCB;
                                 }
@@ -857,8 +852,7 @@ namespace PRIDALIN.JalviRel
                             length = data.Length % block_length;
                     }
 
-                    string y = data.Substring(i * block_length, length);
-                    wr.Write(y);
+                    wr.Write(data.Substring(i * block_length, length));
                     wr.Flush();
                     status.ProgressActual += length;
                 }
@@ -932,8 +926,7 @@ namespace PRIDALIN.JalviRel
             // LEN AK SKONCIL - po timeoute to nemusi byt aktualne
             if (p.HasExited)
             {
-                string myString = output.Result;
-                arpS = myString;
+                arpS = output.Result;
             }
             else
                 arpS = "";

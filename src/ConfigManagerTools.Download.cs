@@ -27,7 +27,7 @@ namespace PRIDALIN.JalviRel
 
             byte[] ReadBuffer = new byte[256];
 
-            int ConnectionTimeout = 512;
+            int BlockLength = 512;
             string download_string = "";
 
             this.comm_parameters = comm_parameters;
@@ -225,8 +225,8 @@ namespace PRIDALIN.JalviRel
                             CommParametersEthernet.msg_TK400_download, CommParametersEthernet.msg_TK400_ready, 5000))
                             throw new System.ApplicationException(Texts[310].Value);
 
-                        // Ethernet writes get a longer timeout than the serial default of 512.
-                        ConnectionTimeout = 10000;
+                        // Ethernet writes use larger write blocks than the serial default of 512.
+                        BlockLength = 10000;
                         break;
 
                     case e_comm_lines.Serial:
@@ -254,7 +254,7 @@ namespace PRIDALIN.JalviRel
                 status.Status = e_process_status.transfer_data;
                 status.Step += 1;
 
-                if (SendData(status, StreamInstance, ConnectionTimeout, download_string))
+                if (SendData(status, StreamInstance, BlockLength, download_string))
                 {
                     // When SendData returns false, the status is not set to completed, but the
                     // closing handshake or reset below still runs.
@@ -335,7 +335,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                int nBytes = mySocket.SendTo(message, EndPoint);
+                mySocket.SendTo(message, EndPoint);
             }
             catch (Exception ex)
             {
@@ -353,7 +353,7 @@ namespace PRIDALIN.JalviRel
         {
             bool returnValue = false;
             int length = -1;
-            EndPoint ConnectectedTo = new IPEndPoint(IPAddress.Any, 0);
+            EndPoint SenderEndPoint = new IPEndPoint(IPAddress.Any, 0);
             int StringLength = StringToCompare.Length;
             string stringMAC = "";
 
@@ -371,7 +371,7 @@ namespace PRIDALIN.JalviRel
                     {
                         // Receive errors, including the 1 s timeout, are ignored. The loop runs
                         // until about 4 s of total waiting have passed.
-                        length = rSocket.ReceiveFrom(message, ref ConnectectedTo);
+                        length = rSocket.ReceiveFrom(message, ref SenderEndPoint);
                     }
                     catch { }
 
@@ -541,14 +541,14 @@ namespace PRIDALIN.JalviRel
                 // is part of the checksum that is appended at the end.
                 InitCRC();
 
-                Byte[] myMAC = Encoding.ASCII.GetBytes("NBOOT&IP ");
-                Array.Resize(ref myMAC, myMAC.GetLength(0) + 6);
+                Byte[] NbootHeader = Encoding.ASCII.GetBytes("NBOOT&IP ");
+                Array.Resize(ref NbootHeader, NbootHeader.GetLength(0) + 6);
 
                 for (int i = 0; i < 6; i++)
                 {
                     // Takes the six MAC bytes from the 12 hex characters of the MAC text, so
                     // strMacAdr must be in that form without separators.
-                    myMAC[9 + i] = Convert.ToByte(strMacAdr.Substring(i * 2, 2), 16);
+                    NbootHeader[9 + i] = Convert.ToByte(strMacAdr.Substring(i * 2, 2), 16);
                 }
                 SaveParameter("NBOOT IP PARAMETERS");
 
@@ -590,7 +590,7 @@ namespace PRIDALIN.JalviRel
                 // still null here when no remote reset was requested, and Array.Resize then
                 // creates a new array.
                 Array.Resize(ref ResetCommand, (int)wCRCIndex + 15);
-                Array.Copy(myMAC, ResetCommand, 15);
+                Array.Copy(NbootHeader, ResetCommand, 15);
                 Array.Copy(bDataArray, 0, ResetCommand, 15, (int)wCRCIndex);
 
                 // Gives the unit time after its boot message before the IP parameters are
@@ -686,7 +686,7 @@ namespace PRIDALIN.JalviRel
         /// throws or returns true, so the bool result is always true. The read waits at most the
         /// timeout in milliseconds.
         /// </summary>
-        private bool HandShakingStep(Stream stream, string request, string respose, uint timeout)
+        private bool HandShakingStep(Stream stream, string request, string expected_response, uint timeout)
         {
             byte[] data_send = null;
             byte[] data_rcv = new byte[256];
@@ -727,7 +727,7 @@ namespace PRIDALIN.JalviRel
                 }
             }
             response = System.Text.Encoding.ASCII.GetString(data_rcv, 0, count);
-            if (!response.Contains(respose))
+            if (!response.Contains(expected_response))
             {
                 log.Write(MethodBase.GetCurrentMethod().Name + " >> Unexpected response", Log.eCategory.Error);
                 throw new System.ApplicationException(Texts[310].Value);
@@ -741,14 +741,11 @@ namespace PRIDALIN.JalviRel
         /// </summary>
         private object OpenSerialOnly(string port_name)
         {
-            object result = null;
-
             SerialPort serialPort = new SerialPort(port_name, 115200, Parity.None, 8, StopBits.One);
             serialPort.Handshake = System.IO.Ports.Handshake.RequestToSend;
             serialPort.Open();
 
-            result = serialPort;
-            return result;
+            return serialPort;
         }
         /// <summary>
         /// Opens the port and takes the unit into its loader. "break" must be echoed, or the text
@@ -758,8 +755,6 @@ namespace PRIDALIN.JalviRel
         /// </summary>
         private object OpenSerial(string port_name)
         {
-            object result = null;
-
             byte[] data_rcv = new byte[256];
 
             string response, command;
@@ -907,8 +902,7 @@ namespace PRIDALIN.JalviRel
                 }
             }
 
-            result = serialPort;
-            return result;
+            return serialPort;
         }
 
         private string GetEthernetData(TaskStatus status, TcpClient client, int block_length, e_data_type data_type)
@@ -991,11 +985,11 @@ namespace PRIDALIN.JalviRel
                         // leftover byte, and 13 characters of trailer. Example: 100 bytes gives 17
                         // + 281 + 8 + 13 = 319. Integer division makes 45 * tmp / 16 round down,
                         // so this is an estimate for the progress bar only.
-                        tmp = 17 + 45 * tmp / 16 + tmp % 16 * 2 + 13;
+                        tmp = block_line_length + hex_line_length * tmp / 16 + tmp % 16 * 2 + 13;
                     }
                     else
                     {
-                        tmp = 17 + 45 * tmp / 16 + 13;
+                        tmp = block_line_length + hex_line_length * tmp / 16 + 13;
                     }
 
                     // set progress bar

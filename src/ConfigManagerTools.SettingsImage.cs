@@ -19,7 +19,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                ushort Length = Pre_CreateBinary(SettingsBlock);
+                ushort added_datapoints = Pre_CreateBinary(SettingsBlock);
                 //Initialize CRC-Array
                 InitCRC();
                 ushort CRCValue;
@@ -46,7 +46,7 @@ namespace PRIDALIN.JalviRel
                 SaveParameter(SettingsBlock.led_time_1);
                 // The 103 variant alone carries compatibility, 8 identification bytes and 4 id
                 // bytes here; all later offsets depend on this.
-                if (SettingsBlock.iec_version == 103)
+                if (SettingsBlock.iec_version == (byte)Index.VersionType.iec103)
                 {
                     SaveParameter(SettingsBlock.compatibility);
                     for (int j = 0; j < 8; j++)
@@ -72,7 +72,7 @@ namespace PRIDALIN.JalviRel
                 SaveParameter(SettingsBlock.pre_rts);
                 SaveParameter(SettingsBlock.post_rts);
                 // Only the 102 variant carries the dial-up fields.
-                if (SettingsBlock.iec_version == 102)
+                if (SettingsBlock.iec_version == (byte)Index.VersionType.iec102)
                 {
                     SaveParameter(SettingsBlock.iawd);
 
@@ -151,12 +151,12 @@ namespace PRIDALIN.JalviRel
                 // The bytes written per card type differ, and the 103 branch of the combined card
                 // writes nothing here. Device tables therefore start at different offsets
                 // depending on Card and iec_version.
-                byte e_merge = 0;
+                byte sync_flags = 0;
                 switch (Card)
                 {
                     case e_cards.e_IEC101:
                     case e_cards.e_IEC104:
-                        if (SettingsBlock.iec_version == 101 || SettingsBlock.iec_version == 102)
+                        if (SettingsBlock.iec_version == (byte)Index.VersionType.iec101 || SettingsBlock.iec_version == (byte)Index.VersionType.iec102)
                             SaveParameter(SettingsBlock.use_orig);
                         else
                             SaveParameter((byte)0);
@@ -167,9 +167,9 @@ namespace PRIDALIN.JalviRel
                             // Bit 0 holds the synchronize value and bit 1 holds sync_all_devices.
                             // Example: 1 and 1 give 3. sync_all_devices is ignored while
                             // synchronize is 0.
-                            e_merge = (byte)(SettingsBlock.synchronize | SettingsBlock.sync_all_devices << 1);
+                            sync_flags = (byte)(SettingsBlock.synchronize | SettingsBlock.sync_all_devices << (int)Index.SynchronizeBit.Bit_2_Shift);
                         }
-                        SaveParameter(e_merge);
+                        SaveParameter(sync_flags);
                         // The byte is inverted: a zero reject_unknown_addr writes 1.
                         if (SettingsBlock.reject_unknown_addr == 0)
                             SaveParameter(Convert.ToByte(1));
@@ -184,7 +184,7 @@ namespace PRIDALIN.JalviRel
 
                     case e_cards.e_IEC101_IEC104:
                     case e_cards.e_IEC103:
-                        if (SettingsBlock.iec_version == 101 || SettingsBlock.iec_version == 102)
+                        if (SettingsBlock.iec_version == (byte)Index.VersionType.iec101 || SettingsBlock.iec_version == (byte)Index.VersionType.iec102)
                         {
                             SaveParameter(SettingsBlock.use_orig);
                             SaveParameter((byte)0);
@@ -238,7 +238,7 @@ namespace PRIDALIN.JalviRel
                     SaveParameter((byte)0); //Dummy-Variable for 32-Bit-Access
                     offset += SettingsBlock.aRegCfg[i].byNrOfDataPoints;
                     // Only the 103 variant carries a template byte in each device record.
-                    if (SettingsBlock.iec_version == 103)
+                    if (SettingsBlock.iec_version == (byte)Index.VersionType.iec103)
                     {
                         SaveParameter(SettingsBlock.aRegCfg[i].template);
                     }
@@ -248,7 +248,7 @@ namespace PRIDALIN.JalviRel
                     for (int j = 0; j < 4; j++)
                         SaveParameter((byte)0);
 
-                    for (int j = 0; j < 33; j++)
+                    for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; j++)
                     {
                         // The three errIECIA bytes are written from index 2 down to 0, reversing
                         // their order in the array.
@@ -274,8 +274,7 @@ namespace PRIDALIN.JalviRel
                         // because "Open\0" is 5 bytes. The cast to ushort wraps once the buffer
                         // passes 65535 bytes.
                         SettingsBlock.aRegCmds[i].cmd_descr_index = (ushort)nCommandBufferOffset;
-                        byte[] l_arr = Encoding.UTF8.GetBytes(SettingsBlock.aRegCmds[i].descr + "\0");
-                        nCommandBufferOffset += l_arr.GetLength(0);
+                        nCommandBufferOffset += Encoding.UTF8.GetBytes(SettingsBlock.aRegCmds[i].descr + "\0").GetLength(0);
                     }
                     else
                     {
@@ -292,7 +291,7 @@ namespace PRIDALIN.JalviRel
                     SaveParameter((byte)SettingsBlock.aRegCmds[i].scale);
                     SaveParameter(SettingsBlock.aRegCmds[i].command);
                     // The max field is left out for 103, so command records are shorter there.
-                    if (SettingsBlock.iec_version != 103)
+                    if (SettingsBlock.iec_version != (byte)Index.VersionType.iec103)
                     {
                         SaveParameter(SettingsBlock.aRegCmds[i].max);
                     }
@@ -321,8 +320,7 @@ namespace PRIDALIN.JalviRel
                         // Continues the offset left by the command loop, so the indexes point into
                         // the same compressed block.
                         SettingsBlock.aDataPoints[i].data_descr_index = (ushort)nCommandBufferOffset;
-                        byte[] l_arr = Encoding.UTF8.GetBytes(SettingsBlock.aDataPoints[i].description + "\0");
-                        nCommandBufferOffset += l_arr.GetLength(0);
+                        nCommandBufferOffset += Encoding.UTF8.GetBytes(SettingsBlock.aDataPoints[i].description + "\0").GetLength(0);
                     }
                     else
                     {
@@ -364,11 +362,11 @@ namespace PRIDALIN.JalviRel
                 }
 
                 //New value, added in V7.09.00.11
-                for (int i = 0; i < 8; i++)
+                for (int i = 0; i < (int)Index.IdxBin32.MaxIdxBin32Dev; i++)
                 {
-                    for (int j = 0; j < 10; j++)
+                    for (int j = 0; j < (int)Index.IdxBin32.MaxIdxBin32; j++)
                     {
-                        for (int k = 0; k < 32; k++)
+                        for (int k = 0; k < (int)Index.IdxBin32.MaxIdxBit32; k++)
                             SaveParameter(SettingsBlock.aParBin32[i, j, k]);
                     }
                 }
@@ -388,16 +386,16 @@ namespace PRIDALIN.JalviRel
                 // Fixed temp file names: leftovers from an earlier run are deleted first, because
                 // AppendAllText would otherwise add to the old content. Two runs at the same time
                 // share the same files.
-                string curDir = System.IO.Path.GetTempPath();
-                if (System.IO.File.Exists(curDir + @"WinConfig_input.tmp"))
-                    System.IO.File.Delete(curDir + @"WinConfig_input.tmp");
-                if (System.IO.File.Exists(curDir + @"WinConfig_output.tmp"))
-                    System.IO.File.Delete(curDir + @"WinConfig_output.tmp");
+                string tempDir = System.IO.Path.GetTempPath();
+                if (System.IO.File.Exists(tempDir + @"WinConfig_input.tmp"))
+                    System.IO.File.Delete(tempDir + @"WinConfig_input.tmp");
+                if (System.IO.File.Exists(tempDir + @"WinConfig_output.tmp"))
+                    System.IO.File.Delete(tempDir + @"WinConfig_output.tmp");
                 // The UTF-8 text is written with a byte order mark, which is compressed along with
                 // the descriptions.
-                System.IO.File.AppendAllText(curDir + @"WinConfig_input.tmp", SettingsBlock.StringBuffer, Encoding.UTF8);
-                compressFile(curDir + @"WinConfig_input.tmp", curDir + @"WinConfig_output.tmp");
-                byte[] l_arr_zip = System.IO.File.ReadAllBytes(curDir + @"WinConfig_output.tmp");
+                System.IO.File.AppendAllText(tempDir + @"WinConfig_input.tmp", SettingsBlock.StringBuffer, Encoding.UTF8);
+                compressFile(tempDir + @"WinConfig_input.tmp", tempDir + @"WinConfig_output.tmp");
+                byte[] l_arr_zip = System.IO.File.ReadAllBytes(tempDir + @"WinConfig_output.tmp");
                 // The compressed description block goes right after the CRC at wCRCIndex, so it
                 // sits outside the checksum. bDataArray must be large enough for it plus the end
                 // marker, or Array.Copy throws and the image stays without its tail.
@@ -515,7 +513,7 @@ namespace PRIDALIN.JalviRel
                 SaveParameter(SettingsBlock.cmd_repeat);
                 SaveParameter(SettingsBlock.tx_block);
 
-                byte e_merge = 0;
+                byte sync_flags = 0;
                 // Other card types write no bytes here, which shifts the device table.
                 if (Card == e_cards.e_DNP3 || Card == e_cards.e_DNP3_TCP)
                 {
@@ -523,9 +521,9 @@ namespace PRIDALIN.JalviRel
                     SaveParameter(Convert.ToByte(0x00));
                     if (SettingsBlock.synchronize != 0)
                     {
-                        e_merge = (byte)(SettingsBlock.synchronize | SettingsBlock.sync_all_devices << 1);
+                        sync_flags = (byte)(SettingsBlock.synchronize | SettingsBlock.sync_all_devices << 1);
                     }
-                    SaveParameter(e_merge);
+                    SaveParameter(sync_flags);
 
                     SaveParameter(SettingsBlock.request_period);
 

@@ -121,8 +121,7 @@ namespace PRIDALIN.JalviRel
 
       Marshal.FreeHGlobal(unmanagedPointer);
 
-      float value = (float)values[0];
-      return value;
+      return values[0];
       }
 
     private byte[] ConvertSingleToBytes(float data)
@@ -276,7 +275,7 @@ namespace PRIDALIN.JalviRel
       object conn_obj = null;
       Stream read_str = null;
 
-      int time_out = 512;
+      int block_length = 512;
       string data = "";
 
       this.comm_parameters = comm_parameters;
@@ -319,10 +318,10 @@ namespace PRIDALIN.JalviRel
 
           read_str = ((TcpClient)conn_obj).GetStream();
 
-          time_out = 10000;
+          block_length = 10000;
 
           current_task.Step += 1;
-          data = GetEthernetData(current_task, (TcpClient)conn_obj, time_out, data_type);
+          data = GetEthernetData(current_task, (TcpClient)conn_obj, block_length, data_type);
           }
         else
           if (comm_parameters.LineType == e_comm_lines.serial)
@@ -545,7 +544,7 @@ namespace PRIDALIN.JalviRel
     /// many. Example: with 5 device-0 points and 12 in total, the new point lands at index 5 and
     /// the old entries 5..11 move to 6..12.
     /// </summary>
-    private void Rozchrocht(IECSettingsBlock SettingsBlock, IECSettingsBlock.TDataPoint[] datapoint, ref UInt16 TotalAddedDatapoints)
+    private void InsertDatapoint(IECSettingsBlock SettingsBlock, IECSettingsBlock.TDataPoint[] datapoint, ref UInt16 TotalAddedDatapoints)
       {
       IECSettingsBlock.TDataPoint[] tmp1 = new IECSettingsBlock.TDataPoint[SettingsBlock.aRegCfg[0].byNrOfDataPoints + 1];
       IECSettingsBlock.TDataPoint[] tmp2 = new IECSettingsBlock.TDataPoint[SettingsBlock.wTotalNrOfDataPoints - SettingsBlock.aRegCfg[0].byNrOfDataPoints];
@@ -567,7 +566,7 @@ namespace PRIDALIN.JalviRel
       TotalAddedDatapoints++;
       }
 
-    private void PrefilDatapoint(IECSettingsBlock SettingsBlock, IECSettingsBlock.TDataPoint[] datapoint)
+    private void PrefillDatapoint(IECSettingsBlock SettingsBlock, IECSettingsBlock.TDataPoint[] datapoint)
       {
       datapoint[0].description = "";
       datapoint[0].data_descr_index = 0;
@@ -594,19 +593,19 @@ namespace PRIDALIN.JalviRel
 
       // Entries 15..22 of conv_err are the district/group errors. An IOA of all three zero bytes
       // means none is configured, so no point is added for it.
-      for (int i = 15; i < 23; i++)
+      for (int i = (int)ConvError.INDEX_CONV_DEV_OFFLINE; i < (int)ConvError.INDEX_CONV_CDT_LIMIT_ERR; i++)
         {
         if (SettingsBlock.conv_err[i].errIECIA[0] != 0 || SettingsBlock.conv_err[i].errIECIA[1] != 0 || SettingsBlock.conv_err[i].errIECIA[2] != 0)
           // District/group error in logical device
           {
           IECSettingsBlock.TDataPoint[] tmp = new IECSettingsBlock.TDataPoint[1];
           tmp[0].ioa = new byte[3];
-          PrefilDatapoint(SettingsBlock, tmp);
+          PrefillDatapoint(SettingsBlock, tmp);
           tmp[0].type = 0x80;
           tmp[0].ioa[0] = SettingsBlock.conv_err[i].errIECIA[0];
           tmp[0].ioa[1] = SettingsBlock.conv_err[i].errIECIA[1];
           tmp[0].ioa[2] = SettingsBlock.conv_err[i].errIECIA[2];
-          Rozchrocht(SettingsBlock, tmp, ref TotalAddedDatapoints);
+          InsertDatapoint(SettingsBlock, tmp, ref TotalAddedDatapoints);
           }
         }
 
@@ -615,12 +614,12 @@ namespace PRIDALIN.JalviRel
         {
         IECSettingsBlock.TDataPoint[] tmp = new IECSettingsBlock.TDataPoint[1];
         tmp[0].ioa = new byte[3];
-        PrefilDatapoint(SettingsBlock, tmp);
+        PrefillDatapoint(SettingsBlock, tmp);
         tmp[0].type = 0x20;
         tmp[0].ioa[0] = SettingsBlock.conv_err[32].errIECIA[0];
         tmp[0].ioa[1] = SettingsBlock.conv_err[32].errIECIA[1];
         tmp[0].ioa[2] = SettingsBlock.conv_err[32].errIECIA[2];
-        Rozchrocht(SettingsBlock, tmp, ref TotalAddedDatapoints);
+        InsertDatapoint(SettingsBlock, tmp, ref TotalAddedDatapoints);
         }
 
       if (SettingsBlock.ioa_multi[0] != 0 || SettingsBlock.ioa_multi[1] != 0 || SettingsBlock.ioa_multi[2] != 0)
@@ -628,12 +627,12 @@ namespace PRIDALIN.JalviRel
         {
         IECSettingsBlock.TDataPoint[] tmp = new IECSettingsBlock.TDataPoint[1];
         tmp[0].ioa = new byte[3];
-        PrefilDatapoint(SettingsBlock, tmp);
-        tmp[0].type = 0x40;
+        PrefillDatapoint(SettingsBlock, tmp);
+        tmp[0].type = (byte)Index.IECDataTypes.IECMultiplePoints;
         tmp[0].ioa[0] = SettingsBlock.ioa_multi[0];
         tmp[0].ioa[1] = SettingsBlock.ioa_multi[1];
         tmp[0].ioa[2] = SettingsBlock.ioa_multi[2];
-        Rozchrocht(SettingsBlock, tmp, ref TotalAddedDatapoints);
+        InsertDatapoint(SettingsBlock, tmp, ref TotalAddedDatapoints);
         }
 
       // A station error point is added only when no existing data point already has that IOA, so
@@ -641,10 +640,10 @@ namespace PRIDALIN.JalviRel
       // others get type 0.
       for (int i = 0; i < SettingsBlock.byNrOfRegDevices; i++)
         {
-        if (SettingsBlock.aRegCfg[i].poll_type == 0)
+        if (SettingsBlock.aRegCfg[i].poll_type == (byte)Index.IECPollType.reg_compoll)
           //Only normal rtu, not DEFINE
           {
-          for (int j = 0; j < 32 + 1; j++)
+          for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; j++)
             {
             if (SettingsBlock.aRegCfg[i].reg_stat[j].errIECIA[0] != 0 ||
                 SettingsBlock.aRegCfg[i].reg_stat[j].errIECIA[1] != 0 ||
@@ -666,7 +665,7 @@ namespace PRIDALIN.JalviRel
                 {
                 IECSettingsBlock.TDataPoint[] tmp = new IECSettingsBlock.TDataPoint[1];
                 tmp[0].ioa = new byte[3];
-                PrefilDatapoint(SettingsBlock, tmp);
+                PrefillDatapoint(SettingsBlock, tmp);
                 if (j == 32)
                   tmp[0].type = 0x20;
                 else
@@ -674,7 +673,7 @@ namespace PRIDALIN.JalviRel
                 tmp[0].ioa[0] = SettingsBlock.aRegCfg[i].reg_stat[j].errIECIA[0];
                 tmp[0].ioa[1] = SettingsBlock.aRegCfg[i].reg_stat[j].errIECIA[1];
                 tmp[0].ioa[2] = SettingsBlock.aRegCfg[i].reg_stat[j].errIECIA[2];
-                Rozchrocht(SettingsBlock, tmp, ref TotalAddedDatapoints);
+                InsertDatapoint(SettingsBlock, tmp, ref TotalAddedDatapoints);
                 }
               }
             }
@@ -683,9 +682,9 @@ namespace PRIDALIN.JalviRel
 
       // This starts at device 1 because device 0 owns the inserted points. Its own indexes do not
       // move, since the points were appended after its existing entries.
-      for (int i = 1; i < 8; i++)
+      for (int i = 1; i < (int)Index.IdxBin32.MaxIdxBin32Dev; i++)
         {
-        if (SettingsBlock.aRegCfg[i].poll_type == 0)
+        if (SettingsBlock.aRegCfg[i].poll_type == (byte)Index.IECPollType.reg_compoll)
         // Only normal rtu
           {
           for (int j = 0; j < SettingsBlock.aRegCfg[i].no_prg_fld; j++)
@@ -700,14 +699,14 @@ namespace PRIDALIN.JalviRel
               }
             }
 
-          for (int j = 0; j < 10; j++)
+          for (int j = 0; j < (int)Index.IdxBin32.MaxIdxBin32; j++)
             {
-            for (int k = 0; k < 32; k++)
+            for (int k = 0; k < (int)Index.IdxBin32.MaxIdxBit32; k++)
               {
               // 0xffff marks an unused entry in aParBin32. Only indexes at or past the original
               // device-0 count, that is byNrOfDataPoints - TotalAddedDatapoints, moved. Lower
               // indexes point into the unshifted part and are left as they are.
-              if (SettingsBlock.aParBin32[i, j, k] != 0xffff)
+              if (SettingsBlock.aParBin32[i, j, k] != (ushort)Index.IdxBin32.MaxParBin32)
                 {
                 //Only link to IEC
                 if (SettingsBlock.aParBin32[i, j, k] >= SettingsBlock.aRegCfg[0].byNrOfDataPoints - TotalAddedDatapoints)
@@ -730,16 +729,16 @@ namespace PRIDALIN.JalviRel
       {
       // The links that Pre_CreateBinary shifted up: nonzero program-field links of devices 1..7,
       // and their bin32 entries at or past the device-0 count that still holds the added points.
-      for (int i = 1; i < 8; i++)
+      for (int i = 1; i < (int)Index.IdxBin32.MaxIdxBin32Dev; i++)
         {
-        if (SettingsBlock.aRegCfg[i].poll_type == 0)
+        if (SettingsBlock.aRegCfg[i].poll_type == (byte)Index.IECPollType.reg_compoll)
           {
           for (int j = 0; j < SettingsBlock.aRegCfg[i].no_prg_fld; j++)
             if (SettingsBlock.aRegPrgFields[j + SettingsBlock.aRegCfg[i].pPrgFields].pDataPoint != 0)
               SettingsBlock.aRegPrgFields[j + SettingsBlock.aRegCfg[i].pPrgFields].pDataPoint -= TotalAddedDatapoints;
-          for (int j = 0; j < 10; j++)
-            for (int k = 0; k < 32; k++)
-              if (SettingsBlock.aParBin32[i, j, k] != 0xffff && SettingsBlock.aParBin32[i, j, k] >= SettingsBlock.aRegCfg[0].byNrOfDataPoints)
+          for (int j = 0; j < (int)Index.IdxBin32.MaxIdxBin32; j++)
+            for (int k = 0; k < (int)Index.IdxBin32.MaxIdxBit32; k++)
+              if (SettingsBlock.aParBin32[i, j, k] != (ushort)Index.IdxBin32.MaxParBin32 && SettingsBlock.aParBin32[i, j, k] >= SettingsBlock.aRegCfg[0].byNrOfDataPoints)
                 SettingsBlock.aParBin32[i, j, k] -= TotalAddedDatapoints;
           }
         }
