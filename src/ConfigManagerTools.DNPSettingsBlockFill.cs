@@ -43,12 +43,12 @@ namespace PRIDALIN.JalviRel
                     // and the index is not advanced. Any other size aborts the whole decode.
                     switch (block_size)
                     {
-                        case 0x39c7: // TK400
+                        case DNP_BLOCK_SIZE: // TK400
                             hw_type = BinaryData[index++];
                             flags6 = BinaryData[index++];
                             flags3 = BinaryData[index++];
                             break;
-                        case 0x39C4: // TK380
+                        case DNP_OLD_BLOCK_SIZE: // TK380
                             hw_type = 0;
                             flags6 = 0x68;
                             flags3 = 0;
@@ -150,33 +150,33 @@ namespace PRIDALIN.JalviRel
                         // DNPCreateBinaryData writes none for them.
                         switch (aDataPoints[i].type)
                         {
-                            case 0:
+                            case (byte)DNP3_DataType.AnalogBitMask:
                                 aDataPoints[i].deviat = (float)0.0;
                                 index += 4;
                                 break;
-                            case 0x1:
+                            case (byte)DNP3_DataType.UInt8:
                                 aDataPoints[i].deviat = Convert.ToSingle(BinaryData[index]);
                                 index += 4;
                                 break;
-                            case 0x2:
+                            case (byte)DNP3_DataType.UInt16:
                                 aDataPoints[i].deviat = Convert.ToSingle((ushort)(BinaryData[index] << 8) + BinaryData[index + 1]);
                                 index += 4;
                                 break;
-                            case 0x04:
+                            case (byte)DNP3_DataType.UInt32:
                                 aDataPoints[i].deviat = Convert.ToSingle(((uint)(BinaryData[index] << 24)) + ((uint)(BinaryData[index + 1] << 16)) + ((uint)(BinaryData[index + 2] << 8)) + (BinaryData[index + 3]));
                                 index += 4;
                                 break;
-                            case 0x14:	// Double
+                            case (byte)DNP3_DataType.Float:	// Double
                                 byte[] dblArray = new byte[4];
                                 Array.Copy(BinaryData, index, dblArray, 0, 4);
                                 aDataPoints[i].deviat = ConfigManagerTools.ConvertByteToSingle(dblArray);
                                 index += 4;
                                 break;
-                            case 0x81:
+                            case (byte)DNP3_DataType.SInt8:
                                 aDataPoints[i].deviat = Convert.ToSingle((sbyte)BinaryData[index]);
                                 index += 4;
                                 break;
-                            case 0x03:
+                            case (byte)DNP3_DataType.DigitalInd:
                                 break;
                         }
 
@@ -191,7 +191,7 @@ namespace PRIDALIN.JalviRel
                         // nothing is left. For example, 0x08 gives 3 and 0x01 gives 0. A zero byte
                         // also gives 0, and for bytes with several bits set only the highest one
                         // counts.
-                        for (byte b = (byte)BinaryData[index++], n = 0; n < 8; n++)
+                        for (byte b = BinaryData[index++], n = 0; n < 8; n++)
                         {
                             b >>= 1;
                             if (b == 0)
@@ -206,7 +206,7 @@ namespace PRIDALIN.JalviRel
 
                     // The program fields are not decoded. Each of the MAX_REG_PRG_FIELDS fields
                     // takes 7 bytes and is skipped.
-                    index += (MAX_REG_PRG_FIELDS * 7);
+                    index += (MAX_REG_PRG_FIELDS * length_RegPrgFieldItem);
 
                     for (int i = 0; i < CMD_STRING_BUFFER_SIZE; i++)
                     {
@@ -243,8 +243,8 @@ namespace PRIDALIN.JalviRel
 
                     // These are the default timer reloads. The 18.432 and TK400/PQI-DA branches
                     // below overwrite them.
-                    tmo_reload_1ms = 0xFC66;
-                    tmo_reload_10ms = 0xDC00;
+                    tmo_reload_1ms = (ushort)e_timer_reload.tk5xx_11mhz_reload_1ms;
+                    tmo_reload_10ms = (ushort)e_timer_reload.tk5xx_11mhz_reload_10ms;
                     flags6 = 0x68;
                     flags3 = 0;
                     hw_type = 0;
@@ -307,44 +307,44 @@ namespace PRIDALIN.JalviRel
                                         switch (prot_baudrate)
                                         {
                                             case "9600":
-                                                baud_dnp0 = 1006;
+                                                baud_dnp0 = (ushort)e_serial0_baud_dnp.tk5xx_11mhz_serial0_9600;
                                                 break;
                                             case "19200":
-                                                baud_dnp0 = 1015;
+                                                baud_dnp0 = (ushort)e_serial0_baud_dnp.tk5xx_11mhz_serial0_19200;
                                                 break;
                                         }
 
                                         switch (dev_baudrate)
                                         {
                                             case "38400":
-                                                baud_dev1 = 1015;
+                                                baud_dev1 = (ushort)e_serial1_baud_dnp.tk5xx_11mhz_serial1_38400;
                                                 break;
                                             case "57600":
-                                                baud_dev1 = 1018;
+                                                baud_dev1 = (ushort)e_serial1_baud_dnp.tk5xx_11mhz_serial1_57600;
                                                 break;
                                         }
                                         break;
                                     case "18.432":
-                                        tmo_reload_1ms = 0xFA00;
-                                        tmo_reload_10ms = 0xC400;
+                                        tmo_reload_1ms = (ushort)e_timer_reload.tk5xx_18mhz_reload_1ms;
+                                        tmo_reload_10ms = (ushort)e_timer_reload.tk5xx_18mhz_reload_10ms;
 
                                         switch (prot_baudrate)
                                         {
                                             case "9600":
-                                                baud_dnp0 = 994;
+                                                baud_dnp0 = (ushort)e_serial0_baud_dnp.tk5xx_18mhz_serial0_9600;
                                                 break;
                                             case "19200":
-                                                baud_dnp0 = 1009;
+                                                baud_dnp0 = (ushort)e_serial0_baud_dnp.tk5xx_18mhz_serial0_19200;
                                                 break;
                                         }
 
                                         switch (dev_baudrate)
                                         {
                                             case "38400":
-                                                baud_dev1 = 1009;
+                                                baud_dev1 = (ushort)e_serial1_baud_dnp.tk5xx_18mhz_serial1_38400;
                                                 break;
                                             case "57600":
-                                                baud_dev1 = 1014;
+                                                baud_dev1 = (ushort)e_serial1_baud_dnp.tk5xx_18mhz_serial1_57600;
                                                 break;
                                         }
                                         break;
@@ -396,20 +396,20 @@ namespace PRIDALIN.JalviRel
                                 switch (prot_baudrate)
                                 {
                                     case "9600":
-                                        baud_dnp0 = 246;
+                                        baud_dnp0 = (ushort)e_serial0_baud_dnp.tk400_serial0_9600;
                                         break;
                                     case "19200":
-                                        baud_dnp0 = 251;
+                                        baud_dnp0 = (ushort)e_serial0_baud_dnp.tk400_serial0_19200;
                                         break;
                                 }
 
                                 switch (dev_baudrate)
                                 {
                                     case "38400":
-                                        baud_dev1 = 241;
+                                        baud_dev1 = (ushort)e_serial1_baud_dnp.tk400_serial1_38400;
                                         break;
                                     case "57600":
-                                        baud_dev1 = 246;
+                                        baud_dev1 = (ushort)e_serial1_baud_dnp.tk400_serial1_57600;
                                         break;
                                 }
                             }
@@ -462,13 +462,13 @@ namespace PRIDALIN.JalviRel
                             // These are the start addresses of the data-point and program-field
                             // areas in the board image. They differ between the two board
                             // families, and other board types keep 0.
-                            pDataPointStart = 11199;
-                            pPrgFields = 19903;
+                            pDataPointStart = TK5xx_offset_aDataPoints;
+                            pPrgFields = TK5xx_offset_aRegPrgFields;
                             break;
                         case "TK400":
                         case "PQI-DA":
-                            pDataPointStart = 11215;
-                            pPrgFields = 19919;
+                            pDataPointStart = TK400_offset_aDataPoints;
+                            pPrgFields = TK400_offset_aRegPrgFields;
                             break;
                     }
 
@@ -507,9 +507,9 @@ namespace PRIDALIN.JalviRel
                         // Each data point takes 0x22 (34) bytes in the board image. For example, a
                         // device with 5 points moves the next device's start by 170 bytes. The
                         // per-point stride in the binary reader adds up to the same 34 bytes.
-                        pDataPointStart += Convert.ToUInt16(aRegCfg[i].byNrOfDataPoints * 0x22);
+                        pDataPointStart += Convert.ToUInt16(aRegCfg[i].byNrOfDataPoints * length_DataPointItem);
                         if (aRegCfg[i].poll_type == 0)
-                            pPrgFields += Convert.ToUInt16(aRegCfg[i].no_prg_fld * 7);
+                            pPrgFields += Convert.ToUInt16(aRegCfg[i].no_prg_fld * length_RegPrgFieldItem);
                     }
 
                     byNrOfRegCmds = (byte)myXMLsettings.DevicesCommands.Length;
@@ -525,11 +525,11 @@ namespace PRIDALIN.JalviRel
                                 // The command pointer is the board's string-buffer base plus this
                                 // string's offset in szRegCmdsStringBuffer. So the base address
                                 // and the buffer layout must stay consistent with each other.
-                                aRegCmds[szCommandIndex].command = Convert.ToUInt16(0x54BF + szCmdArrayBufferIndex);
+                                aRegCmds[szCommandIndex].command = Convert.ToUInt16(TK5xx_offset_cmd_string_buffer + szCmdArrayBufferIndex);
                                 break;
                             case "TK400":
                             case "PQI-DA":
-                                aRegCmds[szCommandIndex].command = Convert.ToUInt16(0x54CF + szCmdArrayBufferIndex);
+                                aRegCmds[szCommandIndex].command = Convert.ToUInt16(TK400_offset_cmd_string_buffer + szCmdArrayBufferIndex);
                                 break;
                         }
                         aRegCmds[szCommandIndex].out_type = Convert.ToUInt16(cmds["out_type"]);
@@ -538,9 +538,9 @@ namespace PRIDALIN.JalviRel
                         aRegCmds[szCommandIndex].scale = Convert.ToSByte(cmds["scale"]);
 
                         // get a byte-array and copy this to a global byte-array
-                        byte[] szCmdsBytePath1 = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
-                        Array.Copy(szCmdsBytePath1, 0, szRegCmdsStringBuffer, szCmdArrayBufferIndex, szCmdsBytePath1.GetLength(0));
-                        szCmdArrayBufferIndex += szCmdsBytePath1.GetLength(0);
+                        byte[] cmdBytes = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
+                        Array.Copy(cmdBytes, 0, szRegCmdsStringBuffer, szCmdArrayBufferIndex, cmdBytes.GetLength(0));
+                        szCmdArrayBufferIndex += cmdBytes.GetLength(0);
 
                         // Append a 0 to terminate the string
                         byte[] szByteArray = new byte[1];
@@ -565,11 +565,11 @@ namespace PRIDALIN.JalviRel
                                     // Collated commands are stored after the plain ones. Because
                                     // byNrOfRegCmds grows after each device, every device's
                                     // collated commands follow those of the previous device.
-                                    aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].command = Convert.ToUInt16(0x54BF + szCmdArrayBufferIndex);
+                                    aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].command = Convert.ToUInt16(TK5xx_offset_cmd_string_buffer + szCmdArrayBufferIndex);
                                     break;
                                 case "TK400":
                                 case "PQI-DA":
-                                    aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].command = Convert.ToUInt16(0x54CF + szCmdArrayBufferIndex);
+                                    aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].command = Convert.ToUInt16(TK400_offset_cmd_string_buffer + szCmdArrayBufferIndex);
                                     break;
                             }
                             aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].out_type = Convert.ToUInt16(cmds["out_type"]);
@@ -577,11 +577,11 @@ namespace PRIDALIN.JalviRel
                             aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].ctrl_cod = Convert.ToUInt16(cmds["ctrl_cod"]);
                             aRegCmds[byNrOfRegCmds + szCollatedCmdIndex].scale = Convert.ToSByte(cmds["scale"]);
 
-                            byte[] cmdsBytePath = null;
-                            byte[] cmdBytePath = null;
+                            byte[] collatedCmdBytes = null;
+                            byte[] cmdBytes = null;
 
                             // get a byte-array and copy this to a global byte-array
-                            cmdBytePath = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
+                            cmdBytes = Encoding.ASCII.GetBytes(Convert.ToString(cmds["command"]));
 
                             // begin: adding the device_id
                             byte[] devIdByte = null;
@@ -589,14 +589,14 @@ namespace PRIDALIN.JalviRel
                             // A collated command string is the device id followed by the command
                             // text, with no separator. For example, a device "ABC" and the command
                             // "XY" give "ABCXY".
-                            Array.Resize(ref cmdsBytePath, devIdByte.Length + cmdBytePath.Length);
-                            Array.Copy(devIdByte, cmdsBytePath, devIdByte.Length);
-                            Array.Copy(cmdBytePath, 0, cmdsBytePath, devIdByte.Length, cmdBytePath.Length);
+                            Array.Resize(ref collatedCmdBytes, devIdByte.Length + cmdBytes.Length);
+                            Array.Copy(devIdByte, collatedCmdBytes, devIdByte.Length);
+                            Array.Copy(cmdBytes, 0, collatedCmdBytes, devIdByte.Length, cmdBytes.Length);
                             // end: adding the device_id
 
                             // store the cmds_string into a global bytearray
-                            Array.Copy(cmdsBytePath, 0, szRegCmdsStringBuffer, szCmdArrayBufferIndex, cmdsBytePath.GetLength(0));
-                            szCmdArrayBufferIndex += cmdsBytePath.GetLength(0);
+                            Array.Copy(collatedCmdBytes, 0, szRegCmdsStringBuffer, szCmdArrayBufferIndex, collatedCmdBytes.GetLength(0));
+                            szCmdArrayBufferIndex += collatedCmdBytes.GetLength(0);
 
                             // Append a 0 to terminate the string
                             byte[] szByteArray = new byte[1];
@@ -652,11 +652,11 @@ namespace PRIDALIN.JalviRel
                                     case "TK509":
                                         // The pointer must match the data-point addressing used
                                         // for pDataPointStart: the base address plus j times 34.
-                                        aRegPrgFields[prgFieldsIndex].pDataPoint = Convert.ToUInt16(11199 + j * 0x22);
+                                        aRegPrgFields[prgFieldsIndex].pDataPoint = Convert.ToUInt16(TK5xx_offset_aDataPoints + j * length_DataPointItem);
                                         break;
                                     case "TK400":
                                     case "PQI-DA":
-                                        aRegPrgFields[prgFieldsIndex].pDataPoint = Convert.ToUInt16(11215 + j * 0x22);
+                                        aRegPrgFields[prgFieldsIndex].pDataPoint = Convert.ToUInt16(TK400_offset_aDataPoints + j * length_DataPointItem);
                                         break;
                                 }
                                 aRegPrgFields[prgFieldsIndex].p1_index = Convert.ToByte(dataPoints[noPointIndex]["p1_index"]);

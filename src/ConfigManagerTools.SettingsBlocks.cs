@@ -120,8 +120,8 @@ namespace PRIDALIN.JalviRel
                             // MHz and always reports TK517, the second gives 11.0592 MHz and keeps
                             // the requested card. With any other pair the type stays "TK5xx" and
                             // no "frequency" entry is written.
-                            if ((tmo_reload_1ms == 64000) && (tmo_reload_10ms == 50176)) { BoardParams.Add("frequency", "18.432"); BoardInfo["type"] = "TK517"; }
-                            else if ((tmo_reload_1ms == 64614) && (tmo_reload_10ms == 56320))
+                            if ((tmo_reload_1ms == (ushort)e_timer_reload.tk5xx_18mhz_reload_1ms) && (tmo_reload_10ms == (ushort)e_timer_reload.tk5xx_18mhz_reload_10ms)) { BoardParams.Add("frequency", "18.432"); BoardInfo["type"] = "TK517"; }
+                            else if ((tmo_reload_1ms == (ushort)e_timer_reload.tk5xx_11mhz_reload_1ms) && (tmo_reload_10ms == (ushort)e_timer_reload.tk5xx_11mhz_reload_10ms))
                             {
                                 // On the 11.0592 MHz pair the card type passed in decides between
                                 // TK517 and TK509.
@@ -250,7 +250,7 @@ namespace PRIDALIN.JalviRel
                     Hashtable DevicesCollatedCommands = myXMLsettings.DevicesCollatedCommands;
 
                     int pDataPointStart = 0;
-                    string append = "";
+                    string cmdBufferText = "";
                     for (int regDevIdx = 0; regDevIdx < byNrOfRegDevices; regDevIdx++)
                     {
                         Names[regDevIdx] = Encoding.ASCII.GetString(aRegCfg[regDevIdx].dev_id);
@@ -309,19 +309,19 @@ namespace PRIDALIN.JalviRel
                         DevicesDatapoints[Names[regDevIdx] + regDevIdx] = Nodes;
 
                         Nodes = new Hashtable[0];
-                        append = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
+                        cmdBufferText = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
                         // The buffer holds zero-separated command strings, an empty command as an
                         // empty string, so string i is paired with aRegCmds[i].
-                        string[] RegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.None);
+                        string[] RegCmdStrings = cmdBufferText.Split(new char[] { '\0' }, StringSplitOptions.None);
                         for (int i = 0; i < byNrOfRegCmds; i++)
                         {
                             // Spaces are trimmed from the device name before prefix matching, so a
                             // padded id still matches a command that starts with the bare name.
-                            string test = Names[regDevIdx].TrimStart(' ').TrimEnd(' ');
+                            string devName = Names[regDevIdx].TrimStart(' ').TrimEnd(' ');
                             
                             // Matching is by prefix only. A command whose text starts with several
                             // device names is attached to each of those devices.
-                            if (RegCmdStrings[i].StartsWith(test))
+                            if (RegCmdStrings[i].StartsWith(devName))
                             {
                                 Array.Resize(ref Nodes, Nodes.Length + 1);
                                 Node = new Hashtable();
@@ -331,7 +331,7 @@ namespace PRIDALIN.JalviRel
                                 Node.Add("scale", aRegCmds[i].scale.ToString());
                                 // The device-name prefix is cut off, so only the command text
                                 // remains.
-                                Node.Add("command", RegCmdStrings[i].Substring(test.Length));
+                                Node.Add("command", RegCmdStrings[i].Substring(devName.Length));
                                 Node.Add("descr", "");
                                 Nodes[Nodes.Length - 1] = Node;
                             }
@@ -341,8 +341,8 @@ namespace PRIDALIN.JalviRel
                         DevicesCollatedCommands[Names[regDevIdx] + regDevIdx] = Nodes;
                     }
 
-                    append = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
-                    string[] allRegCmdStrings = append.Split(new char[] { '\0' }, StringSplitOptions.None);
+                    cmdBufferText = Encoding.ASCII.GetString(szRegCmdsStringBuffer);
+                    string[] allRegCmdStrings = cmdBufferText.Split(new char[] { '\0' }, StringSplitOptions.None);
                     // The collection array is emptied before gathering the commands that belong to
                     // no device.
                     Array.Resize(ref Nodes, 0);
@@ -353,9 +353,9 @@ namespace PRIDALIN.JalviRel
                         bool found = false;
                         for (int regDevIdx = 0; regDevIdx < byNrOfRegDevices; regDevIdx++)
                         {
-                            string test = Names[regDevIdx].TrimStart(' ').TrimEnd(' ');
+                            string devName = Names[regDevIdx].TrimStart(' ').TrimEnd(' ');
 
-                            if (allRegCmdStrings[i].StartsWith(test))
+                            if (allRegCmdStrings[i].StartsWith(devName))
                             {
                                 found = true;
                                 break;
@@ -551,8 +551,8 @@ namespace PRIDALIN.JalviRel
                     {
                         aRegCfg[i].dev_id = new byte[3];
                         aRegCfg[i].poll_string = new byte[24];
-                        aRegCfg[i].reg_stat = new TErrorPack[33];
-                        for (int j = 0; j < 33; j++)
+                        aRegCfg[i].reg_stat = new TErrorPack[(int)DevReg.INDEX_DEV_NR_OF_REGS];
+                        for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; j++)
                         {
                             aRegCfg[i].reg_stat[j].errIECIA = new byte[3];
                         }
@@ -563,7 +563,7 @@ namespace PRIDALIN.JalviRel
                         conv_err[i].errIECIA = new byte[3];
                     }
                     // The parameter table is sized 8 x 10 x 32 ushorts.
-                    aParBin32 = new ushort[8, 10, 32];
+                    aParBin32 = new ushort[(int)Index.IdxBin32.MaxIdxBin32Dev, (int)Index.IdxBin32.MaxIdxBin32, (int)Index.IdxBin32.MaxIdxBit32];
                     wTotalNrOfDataPoints = 0;
                     // Defaults: time_till_tk70 is 1000 and RS485 is on, unless loading overwrites
                     // them.
@@ -622,8 +622,8 @@ namespace PRIDALIN.JalviRel
                     {
                         aRegCfg[i].dev_id = new byte[3];
                         aRegCfg[i].poll_string = new byte[24];
-                        aRegCfg[i].reg_stat = new TErrorPack[33];
-                        for (int j = 0; j < 33; j++)
+                        aRegCfg[i].reg_stat = new TErrorPack[(int)DevReg.INDEX_DEV_NR_OF_REGS];
+                        for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; j++)
                         {
                             aRegCfg[i].reg_stat[j].errIECIA = new byte[3];
                         }
@@ -634,7 +634,7 @@ namespace PRIDALIN.JalviRel
                         conv_err[i].errIECIA = new byte[3];
                     }
                     
-                    aParBin32 = new ushort[8, 10, 32];
+                    aParBin32 = new ushort[(int)Index.IdxBin32.MaxIdxBin32Dev, (int)Index.IdxBin32.MaxIdxBin32, (int)Index.IdxBin32.MaxIdxBit32];
                     
                     wTotalNrOfDataPoints = 0;
                     time_till_tk70 = 1000;
@@ -691,8 +691,8 @@ namespace PRIDALIN.JalviRel
                     {
                         aRegCfg[i].dev_id = new byte[3];
                         aRegCfg[i].poll_string = new byte[24];
-                        aRegCfg[i].reg_stat = new TErrorPack[33];
-                        for (int j = 0; j < 33; j++)
+                        aRegCfg[i].reg_stat = new TErrorPack[(int)DevReg.INDEX_DEV_NR_OF_REGS];
+                        for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; j++)
                         {
                             aRegCfg[i].reg_stat[j].errIECIA = new byte[3];
                         }
@@ -702,7 +702,7 @@ namespace PRIDALIN.JalviRel
                     {
                         conv_err[i].errIECIA = new byte[3];
                     }
-                    aParBin32 = new ushort[8, 10, 32];
+                    aParBin32 = new ushort[(int)Index.IdxBin32.MaxIdxBin32Dev, (int)Index.IdxBin32.MaxIdxBin32, (int)Index.IdxBin32.MaxIdxBit32];
                     wTotalNrOfDataPoints = 0;
                     time_till_tk70 = 1000;
                     rs485 = 1;
