@@ -30,13 +30,11 @@ namespace PRIDALIN.JalviRel
                     if (!(i == -1))
                     {
                         int nr_of_entries_2_remove;
-                        int first_entry_2_remove;
 
                         // Everything from the match to the end of device 0's block is dropped.
                         // Example: the block has 10 points and the match is at 7, so the points at
                         // 7, 8 and 9 are removed.
                         nr_of_entries_2_remove = aRegCfg[0].byNrOfDataPoints - i;
-                        first_entry_2_remove = i;
                         // ioa_multi is cleared here and set again only if the removed range holds
                         // a multiple-points entry. RemoveAutomaticPoints then removes that entry
                         // on a later call.
@@ -393,7 +391,7 @@ namespace PRIDALIN.JalviRel
                             uint tmp = (((uint)BinaryData[index]) << 24) + (((uint)BinaryData[index + 1]) << 16) + (((uint)BinaryData[index + 2]) << 8) + BinaryData[index + 3];
                             // The stored value is scaled by 10000, and integer division drops the
                             // remainder. Example: 123456 becomes 12.
-                            tmp = Convert.ToUInt32(tmp / 10000);
+                            tmp = tmp / 10000;
                             aRegCmds[ii].max = tmp;
                             index += 4;
                         }
@@ -442,7 +440,7 @@ namespace PRIDALIN.JalviRel
                         index += 4;
 
                         Array.Copy(BinaryData, index, tmpArray, 0, 4);
-                        aDataPoints[ii].scale = (System.Single)ConvertByteToSingle(tmpArray);
+                        aDataPoints[ii].scale = ConvertByteToSingle(tmpArray);
                         index += 4;
 
                         aDataPoints[ii].offset = BinaryData[index++];
@@ -459,7 +457,7 @@ namespace PRIDALIN.JalviRel
                         }
 
                         uint tmp1 = (((uint)BinaryData[index]) << 24) + (((uint)BinaryData[index + 1]) << 16) + (((uint)BinaryData[index + 2]) << 8) + BinaryData[index + 3];
-                        tmp1 = Convert.ToUInt32(tmp1 / 10000);
+                        tmp1 = tmp1 / 10000;
                         aDataPoints[ii].max_value = tmp1;
                         index += 4;
                         // 15 reserved bytes end each data point record.
@@ -485,7 +483,7 @@ namespace PRIDALIN.JalviRel
                                     // p1_index is one-based: field ji is stored as ji + 1.
                                     aRegPrgFields[field_index].p1_index = (byte)(ji + 1);
                                     aRegPrgFields[field_index].prg_idx_bin_32 = BinaryData[index++];
-                                    aRegPrgFields[field_index].prg_idx_bin_32 %= 10;
+                                    aRegPrgFields[field_index].prg_idx_bin_32 %= (int)Index.IdxBin32.MaxIdxBin32;
                                     index += 4;
 
                                     // Float fields link their data point directly. The bin32
@@ -643,7 +641,7 @@ namespace PRIDALIN.JalviRel
                                     aRegCmds[ii].descr = "";
                                 }
                                 else {
-                                    int index2 = Array.FindIndex(textStrings, aRegCmds[ii].cmd_descr_index, EndsWith0);
+                                    int index2 = Array.FindIndex(textStrings, aRegCmds[ii].cmd_descr_index, IsZero);
                                     int len = index2 - aRegCmds[ii].cmd_descr_index;
                                     aRegCmds[ii].descr = System.Text.Encoding.UTF8.GetString(textStrings, aRegCmds[ii].cmd_descr_index, len);
                                 }
@@ -660,7 +658,7 @@ namespace PRIDALIN.JalviRel
                                     aDataPoints[ii].description = "";
                                 }
                                 else {
-                                    int index2 = Array.FindIndex(textStrings, aDataPoints[ii].data_descr_index, EndsWith0);
+                                    int index2 = Array.FindIndex(textStrings, aDataPoints[ii].data_descr_index, IsZero);
                                     int len = index2 - aDataPoints[ii].data_descr_index;
                                     aDataPoints[ii].description = System.Text.Encoding.UTF8.GetString(textStrings, aDataPoints[ii].data_descr_index, len);
                                 }
@@ -706,7 +704,7 @@ namespace PRIDALIN.JalviRel
             /// <summary>
             /// Predicate for Array.FindIndex that locates the zero byte ending a description.
             /// </summary>
-            private static bool EndsWith0(byte b) {
+            private static bool IsZero(byte b) {
                 if (b == 0) {
                     return true;
                 }

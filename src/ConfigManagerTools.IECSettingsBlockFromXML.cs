@@ -47,10 +47,10 @@ namespace PRIDALIN.JalviRel
 
                     //
                     // set some default values
-                    tmo_reload_1ms = 0xFC66;
+                    tmo_reload_1ms = (ushort)e_timer_reload.tk5xx_11mhz_reload_1ms;
                     // These defaults remain in effect for TK8xx, and for TK517/TK509 unless the
                     // frequency switch overrides them.
-                    tmo_reload_10ms = 0xDC00;
+                    tmo_reload_10ms = (ushort)e_timer_reload.tk5xx_11mhz_reload_10ms;
                     //
                     flags6 = 0x68;
                     flags3 = 0;
@@ -58,12 +58,12 @@ namespace PRIDALIN.JalviRel
                     //
                     if (type == "TK400" || type == "PQI-DA")
                         //
-                        converter_type = 3; // TK400
+                        converter_type = (byte)e_converter_type.e_conv_TK400; // TK400
                     else if (myXMLsettings.BoardParams["jumperless"].ToString() == "1")
                         //
-                        converter_type = 1; // use TK8xx without jumpers
+                        converter_type = (byte)e_converter_type.e_conv_without_jumpers; // use TK8xx without jumpers
                     else
-                        converter_type = 0; // TK8xx with jumpers
+                        converter_type = (byte)e_converter_type.e_conv_with_jumpers; // TK8xx with jumpers
 
                     //
                     switch (application)
@@ -78,19 +78,19 @@ namespace PRIDALIN.JalviRel
                                     // nothing.
                                     case "0":
                                         if (type == "TK400" || type == "PQI-DA")
-                                            block_size = 21764;
+                                            block_size = (ushort)e_iec_block_size.par_length_101_tk400;
                                         else
-                                            block_size = 21744;
-                                        iec_version = 101;
+                                            block_size = (ushort)e_iec_block_size.par_length_101;
+                                        iec_version = (byte)Index.VersionType.iec101;
                                         break;
                                     case "1":
                                         if (type == "TK400" || type == "PQI-DA")
-                                            block_size = 21872;
+                                            block_size = (ushort)e_iec_block_size.par_length_102_tk400;
                                         else
-                                            block_size = 21852;
+                                            block_size = (ushort)e_iec_block_size.par_length_102;
                                         // Balanced 101 is marked with version number 102; the
                                         // firmware distinguishes the two variants by this value.
-                                        iec_version = 102;
+                                        iec_version = (byte)Index.VersionType.iec102;
                                         break;
                                 }
                             }
@@ -101,10 +101,10 @@ namespace PRIDALIN.JalviRel
                                 // IEC101; for IEC103 they are likewise 20 bytes larger than other
                                 // boards.
                                 if (type != "TK400" && type != "PQI-DA")
-                                    block_size = 21253;
+                                    block_size = (ushort)e_iec_block_size.par_length_103;
                                 else
-                                    block_size = 21273;
-                                iec_version = 103;
+                                    block_size = (ushort)e_iec_block_size.par_length_103_tk400;
+                                iec_version = (byte)Index.VersionType.iec103;
                             }
                             break;
                         
@@ -112,8 +112,8 @@ namespace PRIDALIN.JalviRel
                             {
                                 // CSO carries no IEC data, so its block is much smaller, and it
                                 // reuses version 101.
-                                block_size = 143;
-                                iec_version = 101;
+                                block_size = (ushort)e_iec_block_size.par_length_cso;
+                                iec_version = (byte)Index.VersionType.iec101;
                             }
                             break;
 
@@ -172,37 +172,35 @@ namespace PRIDALIN.JalviRel
                                 // the RS485 terminator flag.
                                 flags3 = Convert.ToByte(((RS485Terminator & 0x01) << 3) | 0x01);
                                 //
-                                tmo_reload_1ms = 0xF400;
+                                tmo_reload_1ms = (ushort)e_timer_reload.tk400_reload_1ms;
                                 tmo_reload_10ms = 0x0000;
                                 //
                                 switch (iec1_baud)
                                 {
-                                    case "1200": baud_iec0 = 0x1B0; break;
-                                    case "2400": baud_iec0 = 0x2D8; break;
-                                    case "4800": baud_iec0 = 0x3EC; break;
-                                    case "9600": baud_iec0 = 0x4F6; break;
-                                    case "19200": baud_iec0 = 0x5FB; break;
+                                    case "1200": baud_iec0 = (ushort)e_serial0_baud_iec_tk400._1200; break;
+                                    case "2400": baud_iec0 = (ushort)e_serial0_baud_iec_tk400._2400; break;
+                                    case "4800": baud_iec0 = (ushort)e_serial0_baud_iec_tk400._4800; break;
+                                    case "9600": baud_iec0 = (ushort)e_serial0_baud_iec_tk400._9600; break;
+                                    case "19200": baud_iec0 = (ushort)e_serial0_baud_iec_tk400._19200; break;
                                 }
                             }
                             //
                             switch (dev1_baud)
                             {
-                                case "2400": baud_dev1 = 0x210; break;
-                                case "4800": baud_dev1 = 0x388; break;
-                                case "9600": baud_dev1 = 0x4C4; break;
-                                case "19200": baud_dev1 = 0x5E2; break;
-                                case "38400": baud_dev1 = 0x6F1; break;
-                                case "57600": baud_dev1 = 0x7F6; break;
-                                case "115200": baud_dev1 = 0x8FB; break;
+                                case "2400": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._2400; break;
+                                case "4800": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._4800; break;
+                                case "9600": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._9600; break;
+                                case "19200": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._19200; break;
+                                case "38400": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._38400; break;
+                                case "57600": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._57600; break;
+                                case "115200": baud_dev1 = (ushort)e_serial1_baud_iec_tk400._115200; break;
                             }
                             break;
 
                         case "TK517":
                         case "TK509":
                             {
-                                string simplex_duplex;
-                                simplex_duplex = myXMLsettings.BoardParams["jumperless"].ToString();
-                                if (simplex_duplex == "1")
+                                if (myXMLsettings.BoardParams["jumperless"].ToString() == "1")
                                 {
                                     //
                                     CTSInvert = Convert.ToByte(myXMLsettings.BoardParams["com1__cts_inverted"]);
@@ -234,50 +232,50 @@ namespace PRIDALIN.JalviRel
                                         // example 2400 maps to 952 for IEC but 880 for the device.
                                         switch (iec1_baud)
                                         {
-                                            case "1200": baud_iec0 = 880; break;
-                                            case "2400": baud_iec0 = 952; break;
-                                            case "4800": baud_iec0 = 988; break;
-                                            case "9600": baud_iec0 = 1006; break;
-                                            case "19200": baud_iec0 = 1015; break;
-                                            case "38400": baud_iec0 = 1019; break;
-                                            case "57600": baud_iec0 = 1021; break;
+                                            case "1200": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._1200; break;
+                                            case "2400": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._2400; break;
+                                            case "4800": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._4800; break;
+                                            case "9600": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._9600; break;
+                                            case "19200": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._19200; break;
+                                            case "38400": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._38400; break;
+                                            case "57600": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_11mhz._57600; break;
                                         }
                                         switch (dev1_baud)
                                         {
-                                            case "1200": baud_dev1 = 736; break;
-                                            case "2400": baud_dev1 = 880; break;
-                                            case "4800": baud_dev1 = 952; break;
-                                            case "9600": baud_dev1 = 988; break;
-                                            case "19200": baud_dev1 = 1006; break;
-                                            case "38400": baud_dev1 = 1015; break;
-                                            case "57600": baud_dev1 = 1018; break;
+                                            case "1200": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._1200; break;
+                                            case "2400": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._2400; break;
+                                            case "4800": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._4800; break;
+                                            case "9600": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._9600; break;
+                                            case "19200": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._19200; break;
+                                            case "38400": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._38400; break;
+                                            case "57600": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_11mhz._57600; break;
                                         }
                                         break;
                                     //
                                     case "18.432":
                                         // The 18.432 crystal needs its own timer reloads; 11.0592
                                         // keeps the defaults set at the top.
-                                        tmo_reload_1ms = 0xFA00;
-                                        tmo_reload_10ms = 0xC400;
+                                        tmo_reload_1ms = (ushort)e_timer_reload.tk5xx_18mhz_reload_1ms;
+                                        tmo_reload_10ms = (ushort)e_timer_reload.tk5xx_18mhz_reload_10ms;
                                         switch (iec1_baud)
                                         {
-                                            case "1200": baud_iec0 = 784; break;
-                                            case "2400": baud_iec0 = 904; break;
-                                            case "4800": baud_iec0 = 964; break;
-                                            case "9600": baud_iec0 = 994; break;
-                                            case "19200": baud_iec0 = 1009; break;
-                                            case "38400": baud_iec0 = 1016; break;
-                                            case "57600": baud_iec0 = 1019; break;
+                                            case "1200": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._1200; break;
+                                            case "2400": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._2400; break;
+                                            case "4800": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._4800; break;
+                                            case "9600": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._9600; break;
+                                            case "19200": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._19200; break;
+                                            case "38400": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._38400; break;
+                                            case "57600": baud_iec0 = (ushort)e_serial0_baud_iec_tk5xx_18mhz._57600; break;
                                         }
                                         switch (dev1_baud)
                                         {
-                                            case "1200": baud_dev1 = 544; break;
-                                            case "2400": baud_dev1 = 784; break;
-                                            case "4800": baud_dev1 = 904; break;
-                                            case "9600": baud_dev1 = 964; break;
-                                            case "19200": baud_dev1 = 994; break;
-                                            case "38400": baud_dev1 = 1009; break;
-                                            case "57600": baud_dev1 = 1014; break;
+                                            case "1200": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._1200; break;
+                                            case "2400": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._2400; break;
+                                            case "4800": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._4800; break;
+                                            case "9600": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._9600; break;
+                                            case "19200": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._19200; break;
+                                            case "38400": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._38400; break;
+                                            case "57600": baud_dev1 = (ushort)e_serial1_baud_iec_tk5xx_18mhz._57600; break;
                                         }
                                         break;
                                 }
@@ -306,12 +304,12 @@ namespace PRIDALIN.JalviRel
                         tmout_after_interchar = 0;
                         // This values will not be saved to the final file because of COT of CSO status >0 
                         // They should have been setted already in IECSettingsForm.cs
-                        string[] _ioi_single = { "0", "0", "0" };
+                        string[] ioa_multi_zero = { "0", "0", "0" };
                         // CSO writes zeros here; the comment above says the real values come from
                         // elsewhere and are not saved.
-                        ioa_multi[0] = Convert.ToByte(_ioi_single[0]);
-                        ioa_multi[1] = Convert.ToByte(_ioi_single[1]);
-                        ioa_multi[2] = Convert.ToByte(_ioi_single[2]);
+                        ioa_multi[0] = Convert.ToByte(ioa_multi_zero[0]);
+                        ioa_multi[1] = Convert.ToByte(ioa_multi_zero[1]);
+                        ioa_multi[2] = Convert.ToByte(ioa_multi_zero[2]);
                     }
                     else
                     {
@@ -384,11 +382,10 @@ namespace PRIDALIN.JalviRel
                         time_till_reset = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[application])["time_till_reset"]);
                         primary_max_repeats = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[application])["primary_max_repeats"]);
                         //
-                        string a1p = ((Hashtable)myXMLsettings.ProtocolsParams[application])["err_type_iec"].ToString();
                         // Drops the first two characters before parsing the number. For example a
                         // four-character value ending in "01" gives 1. A value shorter than two
                         // characters throws.
-                        err_type_iec = Convert.ToByte(a1p.Remove(0, 2));//result should be 01
+                        err_type_iec = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[application])["err_type_iec"].ToString().Remove(0, 2));//result should be 01
                         //
                         // init again? 
                         compatibility = 0x00;
@@ -460,39 +457,39 @@ namespace PRIDALIN.JalviRel
                     if (type == "TK400" || type == "PQI-DA")
                     {
                         //
-                        string a2p = "comserver";
+                        string net_section = "comserver";
                         // The network section is read from "comserver" for the protocol modes and
                         // from "CSO" in CSO mode.
                         if (application == "CSO")
-                            a2p = "CSO";
+                            net_section = "CSO";
                         string[] ipAdd;
                         string[] subMask;
                         if (application == "CSO")
                         {
-                            ipAdd = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["local_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                            subMask = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["subnet_mask"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                            ipAdd = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["local_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                            subMask = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["subnet_mask"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                         }
                         else
                         {
                             // A disabled comserver zeroes only the local address and mask; remote
                             // and gateway addresses are still read and must still parse.
-                            if (((Hashtable)myXMLsettings.ProtocolsParams[a2p])["disabled"].ToString() == "1")
+                            if (((Hashtable)myXMLsettings.ProtocolsParams[net_section])["disabled"].ToString() == "1")
                             {
                                 ipAdd = new string[] { "0", "0", "0", "0" };
                                 subMask = new string[] { "0", "0", "0", "0" };
                             }
                             else
                             {
-                                ipAdd = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["local_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                                subMask = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["subnet_mask"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                                ipAdd = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["local_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                                subMask = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["subnet_mask"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                             }
                         }
                         bool isCSOMultipleIP = false;
                         string[] remoteIp = null;
-                        if (a2p == "CSO")
+                        if (net_section == "CSO")
                         {
-                            if (((Hashtable)myXMLsettings.ProtocolsParams[a2p]).ContainsKey("remote_ip"))
-                                remoteIp = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["remote_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                            if (((Hashtable)myXMLsettings.ProtocolsParams[net_section]).ContainsKey("remote_ip"))
+                                remoteIp = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["remote_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                             else
                             {
                                 isCSOMultipleIP = true;
@@ -500,15 +497,15 @@ namespace PRIDALIN.JalviRel
                                 // Several remote addresses are joined with dots and split again
                                 // into one flat octet list. RemoveEmptyEntries discards the
                                 // trailing empty part.
-                                foreach (string str in (string[])myXMLsettings.ProtocolsRemoteIPs[a2p])
+                                foreach (string str in (string[])myXMLsettings.ProtocolsRemoteIPs[net_section])
                                     s += str + ".";
                                 s.Trim(new char[] { '.' });
                                 remoteIp = s.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
                             }
                         }
                         else
-                            remoteIp = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["remote_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
-                        string[] gwIp = ((Hashtable)myXMLsettings.ProtocolsParams[a2p])["gateway_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                            remoteIp = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["remote_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
+                        string[] gwIp = ((Hashtable)myXMLsettings.ProtocolsParams[net_section])["gateway_ip"].ToString().Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
 
                         // Each address needs at least four octets; fewer throws.
                         for (int i = 0; i < 4; ++i)
@@ -533,10 +530,10 @@ namespace PRIDALIN.JalviRel
 
                         if (application == "CSO")
                         {
-                            master = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[a2p])["refuse_second_connection"]);
-                            port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[a2p])["tcp_port"]);
-                            udp_port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[a2p])["udp_port"]);
-                            // In CSO mode application and a2p are both "CSO", so this reads the
+                            master = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[net_section])["refuse_second_connection"]);
+                            port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[net_section])["tcp_port"]);
+                            udp_port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[net_section])["udp_port"]);
+                            // In CSO mode application and net_section are both "CSO", so this reads the
                             // same table as the lines above.
                             tcp_led_time = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[application])["tcp_led_time"]);
                         }
@@ -545,8 +542,8 @@ namespace PRIDALIN.JalviRel
                             //
                             master = 0x00;
                             //
-                            port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[a2p])["port"]);
-                            tcp_led_time = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[a2p])["tcp_led_time"]);
+                            port = Convert.ToUInt16(((Hashtable)myXMLsettings.ProtocolsParams[net_section])["port"]);
+                            tcp_led_time = Convert.ToByte(((Hashtable)myXMLsettings.ProtocolsParams[net_section])["tcp_led_time"]);
                         }
                     }
 
@@ -582,14 +579,14 @@ namespace PRIDALIN.JalviRel
                         //
                         Hashtable[] conv_err_elems = myXMLsettings.ConverterErrors;
                         //
-                        byte devNr = 0;
+                        byte conv_err_count = 0;
                         // Only the first 2 (IEC103) or 9 (others) converter error entries are
                         // read; a shorter ConverterErrors array throws.
                         if (application == "IEC103")
-                            devNr = 2;
+                            conv_err_count = 2;
                         else
-                            devNr = 9;
-                        for (int i = 0; i < devNr; ++i)
+                            conv_err_count = 9;
+                        for (int i = 0; i < conv_err_count; ++i)
                         {
                             //
                             string[] tmpErr = conv_err_elems[i]["address"].ToString().Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -650,10 +647,10 @@ namespace PRIDALIN.JalviRel
                         }
                         // 0xFFFF marks an unused bit slot in the [device, word, bit] matrix; bit
                         // datapoints overwrite it below.
-                        for (int i = 0; i < 8; ++i)
-                            for (int j = 0; j < 10; ++j)
-                                for (int k = 0; k < 32; ++k)
-                                    aParBin32[i, j, k] = 0xFFFF;
+                        for (int i = 0; i < (int)Index.IdxBin32.MaxIdxBin32Dev; ++i)
+                            for (int j = 0; j < (int)Index.IdxBin32.MaxIdxBin32; ++j)
+                                for (int k = 0; k < (int)Index.IdxBin32.MaxIdxBit32; ++k)
+                                    aParBin32[i, j, k] = (ushort)Index.IdxBin32.MaxParBin32;
 
                         // devices configuration
                         for (int i = 0; i < byNrOfRegDevices; ++i)
@@ -668,10 +665,8 @@ namespace PRIDALIN.JalviRel
                             aRegCfg[i].byNrOfDataPoints = Convert.ToByte(((Hashtable[])myXMLsettings.DevicesDatapoints?[myXMLsettings.Devices[i] + i.ToString()])?.Length ?? 0);
                             //
                             aRegCfg[i].no_prg_fld = 0;
-                            string tmp;
                             //
-                            tmp = Convert.ToString(((Hashtable)myXMLsettings.DevicesParams[myXMLsettings.Devices[i] + i.ToString()])["poll_type"]);
-                            switch (tmp)
+                            switch (Convert.ToString(((Hashtable)myXMLsettings.DevicesParams[myXMLsettings.Devices[i] + i.ToString()])["poll_type"]))
                             {
                                 // A poll_type other than "0" or "1" leaves poll_type with its
                                 // previous value.
@@ -706,7 +701,7 @@ namespace PRIDALIN.JalviRel
 
                                 // A standard device must supply at least 33 error entries; fewer
                                 // throws.
-                                for (int j = 0; j < 33; ++j)
+                                for (int j = 0; j < (int)DevReg.INDEX_DEV_NR_OF_REGS; ++j)
                                 {
                                     //
                                     string[] tmpErr = reg_stat[j]["address"].ToString().Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -755,14 +750,14 @@ namespace PRIDALIN.JalviRel
                         //
                         byNrOfRegCmds = Convert.ToByte(myXMLsettings.DevicesCommands.Length);
                         //
-                        UInt16 k1 = 0;
-                        UInt16 j1 = 0;
+                        UInt16 cmd_str_offset = 0;
+                        UInt16 cmd_idx = 0;
                         // devices specific command
                         foreach (Hashtable cmd in myXMLsettings.DevicesCommands)
                         {
                             // create the correct block for bool and analog commands
-                            aRegCmds[j1].command = k1;
-                            aRegCmds[j1].out_type = Convert.ToByte(cmd["control_code"]);
+                            aRegCmds[cmd_idx].command = cmd_str_offset;
+                            aRegCmds[cmd_idx].out_type = Convert.ToByte(cmd["control_code"]);
                             //
                             string[] tmpErr = cmd["ioa"].ToString().Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                             if (tmpErr.Length != 3)
@@ -780,28 +775,28 @@ namespace PRIDALIN.JalviRel
                             byte l = 0;
                             foreach (string item in tmpErr)
                             {
-                                aRegCmds[j1].ioa[l++] = Convert.ToByte(item);
+                                aRegCmds[cmd_idx].ioa[l++] = Convert.ToByte(item);
                             }
-                            aRegCmds[j1].scale = Convert.ToSByte(cmd["scale_exp"]);
+                            aRegCmds[cmd_idx].scale = Convert.ToSByte(cmd["scale_exp"]);
                             if (application == "IEC101")
-                                aRegCmds[j1].max = Convert.ToUInt32(Convert.ToUInt32(cmd["value100"]) * 10000);
+                                aRegCmds[cmd_idx].max = Convert.ToUInt32(cmd["value100"]) * 10000;
                             else
-                                aRegCmds[j1].max = 0;
+                                aRegCmds[cmd_idx].max = 0;
                             if (cmd["descr"] != null)
-                                aRegCmds[j1].descr = cmd["descr"].ToString();
+                                aRegCmds[cmd_idx].descr = cmd["descr"].ToString();
                             else
-                                aRegCmds[j1].descr = "";
+                                aRegCmds[cmd_idx].descr = "";
                             //
                             // A command without text is stored as an empty string.
                             byte[] tmp = new byte[0];
                             if (cmd["command_str"] != null)
                                 tmp = System.Text.Encoding.ASCII.GetBytes(cmd["command_str"].ToString());
-                            System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, k1, tmp.GetLength(0));
-                            k1 += (UInt16)tmp.GetLength(0);
+                            System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, cmd_str_offset, tmp.GetLength(0));
+                            cmd_str_offset += (UInt16)tmp.GetLength(0);
                             byte[] term = new byte[1];
-                            System.Array.Copy(term, 0, szRegCmdsStringBuffer, k1++, 1);
+                            System.Array.Copy(term, 0, szRegCmdsStringBuffer, cmd_str_offset++, 1);
                             //
-                            j1++;
+                            cmd_idx++;
                         }
 
 
@@ -825,7 +820,7 @@ namespace PRIDALIN.JalviRel
                             foreach (Hashtable cmd in c_cmds)
                             {
                                 // create the correct block for bool and analog commands
-                                aRegCmds[byNrOfRegCmds + l2].command = k1;
+                                aRegCmds[byNrOfRegCmds + l2].command = cmd_str_offset;
                                 aRegCmds[byNrOfRegCmds + l2].out_type = Convert.ToByte(cmd["control_code"]);
                                 //
                                 string[] tmpErr = cmd["ioa"].ToString().Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
@@ -847,7 +842,7 @@ namespace PRIDALIN.JalviRel
                                 }
                                 aRegCmds[byNrOfRegCmds + l2].scale = Convert.ToSByte(cmd["scale_exp"]);
                                 if (application == "IEC101")
-                                    aRegCmds[byNrOfRegCmds + l2].max = Convert.ToUInt32(Convert.ToUInt32(cmd["value100"]) * 10000);
+                                    aRegCmds[byNrOfRegCmds + l2].max = Convert.ToUInt32(cmd["value100"]) * 10000;
                                 else
                                     aRegCmds[byNrOfRegCmds + l2].max = 0;
                                 if (cmd["descr"] != null)
@@ -875,10 +870,10 @@ namespace PRIDALIN.JalviRel
                                     // its device.
                                     tmp = System.Text.Encoding.ASCII.GetBytes(myXMLsettings.Devices[j]);
                                 }
-                                System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, k1, tmp.GetLength(0));
-                                k1 += (UInt16)tmp.GetLength(0);
+                                System.Array.Copy(tmp, 0, szRegCmdsStringBuffer, cmd_str_offset, tmp.GetLength(0));
+                                cmd_str_offset += (UInt16)tmp.GetLength(0);
                                 byte[] term = new byte[1];
-                                System.Array.Copy(term, 0, szRegCmdsStringBuffer, k1++, 1);
+                                System.Array.Copy(term, 0, szRegCmdsStringBuffer, cmd_str_offset++, 1);
                                 //
                                 l2++;
                             }
@@ -891,7 +886,7 @@ namespace PRIDALIN.JalviRel
                         //
 
                         UInt16 no_datapoints_of_all_devices = 0;
-                        byte no_fields = 0;
+                        byte field_idx = 0;
                         byte max_no_prg_fields = 0;
                         for (int i = 0; i < myXMLsettings.Devices.Length; i++)
                         {
@@ -977,7 +972,7 @@ namespace PRIDALIN.JalviRel
                                 //
                                 aDataPoints[j].offset = Convert.ToByte(pp[k2]["offset"]);
                                 aDataPoints[j].bit = Convert.ToByte(pp[k2]["bit"]);
-                                aDataPoints[j].max_value = Convert.ToUInt32(Convert.ToUInt32(pp[k2]["max"]) * 10000);
+                                aDataPoints[j].max_value = Convert.ToUInt32(pp[k2]["max"]) * 10000;
                                 if (pp[k2]["descr"] != null)
                                     aDataPoints[j].description = pp[k2]["descr"].ToString();
                                 else
@@ -1005,28 +1000,28 @@ namespace PRIDALIN.JalviRel
                                             //
                                             p1.Add(Convert.ToByte(pp[k2]["p1_index"]));
                                             //
-                                            no_fields = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
-                                            if (max_no_prg_fields < no_fields)
-                                                max_no_prg_fields = no_fields;
+                                            field_idx = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
+                                            if (max_no_prg_fields < field_idx)
+                                                max_no_prg_fields = field_idx;
                                             //
-                                            aRegPrgFields[prg_field_offset + no_fields].p1_index = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
-                                            aRegPrgFields[prg_field_offset + no_fields].prg_idx_bin_32 = (byte)(aDataPoints[j].idx_bin_32 + (i * 10));
-                                            aRegPrgFields[prg_field_offset + no_fields].pDataPoint = 0;
-                                            aRegPrgFields[prg_field_offset + no_fields].byRegDataType = Convert.ToByte(pp[k2]["p1_reg_data_type"]);
+                                            aRegPrgFields[prg_field_offset + field_idx].p1_index = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
+                                            aRegPrgFields[prg_field_offset + field_idx].prg_idx_bin_32 = (byte)(aDataPoints[j].idx_bin_32 + (i * (int)Index.IdxBin32.MaxIdxBin32));
+                                            aRegPrgFields[prg_field_offset + field_idx].pDataPoint = 0;
+                                            aRegPrgFields[prg_field_offset + field_idx].byRegDataType = Convert.ToByte(pp[k2]["p1_reg_data_type"]);
                                         }
                                     }
                                     else
                                     {
                                         // A non-bit datapoint always writes its field, so a later
                                         // point with the same p1_index replaces an earlier one.
-                                        no_fields = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
-                                        if (max_no_prg_fields < no_fields)
-                                            max_no_prg_fields = no_fields;
+                                        field_idx = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
+                                        if (max_no_prg_fields < field_idx)
+                                            max_no_prg_fields = field_idx;
                                         //
-                                        aRegPrgFields[prg_field_offset + no_fields].prg_idx_bin_32 = 0;
-                                        aRegPrgFields[prg_field_offset + no_fields].pDataPoint = (ushort)j;
-                                        aRegPrgFields[prg_field_offset + no_fields].p1_index = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
-                                        aRegPrgFields[prg_field_offset + no_fields].byRegDataType = Convert.ToByte(pp[k2]["p1_reg_data_type"]);
+                                        aRegPrgFields[prg_field_offset + field_idx].prg_idx_bin_32 = 0;
+                                        aRegPrgFields[prg_field_offset + field_idx].pDataPoint = (ushort)j;
+                                        aRegPrgFields[prg_field_offset + field_idx].p1_index = (byte)(Convert.ToByte(pp[k2]["p1_index"]) - 1);
+                                        aRegPrgFields[prg_field_offset + field_idx].byRegDataType = Convert.ToByte(pp[k2]["p1_reg_data_type"]);
                                     }
                                 }
                                 //

@@ -23,7 +23,7 @@ namespace PRIDALIN.JalviRel {
 			public void CreateXMLFromInternal(e_cards card_type, XMLsettings cXMLSettings)
 			{
 				Hashtable XMLh = null;
-				Hashtable [] cobe_err = null;
+				Hashtable [] conv_err_nodes = null;
 				string begin_val;
 				string strBaud = "";
 
@@ -68,14 +68,11 @@ namespace PRIDALIN.JalviRel {
 							// The pair of timer reload values tells which clock the TK5xx runs on.
 							// If neither pair matches, type stays "TK5xx" and frequency stays
 							// empty, and the baud sections then use the 11 MHz tables.
-							if (tmo_reload_1ms == 0xFA00 && tmo_reload_10ms == 0xC400)
+							if (tmo_reload_1ms == (ushort)e_timer_reload.tk5xx_18mhz_reload_1ms && tmo_reload_10ms == (ushort)e_timer_reload.tk5xx_18mhz_reload_10ms)
 							{ XMLh_Board["type"] = "TK517"; XMLh_BoardParams["frequency"] = "18.432"; }
 							else
 							{
-								// The reload constants are written as negative 16-bit values, so
-								// unchecked is needed to cast them to UInt16 without an overflow
-								// error.
-								if (tmo_reload_1ms == unchecked((UInt16)(-922)) && tmo_reload_10ms == unchecked((UInt16)(-9216)))
+								if (tmo_reload_1ms == (ushort)e_timer_reload.tk5xx_11mhz_reload_1ms && tmo_reload_10ms == (ushort)e_timer_reload.tk5xx_11mhz_reload_10ms)
 								{
 									// The 11 MHz clock is shared by both TK5xx variants, so only
 									// the card type decides between TK517 and TK509.
@@ -101,7 +98,7 @@ namespace PRIDALIN.JalviRel {
 					// COM SERVER ONLY in the ident wins over iec_version, so a CSO board never
 					// reports IEC103. Any iec_version other than 103 gives IEC101.
 					string protocol_app = "IEC101";	// default TELEfeeder ECS
-					if (iec_version == 103)
+					if (iec_version == (byte)Index.VersionType.iec103)
 						protocol_app = "IEC103";
 					if (Encoding.ASCII.GetString(ident).Contains("COM SERVER ONLY"))
 						protocol_app = "CSO";
@@ -174,8 +171,7 @@ namespace PRIDALIN.JalviRel {
 							case e_cards.PQI_DA:
 								// When the raw value matches no listed case, strBaud keeps its
 								// earlier value, which at this point is the empty string.
-								e_serial0_baud_iec_tk400 baud0_400 = (e_serial0_baud_iec_tk400)baud_iec0;
-								switch (baud0_400)
+								switch ((e_serial0_baud_iec_tk400)baud_iec0)
 								{
 									case e_serial0_baud_iec_tk400._1200: strBaud = "1200"; break;
 									case e_serial0_baud_iec_tk400._2400: strBaud = "2400"; break;
@@ -185,8 +181,7 @@ namespace PRIDALIN.JalviRel {
 								}
 								break;
 							case e_cards.TK5xx_11:
-								e_serial0_baud_iec_tk5xx_11mhz baud0_511 = (e_serial0_baud_iec_tk5xx_11mhz)baud_iec0;
-								switch (baud0_511)
+								switch ((e_serial0_baud_iec_tk5xx_11mhz)baud_iec0)
 								{
 									case e_serial0_baud_iec_tk5xx_11mhz._1200: strBaud = "1200"; break;
 									case e_serial0_baud_iec_tk5xx_11mhz._2400: strBaud = "2400"; break;
@@ -203,8 +198,7 @@ namespace PRIDALIN.JalviRel {
 								// detection above.
 								if (XMLh_BoardParams["frequency"].ToString() == "18.432")
 								{	// 18MHz
-									e_serial0_baud_iec_tk5xx_18mhz baud0_518 = (e_serial0_baud_iec_tk5xx_18mhz)baud_iec0;
-									switch (baud0_518)
+									switch ((e_serial0_baud_iec_tk5xx_18mhz)baud_iec0)
 									{
 										case e_serial0_baud_iec_tk5xx_18mhz._1200: strBaud = "1200"; break;
 										case e_serial0_baud_iec_tk5xx_18mhz._2400: strBaud = "2400"; break;
@@ -217,8 +211,7 @@ namespace PRIDALIN.JalviRel {
 								}
 								else
 								{	// 11MHz
-									e_serial0_baud_iec_tk5xx_11mhz hbaud0_518 = (e_serial0_baud_iec_tk5xx_11mhz)baud_iec0;
-									switch (hbaud0_518)
+									switch ((e_serial0_baud_iec_tk5xx_11mhz)baud_iec0)
 									{
 										case e_serial0_baud_iec_tk5xx_11mhz._1200: strBaud = "1200"; break;
 										case e_serial0_baud_iec_tk5xx_11mhz._2400: strBaud = "2400"; break;
@@ -272,24 +265,24 @@ namespace PRIDALIN.JalviRel {
 							((Hashtable)protocols[strProtocolsTypes[0]]).Add("iawd", iawd.ToString()); 																											// EC-32 Rev. 05.30.53 ++
 							// The buffer is zero-terminated. Bytes are copied until the first zero
 							// or the end of the array, so a buffer with no zero is taken whole.
-							string dial_string2idx2string = ""; //dial_string
+							string dial_string_text = ""; //dial_string
 							for (int i = 0; i < dial_string.Length; i++)
 							{
 								if (dial_string[i] != 0)
-									dial_string2idx2string += Encoding.ASCII.GetString(dial_string, i, 1);
+									dial_string_text += Encoding.ASCII.GetString(dial_string, i, 1);
 								else
 									break;
 							}
-							((Hashtable)protocols[strProtocolsTypes[0]]).Add("dial_string", dial_string2idx2string);//dial_string2idx2string
-							string at_string2idx2string = "";
+							((Hashtable)protocols[strProtocolsTypes[0]]).Add("dial_string", dial_string_text);//dial_string_text
+							string at_string_text = "";
 							for (int i = 0; i < at_string.Length; i++)
 							{
 								if (at_string[i] != 0)
-									at_string2idx2string += Encoding.ASCII.GetString(at_string, i, 1);
+									at_string_text += Encoding.ASCII.GetString(at_string, i, 1);
 								else
 									break;
 							}
-							((Hashtable)protocols[strProtocolsTypes[0]]).Add("at_string", at_string2idx2string);
+							((Hashtable)protocols[strProtocolsTypes[0]]).Add("at_string", at_string_text);
 							((Hashtable)protocols[strProtocolsTypes[0]]).Add("dial_repeats", dial_repeats.ToString());//dial_repeats
 							((Hashtable)protocols[strProtocolsTypes[0]]).Add("dial_pause", (dial_pause / 100).ToString());//dial_pause
 							((Hashtable)protocols[strProtocolsTypes[0]]).Add("keep_conn_open", (keep_conn_open / 100).ToString());//keep_conn_open
@@ -384,9 +377,9 @@ namespace PRIDALIN.JalviRel {
 					{
 						// Common-Section
 						myXMLsettings.TimesyncParams = new Hashtable();		// Common for TK400/PQI-DA
-						Hashtable hasti = myXMLsettings.TimesyncParams;
-						hasti.Add("synchronize", synchronize.ToString());
-						hasti.Add("sync_all_devices", sync_all_devices.ToString());
+						Hashtable timesync = myXMLsettings.TimesyncParams;
+						timesync.Add("synchronize", synchronize.ToString());
+						timesync.Add("sync_all_devices", sync_all_devices.ToString());
 					}
 					myXMLsettings.CommonDevicesParams = new Hashtable();
 					Hashtable devices = myXMLsettings.CommonDevicesParams;
@@ -398,8 +391,7 @@ namespace PRIDALIN.JalviRel {
 							// strBaud is not reset before this switch. For cards without a table,
 							// or for an unmatched raw value, the device baud still holds the
 							// protocol baud found above.
-							e_serial1_baud_iec_tk400 baud1_400 = (e_serial1_baud_iec_tk400)baud_dev1;
-							switch (baud1_400)
+							switch ((e_serial1_baud_iec_tk400)baud_dev1)
 							{
 								// The TK400 device line starts at 2400 and goes up to 115200,
 								// unlike the protocol line.
@@ -413,8 +405,7 @@ namespace PRIDALIN.JalviRel {
 							}
 							break;
 						case e_cards.TK5xx_11:
-							e_serial1_baud_iec_tk5xx_11mhz baud1_511 = (e_serial1_baud_iec_tk5xx_11mhz)baud_dev1;
-							switch (baud1_511)
+							switch ((e_serial1_baud_iec_tk5xx_11mhz)baud_dev1)
 							{
 								case e_serial1_baud_iec_tk5xx_11mhz._1200: strBaud = "1200"; break;
 								case e_serial1_baud_iec_tk5xx_11mhz._2400: strBaud = "2400"; break;
@@ -428,8 +419,7 @@ namespace PRIDALIN.JalviRel {
 						case e_cards.TK5xx_18:
 							if (XMLh_BoardParams["frequency"].ToString() == "18.432")
 							{
-								e_serial1_baud_iec_tk5xx_18mhz baud1_518 = (e_serial1_baud_iec_tk5xx_18mhz)baud_dev1;
-								switch (baud1_518)
+								switch ((e_serial1_baud_iec_tk5xx_18mhz)baud_dev1)
 								{
 									case e_serial1_baud_iec_tk5xx_18mhz._1200: strBaud = "1200"; break;
 									case e_serial1_baud_iec_tk5xx_18mhz._2400: strBaud = "2400"; break;
@@ -442,8 +432,7 @@ namespace PRIDALIN.JalviRel {
 							}
 							else
 							{
-								e_serial1_baud_iec_tk5xx_11mhz hbaud1_518 = (e_serial1_baud_iec_tk5xx_11mhz)baud_dev1;
-								switch (hbaud1_518)
+								switch ((e_serial1_baud_iec_tk5xx_11mhz)baud_dev1)
 								{
 									case e_serial1_baud_iec_tk5xx_11mhz._1200: strBaud = "1200"; break;
 									case e_serial1_baud_iec_tk5xx_11mhz._2400: strBaud = "2400"; break;
@@ -490,7 +479,7 @@ namespace PRIDALIN.JalviRel {
 						// IEC-103 uses one numbered error, taken from conv_err[15], plus the
 						// multipoint entry from conv_err[32]. The array length of 2 must match
 						// that count.
-						cobe_err = new Hashtable[2];
+						conv_err_nodes = new Hashtable[2];
 						for (int i = 0; i < (1); i++)
 						{
 							XMLh = new Hashtable();
@@ -500,7 +489,7 @@ namespace PRIDALIN.JalviRel {
 							begin_val = conv_err[i + 15].errIECIA[1].ToString() + "/" + conv_err[i + 15].errIECIA[2].ToString();
 							XMLh.Add("address", begin_val);
 							XMLh.Add("descr", conv_err[i + 15].errTxt);
-							cobe_err[i] = XMLh;
+							conv_err_nodes[i] = XMLh;
 						}
 
 						XMLh = new Hashtable();
@@ -508,13 +497,13 @@ namespace PRIDALIN.JalviRel {
 						begin_val = conv_err[32].errIECIA[1].ToString() + "/" + conv_err[32].errIECIA[2].ToString();
 						XMLh.Add("address", begin_val);
 						XMLh.Add("descr", conv_err[32].errTxt);
-						cobe_err[1] = XMLh;
+						conv_err_nodes[1] = XMLh;
 					}
 					else
 					{
 						// IEC-101 exports conv_err[15] to conv_err[22] as ids 0 to 7, with
 						// multipoint at index 8. Array length and loop bound must change together.
-						cobe_err = new Hashtable[9];
+						conv_err_nodes = new Hashtable[9];
 						for (int i = 0; i < (8); i++)
 						{
 							XMLh = new Hashtable();
@@ -522,7 +511,7 @@ namespace PRIDALIN.JalviRel {
 							begin_val = conv_err[i + 15].errIECIA[0].ToString() + "/" + conv_err[i + 15].errIECIA[1].ToString() + "/" + conv_err[i + 15].errIECIA[2].ToString();
 							XMLh.Add("address", begin_val);
 							XMLh.Add("descr", conv_err[i + 15].errTxt);
-							cobe_err[i] = XMLh;
+							conv_err_nodes[i] = XMLh;
 						}
 
 						XMLh = new Hashtable();
@@ -530,9 +519,9 @@ namespace PRIDALIN.JalviRel {
 						begin_val = conv_err[32].errIECIA[0].ToString() + "/" + conv_err[32].errIECIA[1].ToString() + "/" + conv_err[32].errIECIA[2].ToString();
 						XMLh.Add("address", begin_val);
 						XMLh.Add("descr", conv_err[32].errTxt);
-						cobe_err[8] = XMLh;
+						conv_err_nodes[8] = XMLh;
 					}
-					myXMLsettings.ConverterErrors = cobe_err;
+					myXMLsettings.ConverterErrors = conv_err_nodes;
 					#endregion
 
 
@@ -623,7 +612,7 @@ namespace PRIDALIN.JalviRel {
 
 						// 33 slots: the 32 numbered status messages at 0 to 31 and the multipoint
 						// message at index 32.
-						Hashtable[] reg_dev_stat = new Hashtable[33];
+						Hashtable[] reg_dev_stat = new Hashtable[(int)DevReg.INDEX_DEV_NR_OF_REGS];
 						for (int l = 0; l < 32; l++)
 						{
 							XMLh = new Hashtable();
