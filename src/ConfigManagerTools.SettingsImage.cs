@@ -19,7 +19,7 @@ namespace PRIDALIN.JalviRel
         {
             try
             {
-                ushort added_datapoints = Pre_CreateBinary(SettingsBlock);
+                Pre_CreateBinary(SettingsBlock);
                 //Initialize CRC-Array
                 InitCRC();
                 ushort CRCValue;
